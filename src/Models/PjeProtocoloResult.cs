@@ -8,7 +8,8 @@ public sealed record PjeProtocoloResult(
     string? NumeroProcesso,
     string? Jurisdicao,
     string? OrgaoJulgador,
-    IReadOnlyDictionary<string, string>? DadosBrutos = null)
+    IReadOnlyDictionary<string, string>? DadosBrutos = null,
+    string? NumeroRepresentacao = null)
 {
     /// <summary>
     /// Alias that always returns OrgaoJulgador; it stores no separate value.

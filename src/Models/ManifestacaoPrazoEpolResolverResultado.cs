@@ -1,0 +1,3 @@
+namespace SolvaLio.Models;
+
+public sealed record ManifestacaoPrazoEpolResolverResultado(bool Sucesso, bool PreservarEpolEMoverPje, string Mensagem, string AcaoEpol);
