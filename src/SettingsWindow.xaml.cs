@@ -32,6 +32,7 @@ public partial class SettingsWindow : Window
         DefaultSecretYesRadioButton.IsChecked = Settings.DefaultSecretJustice;
         DefaultSecretNoRadioButton.IsChecked = !Settings.DefaultSecretJustice;
         PjeFirstGradeUrlTextBox.Text = Settings.PjeFirstGradeUrl;
+        SyncServerUrlTextBox.Text = Settings.SyncServerUrl;
         SelectComboItem(BrowserModeComboBox, Settings.BrowserMode);
         ChromeExecutableTextBox.Text = Settings.ChromeExecutablePath;
         ChromeCdpPortTextBox.Text = Settings.ChromeRemoteDebuggingPort.ToString();
@@ -141,6 +142,7 @@ public partial class SettingsWindow : Window
         Settings.DefaultGrade = "1º Grau";
         Settings.DefaultSecretJustice = DefaultSecretYesRadioButton.IsChecked == true;
         Settings.PjeFirstGradeUrl = PjeFirstGradeUrlTextBox.Text.Trim();
+        Settings.SyncServerUrl = SyncServerUrlTextBox.Text.Trim();
         // An editable combo can hold free text. ComboText keeps that text, or the fallback when it
         // is blank.
         Settings.BrowserMode = ComboText(BrowserModeComboBox, "Navegador interno (WebView2)");

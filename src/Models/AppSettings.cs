@@ -52,6 +52,10 @@ public sealed class AppSettings
     public string ManualProxy { get; set; } = "http://127.0.0.1:3128";
     public string PreferredCertificateSubject { get; set; } = "";
     /// <summary>
+    /// Address of the sync server shared by the workstations; blank turns sync off.
+    /// </summary>
+    public string SyncServerUrl { get; set; } = "";
+    /// <summary>
     /// These lists start empty rather than null, so callers can enumerate them without checks.
     /// </summary>
     public List<string> Matters { get; set; } = [];
@@ -100,6 +104,7 @@ public sealed class AppSettings
         ProxyMode = ProxyMode,
         ManualProxy = ManualProxy,
         PreferredCertificateSubject = PreferredCertificateSubject,
+        SyncServerUrl = SyncServerUrl,
         Matters = Matters.ToList(),
         Jurisdictions = Jurisdictions.ToList(),
         JudicialClasses = JudicialClasses.ToList(),

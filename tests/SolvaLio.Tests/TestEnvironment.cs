@@ -3,6 +3,9 @@ using System.Runtime.CompilerServices;
 using SolvaLio.Services;
 using Xunit;
 
+// The stores share files under AppPaths, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SolvaLio.Tests;
 
 /// <summary>

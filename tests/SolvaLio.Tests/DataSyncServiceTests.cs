@@ -1,0 +1,114 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using SolvaLio.Models;
+using SolvaLio.Services;
+using Xunit;
+
+namespace SolvaLio.Tests;
+
+/// <summary>These tests set DataSyncService.Instance and empty the shared store files, so they run alone.</summary>
+[CollectionDefinition(nameof(DataSyncServiceTests), DisableParallelization = true)]
+public sealed class DataSyncCollection;
+
+[Collection(nameof(DataSyncServiceTests))]
+public sealed class DataSyncServiceTests
+{
+    [Fact]
+    public async Task MapeamentoERemocaoDeUmPostoChegamAOutroPeloServidor()
+    {
+        var porta = PortaLivre();
+        using var stub = new StubServidor(porta);
+        var url = $"http://127.0.0.1:{porta}";
+        var store = new PjeMapeamentoStore();
+        var item = new PjeMapeamentoItem { Processo = "0001234-56.2023.4.03.6100", Jurisdicao = "SP", Pasta = "PCA/X", Classe = "IPL" };
+        var origem = DataSyncService.Configurar(url)!;
+        var destino = new DataSyncService(url);
+        try
+        {
+            store.MergeAndSave([item]);
+            await origem.SincronizarAsync();
+            Assert.Equal(SyncConnectionState.Connected, origem.State);
+
+            // The other workstation starts with an empty mapping and no timestamp of its own.
+            File.Delete(AppPaths.PjeMapeamentoPath);
+            File.Delete(AppPaths.SyncLastTimestampPath);
+            await destino.SincronizarAsync();
+            Assert.Equal("IPL", Assert.Single(store.Load().Items).Classe);
+            var desdeDestino = File.ReadAllText(AppPaths.SyncLastTimestampPath);
+
+            // With its timestamp kept, the same change is not served again.
+            File.Delete(AppPaths.PjeMapeamentoPath);
+            await destino.SincronizarAsync();
+            Assert.Empty(store.Load().Items);
+
+            store.Save(new PjeMapeamentoData { Items = [item] });
+            store.RemoveAndSave(item, out _);
+            await origem.SincronizarAsync();
+            store.Save(new PjeMapeamentoData { Items = [item] });
+            File.WriteAllText(AppPaths.SyncLastTimestampPath, desdeDestino);
+            await destino.SincronizarAsync();
+            Assert.Empty(store.Load().Items);
+        }
+        finally
+        {
+            DataSyncService.Configurar(null);
+        }
+    }
+
+    [Fact]
+    public async Task ServidorForaDoArDaErroEGuardaAsAlteracoesAteVoltar()
+    {
+        var porta = PortaLivre();
+        var url = $"http://127.0.0.1:{porta}";
+        var cliente = DataSyncService.Configurar(url)!;
+        var estados = new List<SyncConnectionState>();
+        cliente.StateChanged += estados.Add;
+        try
+        {
+            new IndiceProcessualStore().MergeAndSave([new IndiceProcessualItem { Tipo = "IPL", NumeroEpol = "2024.0000123" }]);
+            await cliente.SincronizarAsync();
+            Assert.Equal([SyncConnectionState.Connecting, SyncConnectionState.Error], estados);
+
+            using var stub = new StubServidor(porta);
+            await cliente.SincronizarAsync();
+            Assert.Equal(SyncConnectionState.Connected, cliente.State);
+            File.Delete(AppPaths.IndiceProcessualPath);
+            File.Delete(AppPaths.SyncLastTimestampPath);
+            await new DataSyncService(url).SincronizarAsync();
+            Assert.Equal("2024.0000123", Assert.Single(new IndiceProcessualStore().Load().Items).NumeroEpol);
+        }
+        finally
+        {
+            DataSyncService.Configurar(null);
+        }
+    }
+
+    private static int PortaLivre()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var porta = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return porta;
+    }
+
+    /// <summary>Runs stubs/sync-server.js on 127.0.0.1; its first output line says it is listening.</summary>
+    private sealed class StubServidor : IDisposable
+    {
+        private readonly Process _node;
+
+        public StubServidor(int porta)
+        {
+            var script = Path.Combine(AppPaths.AppRoot, "stubs", "sync-server.js");
+            _node = Process.Start(new ProcessStartInfo("node", $"\"{script}\" {porta}") { RedirectStandardOutput = true })!;
+            _node.StandardOutput.ReadLine();
+        }
+
+        public void Dispose()
+        {
+            _node.Kill();
+            _node.Dispose();
+        }
+    }
+}
