@@ -246,7 +246,7 @@ namespace SolvaLio.Services
         // JSON / HELPERS
         // ===================================================================
 
-        private static T? DeserializeWebView2Result<T>(string raw)
+        internal static T? DeserializeWebView2Result<T>(string raw)
         {
             // Returns default for blank input, for an inner JSON string that is blank, and for any
             // parse error, so every caller falls back to its own failure result instead of seeing
@@ -282,7 +282,7 @@ namespace SolvaLio.Services
         // COMMON SCRIPT (shared between methods)
         // ===================================================================
 
-        private static string CommonScript()
+        internal static string CommonScript()
         {
             // Helpers pasted at the top of every script. This is a plain verbatim string, so
             // braces stay single but double quotes must be written as two. normalizar lowercases

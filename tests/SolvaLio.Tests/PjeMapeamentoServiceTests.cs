@@ -1,0 +1,118 @@
+using System.Text.Json;
+using SolvaLio.Models;
+using SolvaLio.Services;
+using Xunit;
+
+namespace SolvaLio.Tests;
+
+public sealed class PjeMapeamentoServiceTests
+{
+    private const string Jur = "Subseção Judiciária de Piracicaba";
+
+    private static object Linha(string processo, string aposX, string? titulo, string ultimo, string pasta = "PCA/DPF FERRAZ") => new
+    {
+        processo, jurisdicao = Jur, pasta, aposX, tituloPeca = titulo, ultimoMovimento = ultimo,
+        documentoPjeId = titulo is null ? null : "123456", url = "https://pje1g.trf3.jus.br/pje/Processo/ConsultaProcesso/Detalhe/listAutosDigitais.seam?idProcesso=1"
+    };
+
+    private static FakeBrowser Pagina(object mapeamento, object? sincronizacao = null) => new(script =>
+        script.Contains("span.nomeTarefa") ? JsonSerializer.Serialize(JsonSerializer.Serialize(mapeamento))
+        : script.Contains("sync-manifestacao-epol") ? JsonSerializer.Serialize(sincronizacao)
+        : "null");
+
+    [Fact]
+    public async Task MapearAsync_ClassificaReusaCacheESincronizaComEpol()
+    {
+        var conhecido = new PjeMapeamentoItem { Processo = "0000004-00.2024.4.03.6109", Jurisdicao = Jur, Pasta = "PCA/DPF FERRAZ", UltimoMovimento = "Juntada", TipoPendencia = "MERA_CIENCIA", DocumentoAncoraTipo = "MERA_CIENCIA" };
+        var browser = Pagina(
+            new
+            {
+                ok = true,
+                pastas = new[] { new { jurisdicao = Jur, pasta = "PCA/DPF FERRAZ", concluida = true } },
+                itens = new[]
+                {
+                    Linha("0000001-00.2024.4.03.6109", "IPL 2024.0000001", "Decisão - Determinado o arquivamento", "Conclusos"),
+                    Linha("0000002-00.2024.4.03.6109", "IPL 2024.0000002", "Decisão - deferida a dilação de prazo por 60 (sessenta) dias", "Expedição"),
+                    Linha("0000003-00.2024.4.03.6109", "RE 2024.0000003", "Manifestação do MPF", "Juntada"),
+                    Linha("0000004-00.2024.4.03.6109", "IPL 2024.0000004", null, "Juntada"),
+                    Linha("0000005-00.2024.4.03.6109", "", "Ciência", "Juntada")
+                }
+            },
+            new
+            {
+                ok = true,
+                resultados = new[]
+                {
+                    new { status = new { ok = true, statusEpol = "Em Andamento", emAndamentoEpol = true, epolUrl = "https://epol.pf.gov.br/caso/1" }, sync = new { ok = true, expedienteMovido = false, etapa = "pje_remetido", erro = "" } },
+                    new { status = new { ok = true, statusEpol = "Relatado", emAndamentoEpol = false, epolUrl = "" }, sync = new { ok = false, expedienteMovido = false, etapa = "", erro = "Caso não encontrado" } }
+                }
+            });
+
+        var r = await new PjeMapeamentoService(new Logger()).MapearAsync(browser, PjeMapeamentoTipo.TodosPca, "Piracicaba", [conhecido], false, CancellationToken.None);
+
+        Assert.True(r.Ok);
+        Assert.Equal("TodosPca", r.Tipo);
+        Assert.Equal((5, 4, 1), (r.Quantidade, r.Vinculados, r.Conflitos));
+        var t = r.TodosItensAnalisados;
+        Assert.Equal(("ARQUIVAMENTO", true, "Em Andamento", "https://epol.pf.gov.br/caso/1"), (t[0].TipoPendencia, t[0].RemessaExecutada, t[0].StatusEpol, t[0].EpolUrl));
+        Assert.Equal(("PRAZO_DEFERIDO", 60, "SIM", false), (t[1].TipoPendencia, t[1].PrazoManifestacaoDias, t[1].TemPecaDilatacaoPrazo, t[1].RemessaExecutada));
+        Assert.Equal(("COTA_MINISTERIAL", "AMBIGUA"), (t[2].TipoPendencia, t[2].ConfiancaCota));
+        Assert.Equal("MERA_CIENCIA", t[3].TipoPendencia);
+        Assert.Equal("MERA_CIENCIA", t[4].TipoPendencia);
+        Assert.Equal(4, r.Pendentes);
+        Assert.DoesNotContain(t[4], r.Itens);
+
+        Assert.Equal(2, browser.Scripts.Count);
+        Assert.Contains(JsonSerializer.Serialize($"0000004-00.2024.4.03.6109|{Jur}|PCA/DPF FERRAZ|Juntada"), browser.Scripts[0]);
+        Assert.Contains("\"acao\":\"arquivamento\"", browser.Scripts[1]);
+        Assert.Contains("\"dias\":\"60 dias\"", browser.Scripts[1]);
+        Assert.DoesNotContain("0000003-00", browser.Scripts[1]);
+        browser.Scripts.ForEach(Js.AssertValidSyntax);
+    }
+
+    [Fact]
+    public async Task MapearAsync_ExecucaoParcialErroEResultadoIlegivel()
+    {
+        var service = new PjeMapeamentoService(new Logger());
+        var parcial = Pagina(new
+        {
+            ok = true, execucaoCompleta = false,
+            pastas = new[] { new { jurisdicao = Jur, pasta = "PCA/DPF RAFAEL", concluida = false } },
+            itens = new[] { Linha("0000001-00.2024.4.03.6109", "", "Decisão - Determinado o arquivamento", "Conclusos") }
+        });
+        var r = await service.MapearAsync(parcial, PjeMapeamentoTipo.IndexarPastas, null, null, false, CancellationToken.None);
+        Assert.Equal((true, false, 1, 1), (r.Ok, r.ExecucaoCompleta, r.Itens.Count, r.Pastas.Count));
+        Assert.Null(r.Itens[0].TipoPendencia);
+        Assert.Single(parcial.Scripts);
+
+        var erro = await service.MapearAsync(Pagina(new { ok = false, erro = "PJe ainda esta na tela de login/certificado digital." }), PjeMapeamentoTipo.Pendentes, null, null, false, CancellationToken.None);
+        Assert.Equal((false, false, "PJe ainda esta na tela de login/certificado digital."), (erro.Ok, erro.ExecucaoCompleta, erro.Erro));
+
+        var ilegivel = await service.MapearAsync(new FakeBrowser(_ => "\"{quebrado\""), PjeMapeamentoTipo.Pendentes, null, null, false, CancellationToken.None);
+        Assert.False(ilegivel.Ok);
+        Assert.NotNull(ilegivel.Erro);
+    }
+
+    [Fact]
+    public async Task ProcessarPendenteAsync_RetomaArquivamentoPeloHostEGuardaEtapa()
+    {
+        var item = new PjeMapeamentoItem { Processo = "0000001-00.2024.4.03.6109", Jurisdicao = Jur, AposX = "IPL 2024.0000001", TipoPendencia = "ARQUIVAMENTO", EtapaArquivamento = "pdf_salvo" };
+        var cache = new[] { new PjeMapeamentoItem { Processo = item.Processo, DocumentoPjeId = "998877" } };
+        var browser = Pagina(new { }, new { ok = true, resultados = new[] { new { status = (object?)null, sync = new { ok = false, sucessoParcial = true, etapa = "epol_atualizado", erro = "Remessa no PJe pendente" } } } });
+
+        var r = await new PjeMapeamentoService(new Logger()).ProcessarPendenteAsync(browser, item, cache, CancellationToken.None);
+
+        Assert.True(r.Ok);
+        var atualizado = Assert.Single(r.Itens);
+        Assert.Equal(("epol_atualizado", "Remessa no PJe pendente", false), (atualizado.EtapaArquivamento, atualizado.ErroArquivamento, atualizado.RemessaExecutada));
+        var script = Assert.Single(browser.Scripts);
+        Assert.Contains("\"documentoPjeId\":\"998877\"", script);
+        Assert.Contains("\"tipoCasoEpol\":\"IPL\"", script);
+        Assert.Contains("\"status\":null", script);
+        Js.AssertValidSyntax(script);
+
+        var semPonte = await new PjeMapeamentoService(new Logger()).ProcessarPendenteAsync(
+            Pagina(new { }, new { ok = false, erro = "A ponte com o SolvaLio não está disponível nesta aba." }), item, cache, CancellationToken.None);
+        Assert.Equal((false, "A ponte com o SolvaLio não está disponível nesta aba."), (semPonte.Ok, semPonte.Erro));
+    }
+}
