@@ -161,6 +161,15 @@ public sealed class ChromeCdpAutomationService : IBrowserAutomationService, IAsy
             return "null";
         }
 
+        return ReadRuntimeEvaluation(evaluation);
+    }
+
+    /// <summary>
+    /// Reads the result object of Runtime.evaluate (also what WebView2's
+    /// CallDevToolsProtocolMethodAsync returns).
+    /// </summary>
+    internal static string ReadRuntimeEvaluation(JsonElement evaluation)
+    {
         if (evaluation.TryGetProperty("exceptionDetails", out var exception))
         {
             var message = exception.TryGetProperty("text", out var text)
@@ -589,6 +598,11 @@ public sealed class ChromeCdpAutomationService : IBrowserAutomationService, IAsy
         var message = error.TryGetProperty("message", out var messageProperty)
             ? messageProperty.GetString()
             : "";
+        return IsMissingExecutionContextMessage(message);
+    }
+
+    internal static bool IsMissingExecutionContextMessage(string? message)
+    {
         return message?.Contains("Cannot find default execution context", StringComparison.OrdinalIgnoreCase) == true ||
                message?.Contains("Execution context was destroyed", StringComparison.OrdinalIgnoreCase) == true;
     }
@@ -608,7 +622,7 @@ public sealed class ChromeCdpAutomationService : IBrowserAutomationService, IAsy
                message.Contains("Continuar?", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static string NormalizeUrl(string rawUrl)
+    internal static string NormalizeUrl(string rawUrl)
     {
         if (string.IsNullOrWhiteSpace(rawUrl))
         {

@@ -437,4 +437,8 @@ public sealed partial class PJeAutomationService
         })();
         """;
     }
+
+    /// <summary>The consulta pastes through the real clipboard (WPF, on the UI thread).</summary>
+    private static Task SetClipboardTextAsync(string text) =>
+        System.Windows.Application.Current.Dispatcher.InvokeAsync(() => WpfClipboard.SetText(text)).Task;
 }

@@ -17,7 +17,14 @@ namespace SolvaLio.Services {
         /// the editor frame or the signing method is not found, and 'success' otherwise. 'success'
         /// only means signing was started. The script never waits for the signature to finish.
         /// </summary>
-        private static string BuildGerarTermoRemessaEscritoPjeScript(string textoTermo) {
+        private static string BuildGerarTermoRemessaEscritoPjeScript(string textoTermo) =>
+            BuildGerarTermoRemessaEscritoPjeScript("", "", textoTermo, true);
+
+        /// <summary>
+        /// Blank tipoDocumento/descricao leave the page's values; assinar false stops after the
+        /// text is written (status 'success' without signing).
+        /// </summary>
+        private static string BuildGerarTermoRemessaEscritoPjeScript(string tipoDocumento, string descricao, string textoTermo, bool assinar) {
             // JSON serialization produces a double-quoted JavaScript string literal with quotes,
             // backslashes and line breaks escaped. A term containing an apostrophe or a newline
             // therefore cannot end the literal early or break the script. A null term becomes the
@@ -34,6 +41,9 @@ namespace SolvaLio.Services {
             return @"(async function() {
     const logs = [];
     const textoTermo = " + textoJson + @";
+    const tipoDocumento = " + System.Text.Json.JsonSerializer.Serialize(tipoDocumento) + @";
+    const descricao = " + System.Text.Json.JsonSerializer.Serialize(descricao) + @";
+    const assinar = " + (assinar ? "true" : "false") + @";
 
     function log(...args) {
         const texto = args.map(arg => {
@@ -141,6 +151,30 @@ namespace SolvaLio.Services {
         }
     }
 
+    const normalizar = (texto) => String(texto || '').trim().toLowerCase().normalize('NFD').replace(/[\u0300-\u036f]/g, '');
+    if (tipoDocumento) {
+        const tipoSelect = [...document.querySelectorAll('select')].find(select =>
+            [...select.options].some(option => normalizar(option.text) === normalizar(tipoDocumento)));
+        if (!tipoSelect) {
+            return done('error', `Tipo de documento ${tipoDocumento} nao encontrado.`, { ok: false, etapa: 'tipo_documento_nao_encontrado' });
+        }
+        const tipoOption = [...tipoSelect.options].find(option => normalizar(option.text) === normalizar(tipoDocumento));
+        if (tipoSelect.value !== tipoOption.value) {
+            tipoSelect.value = tipoOption.value;
+            tipoSelect.dispatchEvent(new Event('change', { bubbles: true }));
+            await esperar(1500);
+        }
+        log(`Tipo de documento: ${tipoOption.text.trim()}.`);
+    }
+
+    const descricaoInput = descricao ? document.querySelector('input[id*=""ipDescDecoration""][id*=""ipDesc""][type=""text""]') : null;
+    if (descricaoInput) {
+        descricaoInput.value = descricao;
+        descricaoInput.dispatchEvent(new Event('input', { bubbles: true }));
+        descricaoInput.dispatchEvent(new Event('change', { bubbles: true }));
+        log(`Descricao preenchida: ${descricao}.`);
+    }
+
     const selecaoEditor = clicarEditorDeTexto();
     if (!selecaoEditor.ok) {
         return done('error', selecaoEditor.erro, {
@@ -222,6 +256,10 @@ namespace SolvaLio.Services {
     }
     await esperar(800);
 
+    if (!assinar) {
+        return done('success', 'Texto escrito no editor do PJe.', { ok: true, editorTextoSelecionado: true, textoPreenchido: true });
+    }
+
     log('Chamando método de assinatura na API do BADON...');
     const acionarAssinatura = () => {
         const frameWindow = editorInfo.outerWindow;
@@ -266,7 +304,7 @@ namespace SolvaLio.Services {
 
     return done('success', 'Termo de Remessa escrito no PJe assinado.', {
         ok: true,
-        tipoDocumento: 'Termo de Remessa ao MPF',
+        tipoDocumento: tipoDocumento || 'Termo de Remessa ao MPF',
         descricao: textoTermo,
         editorTextoSelecionado: true,
         textoPreenchido: true,

@@ -280,23 +280,8 @@ public sealed partial class PJeAutomationService
         return JSON.stringify({ ok: false, erro: 'Descricao do anexo nao permaneceu preenchida' });
     }
 
-    const previewOk = await waitFor(() => {
-        const preview = byId(`repeatAnexos:${idx}:preview`) ||
-            queryAll('[id^="repeatAnexos:"][id$=":preview"]')[idx] ||
-            queryAll('.dropzone-previews .dz-preview, .dz-preview')[idx] ||
-            null;
-        if (!preview) return null;
-        if (preview.classList.contains('dz-error')) {
-            const msg = preview.querySelector('.dz-error-message')?.innerText || 'Erro no upload do anexo';
-            return `erro|${msg}`;
-        }
-
-        const mark = preview.querySelector('.dz-success-mark');
-        if (preview.classList.contains('dz-success') && (!mark || elementoVisivel(mark))) {
-            return 'sucesso';
-        }
-        return null;
-    }, 30000);
+    {{StatusPreviewAnexoJs}}
+    const previewOk = await waitFor(statusPreviewAnexo, 30000);
 
     if (!previewOk) {
         return JSON.stringify({ ok: false, erro: 'V verde de sucesso do anexo nao apareceu apos a classificacao' });
