@@ -770,6 +770,7 @@ _logger.Warning("[Arquivamento] Falha no clique CDP do multiselect: " + error);
     private async void Window_Loaded(object sender, RoutedEventArgs e)
     {
         StatusTextBlock.Text = "Navegador PJe aberto. Aguardando inicializacao...";
+        await InitializeAsync();
         await Task.CompletedTask;
     }
 

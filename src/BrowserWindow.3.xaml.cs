@@ -542,6 +542,11 @@ public partial class BrowserWindow : Window
                     }
 
                     await SincronizarSessaoPjeParaAbaProcessoAsync();
+                    // WebView2 adopts a popup only into a core that has never navigated; once the
+                    // tab has been used, the popup's address is opened in it instead.
+                    if (!string.Equals(ProcessoPjeWebView.CoreWebView2.Source, "about:blank", StringComparison.OrdinalIgnoreCase))
+                        ProcessoPjeWebView.CoreWebView2.Navigate(e.Uri);
+                    else
                     e.NewWindow = ProcessoPjeWebView.CoreWebView2;
                     AddressTextBox.Text = e.Uri;
                     // Activation is deferred at Background priority so it runs after the

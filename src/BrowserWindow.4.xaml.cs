@@ -14,7 +14,7 @@ public partial class BrowserWindow
     /// <summary>
     /// Plain substring match, case-insensitive, so the host and any query string are ignored.
     /// </summary>
-    private static bool IsEpolCaseUrl(string rawUrl)
+    internal static bool IsEpolCaseUrl(string rawUrl)
     {
         if (string.IsNullOrWhiteSpace(rawUrl)) return false;
         return rawUrl.Contains("/epol/app/caso/", StringComparison.OrdinalIgnoreCase)
