@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using SolvaLio.Helpers;
 using SolvaLio.Models;
 using SolvaLio.Services;
 
@@ -310,35 +311,12 @@ public partial class FavoritesWindow : Window
         if (_updatingSubjectFilter || !SubjectComboBox.IsKeyboardFocusWithin) return;
         // Tag holds the full, unfiltered subject list set in PopulateCombos; filtering always
         // starts from it, not from the current Items.
-        if (SubjectComboBox.Tag is not List<string> allSubjects) return;
-
-        var typedText = SubjectComboBox.Text;
-        var filtered = string.IsNullOrWhiteSpace(typedText)
-            ? allSubjects
-            : allSubjects.Where(subject => NormalizeForSearch(subject).Contains(NormalizeForSearch(typedText), StringComparison.Ordinal)).ToList();
-
         // Cleared in finally so an exception during the refill cannot leave filtering switched off
         // for good.
         _updatingSubjectFilter = true;
         try
         {
-            SubjectComboBox.Items.Clear();
-            foreach (var subject in filtered)
-            {
-                SubjectComboBox.Items.Add(subject);
-            }
-
-            // Clearing Items can wipe or replace the typed text, so it is written back before the
-            // caret is moved.
-            SubjectComboBox.Text = typedText;
-            SubjectComboBox.IsDropDownOpen = filtered.Count > 0;
-
-            // Mantém o cursor no fim do texto digitado (a mudança de itens faz o ComboBox resetar o editable TextBox).
-            SubjectComboBox.ApplyTemplate();
-            if (SubjectComboBox.Template.FindName("PART_EditableTextBox", SubjectComboBox) is TextBox editableTextBox)
-            {
-                editableTextBox.CaretIndex = editableTextBox.Text.Length;
-            }
+            ComboBoxHelper.FilterByTypedText(SubjectComboBox);
         }
         finally
         {
@@ -346,35 +324,5 @@ public partial class FavoritesWindow : Window
         }
     }
 
-    /// <summary>
-    /// Strips accents so typing "inquerito" finds "INQUÉRITO": FormD splits "É" into "E" plus a
-    /// combining mark, the marks are dropped, and the result is recomposed and upper-cased.
-    /// </summary>
-    private static string NormalizeForSearch(string value) =>
-        new string(value.Normalize(System.Text.NormalizationForm.FormD)
-            .Where(character => System.Globalization.CharUnicodeInfo.GetUnicodeCategory(character) != System.Globalization.UnicodeCategory.NonSpacingMark)
-            .ToArray())
-        .Normalize(System.Text.NormalizationForm.FormC)
-        .ToUpperInvariant();
-
-    /// <summary>
-    /// Selects the first item whose trimmed text matches case-insensitively; with no match the
-    /// value is still written into the editable text, so a value missing from the list still shows.
-    /// Null or blank input leaves the combo untouched.
-    /// </summary>
-    private static void SelectComboItem(ComboBox comboBox, string value)
-    {
-        if (string.IsNullOrWhiteSpace(value)) return;
-
-        for (int i = 0; i < comboBox.Items.Count; i++)
-        {
-            if (comboBox.Items[i] is string item && string.Equals(item.Trim(), value, StringComparison.OrdinalIgnoreCase))
-            {
-                comboBox.SelectedIndex = i;
-                return;
-            }
-        }
-
-        comboBox.Text = value;
-    }
+    private static void SelectComboItem(ComboBox comboBox, string value) => ComboBoxHelper.SelectComboItem(comboBox, value);
 }

@@ -523,7 +523,7 @@ public sealed class IndiceProcessualStore
         return string.IsNullOrWhiteSpace(limpo) ? null : limpo;
     }
 
-    private static string NormalizarEpol(string? valor) {
+    internal static string NormalizarEpol(string? valor) {
         var limpo = Limpar(valor) ?? string.Empty;
         // Example: "2023/45" and "2023.0000045" both become "2023.0000045", so a short or long
         // form of the same ePol number matches one record. A year outside 2000–2099 leaves the
@@ -534,7 +534,7 @@ public sealed class IndiceProcessualStore
             : limpo;
     }
 
-    private static string NormalizarProcesso(string? valor) {
+    internal static string NormalizarProcesso(string? valor) {
         var limpo = Limpar(valor) ?? string.Empty;
         // Only a number in the court layout NNNNNNN-DD.AAAA.J.TR.OOOO is used as the key, so
         // surrounding text does not block a match; any other text is compared as cleaned.

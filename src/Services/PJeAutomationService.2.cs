@@ -29,7 +29,9 @@ public sealed partial class PJeAutomationService
         string tipoMovimentacaoTexto,
         string termoRemessa,
         string termoRemessaTexto,
-        string processo)
+        string processo,
+        string sentido = "SAIDA",
+        int prazoDias = 0)
     {
         // This is a C# raw string literal with no $ prefix, so JavaScript braces, backticks and
         // ${...} template expressions pass through unchanged. The only substitutions are the five
@@ -442,7 +444,7 @@ async function executarMovimentacao(tipoMovimentacao, termoRemessa) {
     const opcoes = [...selectSentido.options];
     const selected = opcoes.find(option => {
       const txt = normalize(option.textContent || option.value || '');
-      return txt === 'SAIDA' || txt.includes('SAIDA');
+      return txt === __SENTIDO__ || txt.includes(__SENTIDO__);
     });
     if (selected) {
       selected.selected = true;
@@ -501,6 +503,22 @@ async function executarMovimentacao(tipoMovimentacao, termoRemessa) {
     'Tipo de movimentação',
     true,
     false);
+
+  // Passo 5b: Prazo (dias) da entrada, quando pedido.
+  if (__PRAZO__ > 0) {
+    const inputPrazo = await waitForElement(() =>
+      document.querySelector('#prazo-movimentacao, #prazo-movimentacao-procedimento, input[name*="prazo" i], input[id*="prazo" i]') ||
+      [...document.querySelectorAll('label')]
+        .filter(l => normalize(l.textContent).includes('PRAZO'))
+        .map(l => (l.htmlFor && document.getElementById(l.htmlFor)) || l.parentElement?.querySelector('input'))
+        .find(Boolean), 15000);
+    if (!inputPrazo) {
+      throw new Error('Campo Prazo (dias) da entrada nao encontrado.');
+    }
+    inputPrazo.value = String(__PRAZO__);
+    inputPrazo.dispatchEvent(new Event('input', { bubbles: true }));
+    inputPrazo.dispatchEvent(new Event('change', { bubbles: true }));
+  }
 
   // Passo 6: Seção/Subseção - escolhe pela origem do processo.
   const selectSecao = await waitForElement(() => document.querySelector('#jurisdicao-movimentacao'), 15000);
@@ -708,6 +726,8 @@ executarMovimentacao(__TIPO__, __TERMO__)
             .Replace("__TIPO_TEXTO__", JsonSerializer.Serialize(tipoMovimentacaoTexto))
             .Replace("__TERMO__", JsonSerializer.Serialize(termoRemessa))
             .Replace("__TERMO_TEXTO__", JsonSerializer.Serialize(termoRemessaTexto))
-            .Replace("__PROCESSO__", JsonSerializer.Serialize(processo));
+            .Replace("__PROCESSO__", JsonSerializer.Serialize(processo))
+            .Replace("__SENTIDO__", JsonSerializer.Serialize(sentido))
+            .Replace("__PRAZO__", prazoDias.ToString(System.Globalization.CultureInfo.InvariantCulture));
     }
 }

@@ -275,7 +275,7 @@ public sealed partial class PJeAutomationService
     private const string PageHelpersJs = """
         const logs = [];
                 const sleep = (ms) => new Promise(resolve => setTimeout(resolve, ms));
-                const done = (status, message) => ({ status, message, logs });
+                const done = (status, message, data) => ({ status, message, logs, data });
                 const allDocuments = () => {
                     const found = [];
                     const collect = (doc) => {
