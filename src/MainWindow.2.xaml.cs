@@ -14,9 +14,7 @@ using System.Net.Http;
 using System.Net.WebSockets;
 using Microsoft.Web.WebView2.Core;
 using SolvaLio.Controls;
-using SolvaLio.Converters;
 using SolvaLio.Models;
-using SolvaLio.Pages;
 using SolvaLio.Services;
 using Process = System.Diagnostics.Process;
 
@@ -44,55 +42,15 @@ public partial class MainWindow : Window
 
         try
         {
-            Log("Preparando aba PJe para protocolo.");
-            await OpenPjeForGradeAsync("1º Grau", keepAtCurrentPage: false);
-            BrowserWindow? winBrowserPosProtocolo = null;
-            // Only the internal WebView2 window can watch for the post-protocol transition. In
-            // Chrome/CDP mode no wait is armed, and winBrowserPosProtocolo stays null. Every later
-            // use of it therefore goes through ?. .
-            if (!UseChromeCdp())
-            {
-                winBrowserPosProtocolo = await EnsureBrowserWindowAsync();
-                winBrowserPosProtocolo.PrepararEsperaPosProtocolo();
-            }
-            Log("Clicando no botão Protocolar.");
-            var protocolar = await _automation.ProtocolarCadastroPjeAsync(token);
-            if (!protocolar.Ok) { winBrowserPosProtocolo?.CancelarEsperaPosProtocolo(); return Fail("CLICAR_PROTOCOLAR", protocolar.Erro, false, false, false, false, null); }
-            // When the button was not clicked, the post-protocol screen is taken as already open.
-            // The armed wait is released, and the flow goes straight to extracting the data.
-            if (!protocolar.BotaoClicado)
-            {
-                winBrowserPosProtocolo?.CancelarEsperaPosProtocolo();
-            }
-            Log(protocolar.BotaoClicado
-                ? "Botão Protocolar acionado no PJe."
-                : "Tela pós-protocolo já estava aberta. Seguindo para extração dos dados.");
+            var winBrowserPosProtocolo = await PrepararPjeParaProtocoloAsync(Log);
+            var protocolar = await ClicarProtocolarAsync(winBrowserPosProtocolo, Log, token);
+            if (!protocolar.Ok) return Fail("CLICAR_PROTOCOLAR", protocolar.Erro, false, false, false, false, null);
 
             if (protocolar.BotaoClicado && _settings.PjeWaitProcessoPjeAfterProtocol && !UseChromeCdp())
             {
-                var winBrowser = winBrowserPosProtocolo ?? await EnsureBrowserWindowAsync();
-                Log("Aguardando abertura da tela pós-protocolo.");
-                // The post-protocol wait is clamped to 5..180 seconds. For example, a configured 2
-                // becomes 5 and 600 becomes 180. Returning false here means neither the popup nor
-                // the ProcessoPje tab appeared in time.
-                if (!await winBrowser.AguardarTransicaoPosProtocoloAsync(TimeSpan.FromSeconds(Math.Clamp(_settings.PjeProtocolTimeoutSeconds, 5, 180)), token))
-                    return Fail("AGUARDAR_PROCESSO_PJE", $"A tela pós-protocolo não abriu dentro do timeout. Aba ativa: {winBrowser.CurrentUrl}. PJe: {winBrowser.PjeCurrentUrl}. ProcessoPje: {winBrowser.ProcessoPjeCurrentUrl}.", false, false, false, false, null);
-
-                if (winBrowser.PopupProtocoloAtivo)
-                {
-                    Log("Janela auxiliar pós-protocolo detectada.");
-                }
-                else
-                {
-                    Log("Aba ProcessoPje detectada.");
-                    // When the result opens as a ProcessoPje tab instead of a popup, the PJe
-                    // session is copied into it. Automation is also pointed at that tab, so the
-                    // extraction below reads the new page and not the original one.
-                    await winBrowser.SincronizarSessaoPjeParaAbaProcessoAsync();
-                    Log("Sessão do PJe sincronizada com ProcessoPje.");
-                    if (winBrowser.ProcessoPjeAutomationService != null)
-                        _automation.SetWebViewAutomation(winBrowser.ProcessoPjeAutomationService);
-                }
+                var erroTransicao = await AguardarTelaPosProtocoloAsync(winBrowserPosProtocolo, Log, token);
+                if (erroTransicao is not null)
+                    return Fail("AGUARDAR_PROCESSO_PJE", erroTransicao, false, false, false, false, null);
             }
             else if (protocolar.BotaoClicado && UseChromeCdp())
             {
@@ -103,26 +61,9 @@ public partial class MainWindow : Window
                 winBrowserPosProtocolo?.CancelarEsperaPosProtocolo();
             }
 
-            Log("Aguardando tela pós-protocolo.");
-            var protocolo = await _automation.ExtrairDadosProtocoloPjeAsync(token);
+            var protocolo = await ExtrairDadosProtocoloAsync(Log, token);
             dadosPJe = protocolo;
             if (!dadosPJe.Ok) return Fail("EXTRAIR_DADOS_PJE", dadosPJe.Erro, false, false, false, false, null);
-
-            _cadastroManualDadosPJe = dadosPJe;
-            // The manual-filing fields are UI state, so they are filled on the dispatcher thread.
-            // A representation number with no matching case leaves them untouched. A null number
-            // is searched as an empty string.
-            Dispatcher.Invoke(() =>
-            {
-                var matchingCase = FindCaseByNumber(dadosPJe.NumeroRepresentacao ?? "");
-                if (matchingCase is not null)
-                {
-                    PreencherManualFromCase(matchingCase);
-                    AppendCadastroManualTrace($"Informações do caso ePol preenchidas para {dadosPJe.NumeroRepresentacao}.");
-                    if (ManualNavigationPage is not null && ManualNavigationPage.IsLoaded)
-                        ManualNavigationPage.PreencherManualFromCase(matchingCase);
-                }
-            });
 
             // There are two mutually exclusive paths. In the first, the receipt is not attached
             // and ePol is optionally updated. In the second, the receipt is saved, validated and
@@ -144,129 +85,24 @@ public partial class MainWindow : Window
                 }
                 else
                 {
-                    var searchEpol = await SearchAndSyncEpolCaseAsync(
-                        epolNumber,
-                        history,
-                        token,
-                        (info, _) => ApplyEpolCaseInfo(info, createIfMissing: false, switchToEpolAba: true),
-                        sendRemittance: true,
-                        promptOnMissingCase: true,
-                        isFinalClosureAttempt: false);
+                    var searchEpol = await SincronizarCasoEpolDoCadastroAsync(epolNumber, history, isFinalClosureAttempt: false, token);
                     if (!string.Equals(searchEpol.Result, "Sucesso", StringComparison.OrdinalIgnoreCase))
                         return Fail("SINCRONIZAR_CASO_EPOL", searchEpol.Observation, true, telaProtocoloFechada, false, false, null);
 
-                    winBrowser = await EnsureBrowserWindowAsync();
-                    var epolAutomation = await EnsureEpolCaseAutomationAsync(winBrowser, EpolCaseLinkTextBox.Text, token);
-                    _automation.SetBrowserAutomation(epolAutomation);
-                    Log("Atualizando ePol.");
-                    Log("[EPol/Caso] Atualizando Andamento Processual.");
-                    var epolUpdateResult = await _automation.AtualizarAndamentoProcessualEpolAsync(dadosPJe, token);
+                    var epolUpdateResult = await AtualizarAndamentoCasoEpolAsync(dadosPJe, Log, token);
                     epolAtualizado = epolUpdateResult.Ok;
                     if (!epolAtualizado)
                         return Fail("ATUALIZAR_EPOL", epolUpdateResult.Erro, true, telaProtocoloFechada, false, false, null);
-                    Log("Andamento Processual do ePol atualizado e salvo.");
                 }
             }
             else
             {
-                // The receipt branch needs WebView2 download interception. In Chrome/CDP mode it
-                // fails before any further step, with dadosExtraidos true, because the protocol
-                // data was already read.
-                if (UseChromeCdp())
-                    return Fail("SALVAR_COMPROVANTE", "O salvamento automático do comprovante pós-protocolo exige o navegador interno WebView2.", true, false, false, false, null);
-
-                var winBrowser = await EnsureBrowserWindowAsync();
-                if (winBrowser.PopupProtocoloAtivo)
-                {
-                    Log("Fechando a janela de resultado da protocolação (popup inicial) para acessar o botão SALVAR COMPROVANTE.");
-                    var finalizacao = await _automation.FecharTelaProtocoloPjeAsync(token);
-                    if (!finalizacao.Ok)
-                        return Fail("FECHAR_TELA_PROTOCOLO", "Não foi possível fechar a janela auxiliar de resultado: " + finalizacao.Erro, true, false, false, false, null);
-
-                    // After closing the result popup, the flag is polled up to 6 times at 500 ms,
-                    // so at most about 3 s. The flow continues even if the popup is still flagged,
-                    // and the check further down can then send the click to the PDF viewer.
-                    for (int tentativa = 0; tentativa < 6 && winBrowser.PopupProtocoloAtivo; tentativa++)
-                    {
-                        await Task.Delay(500, token);
-                    }
-                }
-
-                var receiptFileName = BuildPjeComprovanteFileName(dadosPJe);
-                var receiptDirectory = ResolvePjeProtocolReceiptDirectory();
-                Log("Procurando botão SALVAR COMPROVANTE.");
-                // The download is armed before the SALVAR COMPROVANTE click. That way the file
-                // that click triggers is caught under the chosen name and folder. Every exit path
-                // before the wait below calls ClearPreparedAutomaticDownload, so a stale
-                // preparation cannot capture a later, unrelated download.
-                var automaticDownloadTask = winBrowser.PrepareNextAutomaticDownloadAsync(receiptFileName, receiptDirectory, token);
-                PjeComprovanteProtocoloResult salvar;
-                try
-                {
-                    Log("Clicando em SALVAR COMPROVANTE.");
-                    salvar = await _automation.AcionarSalvarComprovanteProtocoloPjeAsync(receiptFileName, token);
-                }
-                catch
-                {
-                    winBrowser.ClearPreparedAutomaticDownload();
-                    throw;
-                }
-
-                foreach (var item in salvar.Log ?? Array.Empty<string>())
-                    log.Add(item);
-
-                if (!salvar.Ok)
-                {
-                    winBrowser.ClearPreparedAutomaticDownload();
-                    return Fail("SALVAR_COMPROVANTE", salvar.Erro, true, false, false, false, null);
-                }
-
-                // A popup that is still active after the click is taken to be the PDF viewer. Its
-                // own save button must be pressed before the prepared download will fire.
-                if (winBrowser.PopupProtocoloAtivo)
-                {
-                    Log("Popup do visualizador de PDF detectado. Clicando no botão #save interno.");
-                    var salvandoPdf = await _automation.AcionarSalvarNoPdfViewerAsync(token);
-                    if (string.Equals(salvandoPdf.Result, "Falha", StringComparison.OrdinalIgnoreCase))
-                    {
-                        winBrowser.ClearPreparedAutomaticDownload();
-                        return Fail("SALVAR_COMPROVANTE", salvandoPdf.Observation, true, false, false, false, null);
-                    }
-                }
-
-                Log("Aguardando download/diálogo de salvamento.");
-                try
-                {
-                    // The wait is clamped to 5..300 seconds whatever the setting holds. For
-                    // example, a setting of 0 waits 5 s and 900 waits 300 s. A timeout, a
-                    // cancellation or a download failure all end in the catch below as a
-                    // SALVAR_COMPROVANTE failure.
-                    var caminhoSalvo = await automaticDownloadTask.WaitAsync(
-                        TimeSpan.FromSeconds(Math.Clamp(_settings.PjeProtocolDownloadTimeoutSeconds, 5, 300)),
-                        token);
-                    caminhoComprovante = caminhoSalvo;
-                }
-                catch (Exception ex)
-                {
-                    winBrowser.ClearPreparedAutomaticDownload();
-                    return Fail("SALVAR_COMPROVANTE", "Não foi possível salvar o comprovante automaticamente: " + ex.Message, true, false, false, false, null);
-                }
-
-                Log("Comprovante salvo em: " + caminhoComprovante + ".");
-                Log("Validando arquivo PDF salvo.");
-                if (!ValidarPdfSalvo(caminhoComprovante, out var erroPdfSalvo))
-                    return Fail("VALIDAR_COMPROVANTE", erroPdfSalvo, true, false, false, false, null);
-
+                var comprovante = await SalvarComprovanteProtocoloAsync(dadosPJe, log, Log, token);
+                caminhoComprovante = comprovante.Caminho;
+                telaProtocoloFechada = comprovante.TelaFechada;
+                if (comprovante.Etapa is not null)
+                    return Fail(comprovante.Etapa, comprovante.Erro, true, false, false, false, null);
                 comprovanteSalvo = true;
-                _cadastroManualCaminhoComprovante = caminhoComprovante;
-
-                if (winBrowser.PopupProtocoloAtivo)
-                {
-                    Log("Fechando a janela do visualizador de PDF.");
-                    var finalizacao = await _automation.FecharTelaProtocoloPjeAsync(token);
-                    telaProtocoloFechada = finalizacao.Ok && finalizacao.Fechado;
-                    Log("Tela do visualizador de PDF fechada. Voltando para o caso no ePol.");
-                }
 
                 // This branch only logs when the setting is off. The ePol sync and the receipt
                 // upload below still run, because attaching the receipt does not depend on that
@@ -276,20 +112,9 @@ public partial class MainWindow : Window
                     Log("Atualização automática do ePol desativada nas configurações.");
                 }
 
-                var searchEpol = await SearchAndSyncEpolCaseAsync(
-                    epolNumber,
-                    history,
-                    token,
-                    (info, _) => ApplyEpolCaseInfo(info, createIfMissing: false, switchToEpolAba: true),
-                    sendRemittance: true,
-                    promptOnMissingCase: true,
-                    isFinalClosureAttempt: true);
+                var searchEpol = await SincronizarCasoEpolDoCadastroAsync(epolNumber, history, isFinalClosureAttempt: true, token);
                 if (!string.Equals(searchEpol.Result, "Sucesso", StringComparison.OrdinalIgnoreCase))
                     return Fail("SINCRONIZAR_CASO_EPOL", searchEpol.Observation, true, telaProtocoloFechada, false, false, null);
-
-                winBrowser = await EnsureBrowserWindowAsync();
-                var epolAutomation = await EnsureEpolCaseAutomationAsync(winBrowser, EpolCaseLinkTextBox.Text, token);
-                _automation.SetBrowserAutomation(epolAutomation);
 
                 Log("Disponibilizando comprovante de protocolo no ePol.");
                 var disponibilizar = await DisponibilizarComprovanteProtocoloEpolAsync(
@@ -306,16 +131,10 @@ public partial class MainWindow : Window
 
                 if (_settings.PjeUpdateEpolAfterProtocol)
                 {
-                    winBrowser = await EnsureBrowserWindowAsync();
-                    epolAutomation = await EnsureEpolCaseAutomationAsync(winBrowser, EpolCaseLinkTextBox.Text, token);
-                    _automation.SetBrowserAutomation(epolAutomation);
-                    Log("Atualizando ePol.");
-                    Log("[EPol/Caso] Atualizando Andamento Processual.");
-                    var epolUpdateResult = await _automation.AtualizarAndamentoProcessualEpolAsync(dadosPJe, token);
+                    var epolUpdateResult = await AtualizarAndamentoCasoEpolAsync(dadosPJe, Log, token);
                     epolAtualizado = epolUpdateResult.Ok;
                     if (!epolAtualizado)
                         return Fail("ATUALIZAR_EPOL", epolUpdateResult.Erro, true, telaProtocoloFechada, false, false, null);
-                    Log("Andamento Processual do ePol atualizado e salvo.");
                 }
             }
 
@@ -324,30 +143,10 @@ public partial class MainWindow : Window
             // tell which earlier steps took effect.
             if (_settings.PjeGenerateRemittanceTermAfterProtocol)
             {
-                Log("Voltando a pagina inicial do PJe para pesquisar o processo distribuido.");
-                await OpenPjeForGradeAsync("1º Grau", keepAtCurrentPage: true);
-                var consulta = await ConsultarProcessoNaAbaProcessoPjeAsync(
-                    new ConsultaRequest(dadosPJe.NumeroProcesso, "1º Grau"),
-                    token);
-                Log(consulta.Observation);
-                if (!ConsultaPjeOk(consulta))
-                    return Fail("CONSULTAR_PROCESSO_PJE_TERMO", consulta.Observation, true, telaProtocoloFechada, epolAtualizado, false, null);
-
-                Log(termoConfig.Item4
-                    ? "Gerando termo de remessa PJe para apreciacao."
-                    : "Gerando termo de remessa PJe.");
-                termoRemessaFinal = await _automation.GerarTermoRemessaEscritoPjeAsync(
-                    dadosPJe.NumeroProcesso,
-                    termoConfig.Item1,
-                    termoConfig.Item2,
-                    termoConfig.Item3,
-                    token);
-                Log(termoRemessaFinal.Mensagem);
-                foreach (var item in termoRemessaFinal.Log ?? Array.Empty<string>())
-                    log.Add(item);
-
-                if (!termoRemessaFinal.Ok)
-                    return Fail("GERAR_TERMO_REMESSA_PJE", termoRemessaFinal.Erro ?? termoRemessaFinal.Mensagem, true, telaProtocoloFechada, epolAtualizado, false, termoRemessaFinal);
+                var termo = await GerarTermoRemessaPjeAsync(dadosPJe.NumeroProcesso ?? "", termoConfig, log, Log, token);
+                termoRemessaFinal = termo.Termo;
+                if (termo.Etapa is not null)
+                    return Fail(termo.Etapa, termo.Erro, true, telaProtocoloFechada, epolAtualizado, false, termoRemessaFinal);
                 termoRemessaGerado = true;
             }
             else
@@ -491,6 +290,259 @@ public partial class MainWindow : Window
             => new(false, dadosExtraidos, telaFechada, epolOk, termoGerado, dadosPJe, log, erro, termoRemessa, comprovanteSalvo, caminhoComprovante, comprovanteDisponibilizadoEpol, etapa, movimentacaoEpolExecutada, movimentacaoEpolResultado, sucessoParcial, tarefaEpolAtualizada, tarefaEpolResultado);
     }
 
+    /// <summary>Opens the PJe tab for the Protocolar click; the internal browser also arms the post-protocol wait.</summary>
+    private async Task<BrowserWindow?> PrepararPjeParaProtocoloAsync(Action<string> Log)
+    {
+        Log("Preparando aba PJe para protocolo.");
+        await OpenPjeForGradeAsync("1º Grau", keepAtCurrentPage: false);
+        BrowserWindow? winBrowserPosProtocolo = null;
+        // Only the internal WebView2 window can watch for the post-protocol transition. In
+        // Chrome/CDP mode no wait is armed, and winBrowserPosProtocolo stays null. Every later
+        // use of it therefore goes through ?. .
+        if (!UseChromeCdp())
+        {
+            winBrowserPosProtocolo = await EnsureBrowserWindowAsync();
+            winBrowserPosProtocolo.PrepararEsperaPosProtocolo();
+        }
+        return winBrowserPosProtocolo;
+    }
+
+    private async Task<ProtocolarCadastroPjeResult> ClicarProtocolarAsync(BrowserWindow? winBrowserPosProtocolo, Action<string> Log, CancellationToken token)
+    {
+        Log("Clicando no botão Protocolar.");
+        var protocolar = await _automation.ProtocolarCadastroPjeAsync(token);
+        if (!protocolar.Ok) { winBrowserPosProtocolo?.CancelarEsperaPosProtocolo(); return protocolar; }
+        // When the button was not clicked, the post-protocol screen is taken as already open.
+        // The armed wait is released, and the flow goes straight to extracting the data.
+        if (!protocolar.BotaoClicado)
+        {
+            winBrowserPosProtocolo?.CancelarEsperaPosProtocolo();
+        }
+        Log(protocolar.BotaoClicado
+            ? "Botão Protocolar acionado no PJe."
+            : "Tela pós-protocolo já estava aberta. Seguindo para extração dos dados.");
+        return protocolar;
+    }
+
+    /// <summary>
+    /// Waits for the post-protocol popup or ProcessoPje tab and points the automation at the tab;
+    /// null when it appeared, else the timeout message.
+    /// </summary>
+    private async Task<string?> AguardarTelaPosProtocoloAsync(BrowserWindow? winBrowserPosProtocolo, Action<string> Log, CancellationToken token)
+    {
+        var winBrowser = winBrowserPosProtocolo ?? await EnsureBrowserWindowAsync();
+        Log("Aguardando abertura da tela pós-protocolo.");
+        // The post-protocol wait is clamped to 5..180 seconds. For example, a configured 2
+        // becomes 5 and 600 becomes 180. Returning false here means neither the popup nor
+        // the ProcessoPje tab appeared in time.
+        if (!await winBrowser.AguardarTransicaoPosProtocoloAsync(TimeSpan.FromSeconds(Math.Clamp(_settings.PjeProtocolTimeoutSeconds, 5, 180)), token))
+            return $"A tela pós-protocolo não abriu dentro do timeout. Aba ativa: {winBrowser.CurrentUrl}. PJe: {winBrowser.PjeCurrentUrl}. ProcessoPje: {winBrowser.ProcessoPjeCurrentUrl}.";
+
+        if (winBrowser.PopupProtocoloAtivo)
+        {
+            Log("Janela auxiliar pós-protocolo detectada.");
+        }
+        else
+        {
+            Log("Aba ProcessoPje detectada.");
+            // When the result opens as a ProcessoPje tab instead of a popup, the PJe
+            // session is copied into it. Automation is also pointed at that tab, so the
+            // extraction below reads the new page and not the original one.
+            await winBrowser.SincronizarSessaoPjeParaAbaProcessoAsync();
+            Log("Sessão do PJe sincronizada com ProcessoPje.");
+            if (winBrowser.ProcessoPjeAutomationService != null)
+                _automation.SetWebViewAutomation(winBrowser.ProcessoPjeAutomationService);
+        }
+        return null;
+    }
+
+    private async Task<PjeProtocoloResult> ExtrairDadosProtocoloAsync(Action<string> Log, CancellationToken token)
+    {
+        Log("Aguardando tela pós-protocolo.");
+        var dadosPJe = await _automation.ExtrairDadosProtocoloPjeAsync(token);
+        if (!dadosPJe.Ok) return dadosPJe;
+
+        _cadastroManualDadosPJe = dadosPJe;
+        // The manual-filing fields are UI state, so they are filled on the dispatcher thread.
+        // A representation number with no matching case leaves the case fields untouched. A
+        // null number is searched as an empty string.
+        Dispatcher.Invoke(() =>
+        {
+            CadastroManualProcessoTextBox.Text = dadosPJe.NumeroProcesso ?? "";
+            CadastroManualOrgaoTextBox.Text = dadosPJe.OrgaoJulgador ?? "";
+            var matchingCase = FindCaseByNumber(dadosPJe.NumeroRepresentacao ?? "");
+            if (matchingCase is not null)
+            {
+                PreencherManualFromCase(matchingCase);
+                AppendCadastroManualTrace($"Informações do caso ePol preenchidas para {dadosPJe.NumeroRepresentacao}.");
+            }
+        });
+        return dadosPJe;
+    }
+
+    private Task<AutomationPlaceholderResult> SincronizarCasoEpolDoCadastroAsync(string epolNumber, OperationHistoryRecord history, bool isFinalClosureAttempt, CancellationToken token)
+        => SearchAndSyncEpolCaseAsync(
+            epolNumber,
+            history,
+            token,
+            (info, _) => ApplyEpolCaseInfo(info, createIfMissing: false, switchToEpolAba: true),
+            sendRemittance: true,
+            promptOnMissingCase: true,
+            isFinalClosureAttempt: isFinalClosureAttempt);
+
+    private async Task<EpolUpdateResult> AtualizarAndamentoCasoEpolAsync(PjeProtocoloResult dadosPJe, Action<string> Log, CancellationToken token)
+    {
+        var winBrowser = await EnsureBrowserWindowAsync();
+        var epolAutomation = await EnsureEpolCaseAutomationAsync(winBrowser, EpolCaseLinkTextBox.Text, token);
+        _automation.SetBrowserAutomation(epolAutomation);
+        Log("Atualizando ePol.");
+        Log("[EPol/Caso] Atualizando Andamento Processual.");
+        var epolUpdateResult = await _automation.AtualizarAndamentoProcessualEpolAsync(dadosPJe, token);
+        if (epolUpdateResult.Ok)
+            Log("Andamento Processual do ePol atualizado e salvo.");
+        return epolUpdateResult;
+    }
+
+    /// <summary>
+    /// Saves the protocol receipt as a validated PDF and closes the viewer. Etapa is null on
+    /// success; on failure it names the step, with Erro as its message.
+    /// </summary>
+    private async Task<(string? Etapa, string? Erro, string? Caminho, bool TelaFechada)> SalvarComprovanteProtocoloAsync(PjeProtocoloResult dadosPJe, List<string> log, Action<string> Log, CancellationToken token)
+    {
+        string? caminhoComprovante = null;
+        bool telaProtocoloFechada = false;
+        // The receipt branch needs WebView2 download interception. In Chrome/CDP mode it
+        // fails before any further step, with dadosExtraidos true, because the protocol
+        // data was already read.
+        if (UseChromeCdp())
+            return ("SALVAR_COMPROVANTE", "O salvamento automático do comprovante pós-protocolo exige o navegador interno WebView2.", caminhoComprovante, false);
+
+        var winBrowser = await EnsureBrowserWindowAsync();
+        if (winBrowser.PopupProtocoloAtivo)
+        {
+            Log("Fechando a janela de resultado da protocolação (popup inicial) para acessar o botão SALVAR COMPROVANTE.");
+            var finalizacao = await _automation.FecharTelaProtocoloPjeAsync(token);
+            if (!finalizacao.Ok)
+                return ("FECHAR_TELA_PROTOCOLO", "Não foi possível fechar a janela auxiliar de resultado: " + finalizacao.Erro, caminhoComprovante, false);
+
+            // After closing the result popup, the flag is polled up to 6 times at 500 ms,
+            // so at most about 3 s. The flow continues even if the popup is still flagged,
+            // and the check further down can then send the click to the PDF viewer.
+            for (int tentativa = 0; tentativa < 6 && winBrowser.PopupProtocoloAtivo; tentativa++)
+            {
+                await Task.Delay(500, token);
+            }
+        }
+
+        var receiptFileName = BuildPjeComprovanteFileName(dadosPJe);
+        var receiptDirectory = ResolvePjeProtocolReceiptDirectory();
+        Log("Procurando botão SALVAR COMPROVANTE.");
+        // The download is armed before the SALVAR COMPROVANTE click. That way the file
+        // that click triggers is caught under the chosen name and folder. Every exit path
+        // before the wait below calls ClearPreparedAutomaticDownload, so a stale
+        // preparation cannot capture a later, unrelated download.
+        var automaticDownloadTask = winBrowser.PrepareNextAutomaticDownloadAsync(receiptFileName, receiptDirectory, token);
+        PjeComprovanteProtocoloResult salvar;
+        try
+        {
+            Log("Clicando em SALVAR COMPROVANTE.");
+            salvar = await _automation.AcionarSalvarComprovanteProtocoloPjeAsync(receiptFileName, token);
+        }
+        catch
+        {
+            winBrowser.ClearPreparedAutomaticDownload();
+            throw;
+        }
+
+        foreach (var item in salvar.Log ?? Array.Empty<string>())
+            log.Add(item);
+
+        if (!salvar.Ok)
+        {
+            winBrowser.ClearPreparedAutomaticDownload();
+            return ("SALVAR_COMPROVANTE", salvar.Erro, caminhoComprovante, false);
+        }
+
+        // A popup that is still active after the click is taken to be the PDF viewer. Its
+        // own save button must be pressed before the prepared download will fire.
+        if (winBrowser.PopupProtocoloAtivo)
+        {
+            Log("Popup do visualizador de PDF detectado. Clicando no botão #save interno.");
+            var salvandoPdf = await _automation.AcionarSalvarNoPdfViewerAsync(token);
+            if (string.Equals(salvandoPdf.Result, "Falha", StringComparison.OrdinalIgnoreCase))
+            {
+                winBrowser.ClearPreparedAutomaticDownload();
+                return ("SALVAR_COMPROVANTE", salvandoPdf.Observation, caminhoComprovante, false);
+            }
+        }
+
+        Log("Aguardando download/diálogo de salvamento.");
+        try
+        {
+            // The wait is clamped to 5..300 seconds whatever the setting holds. For
+            // example, a setting of 0 waits 5 s and 900 waits 300 s. A timeout, a
+            // cancellation or a download failure all end in the catch below as a
+            // SALVAR_COMPROVANTE failure.
+            var caminhoSalvo = await automaticDownloadTask.WaitAsync(
+                TimeSpan.FromSeconds(Math.Clamp(_settings.PjeProtocolDownloadTimeoutSeconds, 5, 300)),
+                token);
+            caminhoComprovante = caminhoSalvo;
+        }
+        catch (Exception ex)
+        {
+            winBrowser.ClearPreparedAutomaticDownload();
+            return ("SALVAR_COMPROVANTE", "Não foi possível salvar o comprovante automaticamente: " + ex.Message, caminhoComprovante, false);
+        }
+
+        Log("Comprovante salvo em: " + caminhoComprovante + ".");
+        Log("Validando arquivo PDF salvo.");
+        if (!ValidarPdfSalvo(caminhoComprovante, out var erroPdfSalvo))
+            return ("VALIDAR_COMPROVANTE", erroPdfSalvo, caminhoComprovante, false);
+
+        _cadastroManualCaminhoComprovante = caminhoComprovante;
+
+        if (winBrowser.PopupProtocoloAtivo)
+        {
+            Log("Fechando a janela do visualizador de PDF.");
+            var finalizacao = await _automation.FecharTelaProtocoloPjeAsync(token);
+            telaProtocoloFechada = finalizacao.Ok && finalizacao.Fechado;
+            Log("Tela do visualizador de PDF fechada. Voltando para o caso no ePol.");
+        }
+        return (null, null, caminhoComprovante, telaProtocoloFechada);
+    }
+
+    /// <summary>
+    /// Opens the distributed process in PJe and writes the remittance term there. Etapa is null when
+    /// the term was generated; else it names the failed step, with Erro as its message.
+    /// </summary>
+    private async Task<(string? Etapa, string? Erro, PjeTermoRemessaResult? Termo)> GerarTermoRemessaPjeAsync(string numeroProcesso, (string TipoDocumento, string Descricao, string Texto, bool Apreciacao) termoConfig, List<string> log, Action<string> Log, CancellationToken token)
+    {
+        Log("Voltando a pagina inicial do PJe para pesquisar o processo distribuido.");
+        await OpenPjeForGradeAsync("1º Grau", keepAtCurrentPage: true);
+        var consulta = await ConsultarProcessoNaAbaProcessoPjeAsync(
+            new ConsultaRequest(numeroProcesso, "1º Grau"),
+            token);
+        Log(consulta.Observation);
+        if (!ConsultaPjeOk(consulta))
+            return ("CONSULTAR_PROCESSO_PJE_TERMO", consulta.Observation, null);
+
+        Log(termoConfig.Item4
+            ? "Gerando termo de remessa PJe para apreciacao."
+            : "Gerando termo de remessa PJe.");
+        var termoRemessaFinal = await _automation.GerarTermoRemessaEscritoPjeAsync(
+            numeroProcesso,
+            termoConfig.Item1,
+            termoConfig.Item2,
+            termoConfig.Item3,
+            token);
+        Log(termoRemessaFinal.Mensagem);
+        foreach (var item in termoRemessaFinal.Log ?? Array.Empty<string>())
+            log.Add(item);
+        return termoRemessaFinal.Ok
+            ? (null, null, termoRemessaFinal)
+            : ("GERAR_TERMO_REMESSA_PJE", termoRemessaFinal.Erro ?? termoRemessaFinal.Mensagem, termoRemessaFinal);
+    }
+
     /// <summary>
     /// Runs the post-filing exit movement and, for deadline requests, the matching entry. The case
     /// is re-synced and re-confirmed first, so the movement cannot land on whichever case page
@@ -504,7 +556,6 @@ public partial class MainWindow : Window
         Action<string> addLog,
         CancellationToken token)
     {
-        var browser = await EnsureBrowserWindowAsync();
         EpolCaseInfo? caseInfo = null;
         string caseLink = "";
         addLog("[Cadastro/Movimentação] Sincronizando novamente o caso correto no ePol.");
@@ -531,18 +582,36 @@ public partial class MainWindow : Window
         if (string.IsNullOrWhiteSpace(caseLink))
             return new CadastroMovimentacaoResultado(false, false, "O link do caso ePol não foi definido após a sincronização.", "SINCRONIZAR_CASO_EPOL_MOVIMENTACAO");
 
+        return await ExecutarSaidaEEntradaEpolAsync(epolNumber, caseLink, dadosPJe.NumeroProcesso, snapshot, true, history, addLog, token);
+    }
+
+    /// <summary>
+    /// The ePol exit of the snapshot on the confirmed case and, when executarEntrada allows it and
+    /// the adjusted exit is a deadline request, the entry; each is validated against the new state.
+    /// </summary>
+    private async Task<CadastroMovimentacaoResultado> ExecutarSaidaEEntradaEpolAsync(
+        string epolNumber,
+        string caseLink,
+        string? processo,
+        CadastroMovimentacaoSnapshot snapshot,
+        bool executarEntrada,
+        OperationHistoryRecord history,
+        Action<string> addLog,
+        CancellationToken token)
+    {
+        var browser = await EnsureBrowserWindowAsync();
         var epolAutomation = await EnsureEpolCaseAutomationAsync(browser, caseLink, token, preservarFluxoFinalAposCadastro: true);
         _automation.SetBrowserAutomation(epolAutomation);
         await WaitForStableEpolCasePageAsync(epolAutomation, token, ensureMovimentacaoTab: true);
 
         // Before moving, the page actually open is compared against the expected ePol number. A
         // mismatch stops the flow with no movement made.
-        caseInfo = await _automation.CapturarDadosCasoEpolAsync(token, epolNumber);
+        var caseInfo = await _automation.CapturarDadosCasoEpolAsync(token, epolNumber);
         if (!EpolCaseInfoMatchesNumber(caseInfo, epolNumber))
             return new CadastroMovimentacaoResultado(false, false, $"A página aberta não confirmou o caso ePol {epolNumber}. Caso capturado: {caseInfo.NumeroEpol}.", "CONFIRMAR_CASO_EPOL_MOVIMENTACAO");
 
         ApplyEpolCaseInfo(caseInfo, createIfMissing: false, switchToEpolAba: true);
-        MovimentacaoProcessInput.ProcessNumber = dadosPJe.NumeroProcesso;
+        MovimentacaoProcessInput.ProcessNumber = processo ?? "";
         var saidaRequest = new EpolMovimentacaoRequest(
             caseLink,
             snapshot.MovementType,
@@ -552,10 +621,10 @@ public partial class MainWindow : Window
         // The exit request may be adjusted to fit the case's current state. The adjusted request,
         // not the raw snapshot, decides whether an entry follows.
         saidaRequest = AjustarSaidaEpolPorTipoOuTermo(saidaRequest, caseInfo.Estado);
-        bool executarEntrada = ShouldExecutarEntradaAutomatica(saidaRequest);
+        executarEntrada = executarEntrada && ShouldExecutarEntradaAutomatica(saidaRequest);
 
         history.EpolNumber = string.IsNullOrWhiteSpace(caseInfo.NumeroEpol) ? epolNumber : caseInfo.NumeroEpol;
-        history.ProcessNumber = dadosPJe.NumeroProcesso;
+        history.ProcessNumber = processo ?? "";
         history.Observation = executarEntrada
             ? $"{caseInfo.Estado} | {saidaRequest.MovementTypeLabel} | Entrada {snapshot.EntradaPrazoDias} dias"
             : caseInfo.Estado + " | " + saidaRequest.MovementTypeLabel + " | Somente saída";
@@ -585,7 +654,7 @@ public partial class MainWindow : Window
             // runs.
             epolAutomation = await EnsureEpolCaseAutomationAsync(browser, caseLink, token);
             _automation.SetBrowserAutomation(epolAutomation);
-            var entradaRequest = new EpolEntradaMovimentacaoRequest(caseLink, dadosPJe.NumeroProcesso, snapshot.EntradaPrazoDias, caseInfo.Estado);
+            var entradaRequest = new EpolEntradaMovimentacaoRequest(caseLink, processo ?? "", snapshot.EntradaPrazoDias, caseInfo.Estado);
             var entrada = await _automation.ExecutarEntradaEpolAsync(entradaRequest, token);
             if (!ResultadoAutomacaoConcluido(entrada))
                 return new CadastroMovimentacaoResultado(false, true, "A saída foi concluída, mas a entrada falhou: " + entrada.Observation, "MOVIMENTAR_EPOL_ENTRADA");

@@ -15,7 +15,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using SolvaLio.Controls;
-using SolvaLio.Configuration;
 using SolvaLio.Models;
 using SolvaLio.Services;
 using WpfBrushes = System.Windows.Media.Brushes;
@@ -45,7 +44,10 @@ public partial class MainWindow
         string? numeroProcessoPreferencial,
         BrowserWindow browser,
         OperationHistoryRecord history,
-        CancellationToken token)
+        CancellationToken token,
+        string? documentoUrlPreferencial = null,
+        string? documentoPjeIdPreferencial = null,
+        int prazoPreferencial = 0)
     {
         var caso = await SearchAndSyncEpolCaseAsync(
             numeroEpol,
@@ -172,7 +174,10 @@ public partial class MainWindow
                     numeroEpol,
                     processo,
                     history,
-                    token);
+                    token,
+                    documentoUrlPreferencial,
+                    documentoPjeIdPreferencial,
+                    prazoPreferencial);
 
                 // When the ePol is kept because no recent document exists, the flow still goes on
                 // to move the PJe item. A real failure returns without moving it.
@@ -377,7 +382,7 @@ public partial class MainWindow
 
                     if (atualizado is not null)
                     {
-                        var mergedModel = _pjeMapeamentoStore.MergeAndSave(new[] { atualizado }, localPath: null, includeSavedItems: false);
+                        var mergedModel = _pjeMapeamentoStore.MergeAndSave(new[] { atualizado });
                         ApplyPjeMapeamentoData(mergedModel);
                         return new AutomationPlaceholderResult("Falha", atualizado.ErroArquivamento ?? "O arquivamento permaneceu pendente.");
                     }
@@ -431,7 +436,7 @@ public partial class MainWindow
 
                     item.EtapaCota = resultado.Etapa;
                     item.ErroCota = resultado.Erro;
-                    var merged = _pjeMapeamentoStore.MergeAndSave(new[] { item }, localPath: null, includeSavedItems: false);
+                    var merged = _pjeMapeamentoStore.MergeAndSave(new[] { item });
                     ApplyPjeMapeamentoData(merged);
                     return new AutomationPlaceholderResult(resultado.SucessoParcial ? "Sucesso Parcial" : "Falha", resultado.Erro);
                 });

@@ -3,8 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using SolvaLio.Models;
 using SolvaLio.Services;
-using SolvaLio.Views;
-using SolvaLio.Helpers;
 
 namespace SolvaLio;
 

@@ -239,6 +239,7 @@ public partial class MainWindow : Window
         CadastroAtualizarEpolAposProtocoloCheckBox.Click += CadastroFluxoOption_Click;
         CadastroDisponibilizarComprovanteCheckBox.Click += CadastroFluxoOption_Click;
         CadastroMovimentarEpolAposAndamentoCheckBox.Click += CadastroFluxoOption_Click;
+        CadastroSubjectComboBox.AddHandler(System.Windows.Controls.Primitives.TextBoxBase.TextChangedEvent, new TextChangedEventHandler(CadastroSubjectComboBox_TextChanged));
         CadastroManualPrepararPjeButton.Click += RunCadastroManualPrepararPje_Click;
         CadastroManualProtocolarButton.Click += RunCadastroManualProtocolar_Click;
         CadastroManualProcessoPjeButton.Click += RunCadastroManualProcessoPje_Click;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using SolvaLio.Models;
-using SolvaLio.Views;
 
 namespace SolvaLio;
 
@@ -182,8 +181,10 @@ public partial class MainWindow : Window
         if (win.ShowDialog() == true)
         {
             // Settings are saved only when the dialog returns true; the panels and the
-            // unmapped-crime list are then rebuilt from the edited favorites.
+            // unmapped-crime list are then rebuilt from the edited favorites, and the mappings the
+            // dialog saved through its own store are reloaded.
             _settingsStore.Save(_settings);
+            _crimeMappings = _mappingStore.Load();
             PopulateFavPanels();
             RefreshUnmappedCrimeFavoritesComboBox();
             _logger.Success("Favoritos atualizados.");

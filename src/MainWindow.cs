@@ -1,6 +1,6 @@
 namespace SolvaLio
 {
-    public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class MainWindow : System.Windows.Window
     {
         private partial struct jz : System.Runtime.CompilerServices.IAsyncStateMachine
         {
@@ -209,6 +209,71 @@ namespace SolvaLio
             {
                 cah.SetStateMachine(stateMachine);
             }
+        }
+
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
+        private partial struct jz
+        {
+            public int bzy;
+            public System.Runtime.CompilerServices.AsyncVoidMethodBuilder bzz;
+            public MainWindow caa;
+            private System.Runtime.CompilerServices.TaskAwaiter cab;
+        }
+
+        /// <summary>
+        /// Closure of the task run: detects the ePol2 pending tasks and saves them next to the
+        /// overdue items kept aside by jz.
+        /// </summary>
+        private sealed class hh
+        {
+            public MainWindow bqq = null!;
+            public System.Collections.Generic.List<SolvaLio.Models.EpolVencidoItem> existingVencidos = null!;
+
+            internal async System.Threading.Tasks.Task<SolvaLio.Models.AutomationPlaceholderResult> bqr(System.Threading.CancellationToken token)
+            {
+                SolvaLio.BrowserWindow browser = await bqq.EnsureBrowserWindowAsync();
+                SolvaLio.Services.IBrowserAutomationService executor = await bqq.EnsureEpolTarefasAutomationAsync(browser, token);
+                SolvaLio.Models.EpolVencidosResultado resultado = await bqq._vencidosService.ObterTarefasPendentesAsync(executor, bqq._settings.TaskRules, token);
+                return bqq.AplicarDeteccaoVencidos(resultado, existingVencidos, "tarefa(s) pendente(s)");
+            }
+        }
+
+        /// <summary>
+        /// Closure of the overdue run: detects the overdue cases of "Meus Casos" and saves them
+        /// next to the pending tasks kept aside by kb.
+        /// </summary>
+        private sealed class hj
+        {
+            public MainWindow bqu = null!;
+            public System.Collections.Generic.List<SolvaLio.Models.EpolVencidoItem> existingTasks = null!;
+
+            internal async System.Threading.Tasks.Task<SolvaLio.Models.AutomationPlaceholderResult> bqv(System.Threading.CancellationToken token)
+            {
+                // The ePol home tab that the task run uses also lists "Meus Casos".
+                SolvaLio.Services.IBrowserAutomationService executor = await bqu.EnsureEpolTarefasAutomationAsync(await bqu.EnsureBrowserWindowAsync(), token);
+                SolvaLio.Models.EpolVencidosResultado resultado = await bqu._vencidosService.ObterProcedimentosVencidosAsync(executor, token);
+                return bqu.AplicarDeteccaoVencidos(resultado, existingTasks, "procedimento(s) vencido(s)");
+            }
+        }
+
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.jz))]
+        private void DetectarTarefas_Click(object sender, System.Windows.RoutedEventArgs e)
+        {
+            MainWindow.jz stateMachine = default(MainWindow.jz);
+            stateMachine.bzz = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            stateMachine.caa = this;
+            stateMachine.bzy = -1;
+            stateMachine.bzz.Start(ref stateMachine);
+        }
+
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.kb))]
+        private void DetectarVencidos_Click(object sender, System.Windows.RoutedEventArgs e)
+        {
+            MainWindow.kb stateMachine = default(MainWindow.kb);
+            stateMachine.cah = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            stateMachine.cai = this;
+            stateMachine.cag = -1;
+            stateMachine.cah.Start(ref stateMachine);
         }
 
         /// <summary>

@@ -249,6 +249,7 @@ namespace SolvaLio
                         var tipoCaso = await CapturarTipoCasoEpolAbertoAsync(epolAutomation);
                         if (!string.IsNullOrWhiteSpace(tipoCaso))
                             SelectComboItem(CadastroEpolTypeComboBox, tipoCaso);
+                        await ProcessarTipificacaoCasoAsync(CancellationToken.None);
                         _logger.Info("Caso sem processo sincronizado com sucesso. Abrindo seção Cadastro.");
                     }
                     // The index entry is refreshed after the form fill; the tab selection flag is

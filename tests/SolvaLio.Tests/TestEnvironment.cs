@@ -19,7 +19,8 @@ internal static class TestEnvironment
     [ModuleInitializer]
     internal static void Initialize()
     {
-        Directory.CreateDirectory(Root);
+        // GetFolderPath answers "" for a folder that does not exist, so it is created first.
+        Directory.CreateDirectory(Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("HOME", Root);
     }
