@@ -1,7 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using SolvaLio.Models;
 using SolvaLio.Services;
 using Xunit;
@@ -119,6 +115,7 @@ public sealed class CertidaoMovimentacaoServiceTests
         Assert.False(ilegivel.Ok);
         Assert.NotNull(ilegivel.Erro);
     }
+
     [Fact]
     public async Task ManifestacaoDeferidaJudiciario_NaPagina_DisponibilizaSoARecenteDoProcesso()
     {
@@ -129,34 +126,8 @@ public sealed class CertidaoMovimentacaoServiceTests
             Linha(30, 1, "5009999-11.2024.4.03.6109") + Linha(20, 20, "5001234-56.2024.4.03.6109") + Linha(10, 2, "5001234-56.2024.4.03.6109") +
             "</tbody></table><script>function abrir(b) { const c = document.createElement('button'); c.id = 'button-modal-confirmar'; c.textContent = 'Sim';" +
             " c.onclick = () => { b.closest('tr').querySelector('.s').textContent = 'Disponibilizada'; c.remove(); document.body.insertAdjacentHTML('afterbegin', '<div class=\"toast-success\">Peça disponibilizada com sucesso</div>'); }; document.body.append(c); }</script></body></html>";
-        var pagePort = FreePort();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{pagePort}/");
-        listener.Start();
-        _ = Task.Run(async () =>
+        await ChromePage.RunAsync(pagina, "/epol/caso", async chrome =>
         {
-            while (listener.IsListening)
-            {
-                var context = await listener.GetContextAsync();
-                context.Response.ContentType = "text/html; charset=utf-8";
-                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(pagina));
-                context.Response.Close();
-            }
-        });
-        // Debian's /usr/bin/chromium wrapper resets CHROMIUM_FLAGS, so the headless flags go through a wrapper of our own.
-        var chromium = Path.Combine(TestEnvironment.NewFolder(), "chromium");
-        File.WriteAllText(chromium, "#!/bin/sh\nexec /usr/lib/chromium/chromium --headless=new --no-sandbox --disable-gpu --disable-background-networking \"$@\"\n");
-        File.SetUnixFileMode(chromium, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        var chrome = new ChromeCdpAutomationService(new AppSettings
-        {
-            ChromeExecutablePath = chromium,
-            ChromeRemoteDebuggingPort = FreePort(),
-            PjeFirstGradeUrl = $"http://127.0.0.1:{pagePort}/epol/caso"
-        }, new Logger());
-        try
-        {
-            await chrome.OpenPjeForGradeAsync("1");
-
             var primeira = await Service.DisponibilizarManifestacaoPrazoDeferidaJudiciarioAsync(chrome, "IPL 1", CancellationToken.None, "5001234-56.2024.4.03.6109");
             var segunda = await Service.DisponibilizarManifestacaoPrazoDeferidaJudiciarioAsync(chrome, "IPL 1", CancellationToken.None, "5001234-56.2024.4.03.6109");
 
@@ -164,20 +135,6 @@ public sealed class CertidaoMovimentacaoServiceTests
             Assert.True(segunda.Ok && segunda.JaDisponibilizada && !segunda.Disponibilizado, segunda.Erro);
             Assert.Equal("\"false|false|true\"",
                 await chrome.ExecuteScriptAsync("[...document.querySelectorAll('.s')].map(td => td.textContent === 'Disponibilizada').join('|')"));
-        }
-        finally
-        {
-            var process = (Process?)typeof(ChromeCdpAutomationService)
-                .GetField("_chromeProcess", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(chrome);
-            process?.Kill(entireProcessTree: true);
-            await chrome.DisposeAsync();
-        }
-    }
-
-    private static int FreePort()
-    {
-        using var socket = new TcpListener(IPAddress.Loopback, 0);
-        socket.Start();
-        return ((IPEndPoint)socket.LocalEndpoint).Port;
+        });
     }
 }

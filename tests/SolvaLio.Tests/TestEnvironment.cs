@@ -1,4 +1,8 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using SolvaLio.Models;
 using System.Runtime.CompilerServices;
 using SolvaLio.Services;
 using Xunit;
@@ -66,5 +70,57 @@ internal static class Js
         var error = node.StandardError.ReadToEnd();
         node.WaitForExit();
         Assert.True(node.ExitCode == 0, error);
+    }
+}
+
+/// <summary>Serves one page on 127.0.0.1 and opens it in headless chromium through the "Chrome via CDP" mode.</summary>
+internal static class ChromePage
+{
+    public static async Task RunAsync(string html, string path, Func<ChromeCdpAutomationService, Task> body)
+    {
+        Assert.True(File.Exists("/usr/lib/chromium/chromium"), "Debian's chromium is required (apt-get install chromium).");
+        // Debian's /usr/bin/chromium wrapper resets CHROMIUM_FLAGS, so the headless flags come from a wrapper of our own.
+        var chromium = Path.Combine(TestEnvironment.NewFolder(), "chromium");
+        File.WriteAllText(chromium, "#!/bin/sh\nexec /usr/lib/chromium/chromium --headless=new --no-sandbox --disable-gpu --disable-background-networking --disable-component-update --disable-sync \"$@\"\n");
+        File.SetUnixFileMode(chromium, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var pagePort = FreePort();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{pagePort}/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var context = await listener.GetContextAsync();
+                context.Response.ContentType = "text/html; charset=utf-8";
+                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(html));
+                context.Response.Close();
+            }
+        });
+        var chrome = new ChromeCdpAutomationService(new AppSettings
+        {
+            ChromeExecutablePath = chromium,
+            ChromeRemoteDebuggingPort = FreePort(),
+            PjeFirstGradeUrl = $"http://127.0.0.1:{pagePort}{path}"
+        }, new Logger());
+        try
+        {
+            await chrome.OpenPjeForGradeAsync("1");
+            await body(chrome);
+        }
+        finally
+        {
+            var process = (Process?)typeof(ChromeCdpAutomationService)
+                .GetField("_chromeProcess", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(chrome);
+            process?.Kill(entireProcessTree: true);
+            await chrome.DisposeAsync();
+        }
+    }
+
+    private static int FreePort()
+    {
+        using var socket = new TcpListener(IPAddress.Loopback, 0);
+        socket.Start();
+        return ((IPEndPoint)socket.LocalEndpoint).Port;
     }
 }
