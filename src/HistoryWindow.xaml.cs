@@ -25,6 +25,8 @@ namespace SolvaLio
         {
             OperationTypeFilterComboBox.SelectedIndex = 0;
             _records = _historyStore.Load().ToList();
+            foreach (var type in _records.Select(record => record.OperationType).Where(type => !string.IsNullOrWhiteSpace(type)).Distinct().Order())
+                OperationTypeFilterComboBox.Items.Add(new ComboBoxItem { Content = type });
             ApplyFilter();
         }
 

@@ -294,7 +294,8 @@ public partial class MainWindow : Window
     private async Task<BrowserWindow?> PrepararPjeParaProtocoloAsync(Action<string> Log)
     {
         Log("Preparando aba PJe para protocolo.");
-        await OpenPjeForGradeAsync("1º Grau", keepAtCurrentPage: false);
+        // The filled form holding the Protocolar button stays open: no reload of the PJe home.
+        await OpenPjeForGradeAsync("1º Grau", keepAtCurrentPage: true);
         BrowserWindow? winBrowserPosProtocolo = null;
         // Only the internal WebView2 window can watch for the post-protocol transition. In
         // Chrome/CDP mode no wait is armed, and winBrowserPosProtocolo stays null. Every later

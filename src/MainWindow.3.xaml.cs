@@ -214,7 +214,7 @@ public partial class MainWindow
 
         // The PJe is opened only after the ePol work is done. Without Chrome CDP the login or
         // certificate must finish before the inbox is read.
-        await OpenPjeForGradeAsync("1º Grau", preferProcessoWindow: true);
+        await OpenPjeForGradeAsync("1º Grau", keepAtCurrentPage: _mapeamentoPjeEmCurso, preferProcessoWindow: true);
         if (!UseChromeCdp())
         {
             _logger.Info("[End-to-End] Aguardando login/certificado do PJe antes de abrir a caixa.");

@@ -100,7 +100,9 @@ public partial class MainWindow : Window
             }
 
             await OpenPjeForGradeAsync("1º Grau");
-            return await _automation.CadastrarProcessoAsync(request, token);
+            // Each failed step returns its own word ("Cadastro não aberto", …); only "Preenchimento concluído" is success.
+            var cadastro = await _automation.CadastrarProcessoAsync(request, token);
+            return ResultadoAutomacaoConcluido(cadastro) ? cadastro : new AutomationPlaceholderResult("Falha", $"{cadastro.Result}: {cadastro.Observation}");
         });
     }
 
@@ -283,7 +285,7 @@ public partial class MainWindow : Window
     {
         var processo = CadastroManualProcessoTextBox.Text.Trim();
         var orgao = CadastroManualOrgaoTextBox.Text.Trim();
-        return _cadastroManualDadosPJe is { } dados && dados.NumeroProcesso == processo && dados.OrgaoJulgador == orgao
+        return _cadastroManualDadosPJe is { } dados && dados.NumeroProcesso == processo && (dados.OrgaoJulgador ?? "") == orgao
             ? dados
             : new PjeProtocoloResult(true, null, processo, null, orgao);
     }

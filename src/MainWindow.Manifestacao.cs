@@ -376,8 +376,9 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Arquivamento, resumed from its checkpoint: decision saved as PDF, loaded into the ePol case
-    /// (unless the checkpoint dispenses the ePol update), PJe expediente moved to the delegado.
+    /// Arquivamento, resumed from its checkpoint: decision saved as PDF, registered in the Andamento
+    /// Processual of the ePol case (unless the checkpoint dispenses the ePol update), PJe expediente
+    /// moved to the delegado.
     /// </summary>
     private async Task<SyncManifestacaoEpolResult> ResolverArquivamentoAsync(
         SyncManifestacaoEpolRequest req, BrowserWindow browser, string numeroEpol, string processo, OperationHistoryRecord history, CancellationToken token)
@@ -412,7 +413,7 @@ public partial class MainWindow
         {
             if (!arquivamento.dispensaAtualizacaoEpol)
             {
-                var upload = await CarregarPdfNoEpolAsync(epolAutomation, numeroEpol, arquivamento.pdfPath, "Decisão de arquivamento", token);
+                var upload = await _pjeMapeamentoService.RegistrarArquivamentoEpolAsync(epolAutomation, arquivamento.pdfPath, token);
                 if (upload.Result != "Sucesso")
                     return ResultadoArquivamento(ref arquivamento, upload.Observation);
             }
@@ -478,7 +479,7 @@ public partial class MainWindow
     private async Task<string?> MoverExpedientePjeAsync(
         BrowserWindow browser, IBrowserAutomationService epolAutomation, string numeroEpol, string processo, string subsecao, string delegado, CancellationToken token)
     {
-        await OpenPjeForGradeAsync("1º Grau", preferProcessoWindow: true);
+        await OpenPjeForGradeAsync("1º Grau", keepAtCurrentPage: _mapeamentoPjeEmCurso, preferProcessoWindow: true);
         if (!UseChromeCdp())
             await browser.WaitForPjeLoginCompletionAsync(token);
         if (browser.PjeAutomationService is not { } pjeAutomation)

@@ -21,7 +21,9 @@ public partial class MainWindow : Window
         await ExecuteOperationAsync(RobotState.Consulting, ConsultaStopButton, history, async token =>
         {
             await OpenPjeForGradeAsync(request.Grade, keepAtCurrentPage: true);
-            return await _automation.ConsultarProcessoAsync(request, token);
+            // "Aguardando login" and "Consulta não enviada" are failures of this job.
+            var resultado = await _automation.ConsultarProcessoAsync(request, token);
+            return ConsultaPjeOk(resultado) ? resultado : new AutomationPlaceholderResult("Falha", $"{resultado.Result}: {resultado.Observation}");
         });
     }
 
@@ -40,6 +42,12 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// True while the mapping script waits in the PJe tab for the host's answers: the ePol flows it
+    /// asks for then move the expediente in that tab as it is, without reloading it.
+    /// </summary>
+    private bool _mapeamentoPjeEmCurso;
+
+    /// <summary>
     /// Runs the PJe inbox mapping and stores it: folder snapshots replace the finished folders, a
     /// complete run replaces its scope, a pending-only or partial run merges. The diagnosis opens
     /// once the operation has ended.
@@ -55,7 +63,17 @@ public partial class MainWindow : Window
             if (!UseChromeCdp())
                 await (await EnsureBrowserWindowAsync()).WaitForPjeLoginCompletionAsync(token);
 
-            var resultado = await _automation.MapearPjeAsync(_pjeMapeamentoService, tipo, subsecao, BuildPjeMapeamentoCache(), _settings.PjeConfirmSmartRemittance, token);
+            PjeMapeamentoResultado resultado;
+            _mapeamentoPjeEmCurso = true;
+            try
+            {
+                resultado = await _automation.MapearPjeAsync(_pjeMapeamentoService, tipo, subsecao, BuildPjeMapeamentoCache(), _settings.PjeConfirmSmartRemittance, token);
+            }
+            finally
+            {
+                _mapeamentoPjeEmCurso = false;
+            }
+
             if (!resultado.Ok)
                 return new AutomationPlaceholderResult("Falha", resultado.Erro ?? "Mapeamento PJe não concluído.");
 

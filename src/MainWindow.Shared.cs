@@ -21,7 +21,17 @@ public partial class MainWindow
         if (_browserWindow is null)
         {
             var browser = new BrowserWindow(_settings, _logger, _automation, _credentialStore);
-            browser.EpolCaseLinkSelected += (url, numero) => _ = HandleEpolCaseLinkSelectedAsync(url ?? "", numero ?? "");
+            browser.EpolCaseLinkSelected += async (url, numero) =>
+            {
+                try
+                {
+                    await HandleEpolCaseLinkSelectedAsync(url ?? "", numero ?? "");
+                }
+                catch (Exception ex)
+                {
+                    _logger.Error("Não foi possível abrir o caso ePol selecionado: " + ex.Message);
+                }
+            };
             browser.SyncManifestacaoEpolRequested += HandleSyncManifestacaoEpolRequestedAsync;
             browser.ConsultarStatusEpolRequested += HandleConsultarStatusEpolRequestedAsync;
             browser.Closed += (_, _) => _browserWindow = null;

@@ -1,7 +1,6 @@
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 
 namespace SolvaLio.Controls;
@@ -16,18 +15,10 @@ public sealed class EpolNumberInput : UserControl
     /// <summary>Set while the control writes the text itself, so TextChanged does not recurse.</summary>
     private bool _isUpdating;
 
-    public event EventHandler? SubmitRequested;
-
     public EpolNumberInput()
     {
         Content = MainTextBox;
         MainTextBox.PreviewTextInput += (_, e) => e.Handled = e.Text.Any(character => !char.IsDigit(character));
-        MainTextBox.PreviewKeyDown += (_, e) =>
-        {
-            if (e.Key != Key.Enter) return;
-            SubmitRequested?.Invoke(this, EventArgs.Empty);
-            e.Handled = true;
-        };
         MainTextBox.TextChanged += (_, _) =>
         {
             if (_isUpdating) return;

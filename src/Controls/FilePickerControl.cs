@@ -10,8 +10,6 @@ public sealed class FilePickerControl : UserControl
 {
     private readonly TextBox _caminho = new() { IsReadOnly = true, VerticalContentAlignment = VerticalAlignment.Center };
 
-    public event EventHandler? FileChanged;
-
     public FilePickerControl()
     {
         var procurar = new Button { Content = "Procurar...", Margin = new Thickness(6, 0, 0, 0), Padding = new Thickness(10, 2, 10, 2) };
@@ -22,11 +20,7 @@ public sealed class FilePickerControl : UserControl
         };
         DockPanel.SetDock(procurar, Dock.Right);
         Content = new DockPanel { Children = { procurar, _caminho } };
-        _caminho.TextChanged += (_, _) =>
-        {
-            SetError(false);
-            FileChanged?.Invoke(this, EventArgs.Empty);
-        };
+        _caminho.TextChanged += (_, _) => SetError(false);
     }
 
     public string Filter { get; set; } = "PDF (*.pdf)|*.pdf";

@@ -114,6 +114,38 @@ public sealed class PjeMapeamentoService
         };
     }
 
+    /// <summary>
+    /// Registers the arquivamento decision in the Andamento Processual of the case open in the Caso
+    /// ePol tab: the decision form gets the type, the host injects the PDF (Downloads,
+    /// "2024.1234567-arquivamento.pdf") and clicks the penal options by DevTools input, and the form is saved.
+    /// </summary>
+    public async Task<AutomationPlaceholderResult> RegistrarArquivamentoEpolAsync(
+        IBrowserAutomationService epolAutomation,
+        string pdfPath,
+        CancellationToken cancellationToken)
+    {
+        // The menu may load another document, so the short opening script is repeated until the
+        // page shows up; the form is filled once.
+        EtapaEpolResposta? resposta = null;
+        for (var tentativa = 0; tentativa < 15 && resposta is not { Ok: true }; tentativa++)
+        {
+            if (tentativa > 0) await Task.Delay(2000, cancellationToken);
+            resposta = EpolPecasDownloadService.DeserializeWebView2Result<EtapaEpolResposta>(
+                await epolAutomation.ExecuteScriptAwaitingPromiseAsync(BuildAbrirAndamentoProcessualScript()).WaitAsync(cancellationToken));
+        }
+
+        if (resposta is { Ok: true })
+            resposta = EpolPecasDownloadService.DeserializeWebView2Result<EtapaEpolResposta>(
+                await epolAutomation.ExecuteScriptAwaitingPromiseOnceAsync(BuildDecisaoArquivamentoScript(Path.GetFileName(pdfPath))).WaitAsync(cancellationToken));
+        foreach (var linha in resposta?.Logs ?? [])
+            _logger.Info("[Arquivamento] " + linha);
+
+        if (resposta is not { Ok: true })
+            return new AutomationPlaceholderResult("Falha", resposta?.Erro ?? "O script do Andamento Processual do ePol não retornou um resultado legível.");
+        _logger.Success("[Arquivamento] Decisão de arquivamento registrada no Andamento Processual do ePol.");
+        return new AutomationPlaceholderResult("Sucesso", "Decisão de arquivamento registrada no Andamento Processual do ePol.");
+    }
+
     private async Task<(bool Ok, string? Erro, int Falhas)> SincronizarAsync(
         IBrowserAutomationService browser,
         List<PjeMapeamentoItem> itens,
@@ -260,6 +292,123 @@ public sealed class PjeMapeamentoService
     private sealed record SincronizacaoResposta(bool Ok, string? Erro, List<SincronizacaoItem>? Resultados);
 
     private sealed record SincronizacaoItem(ConsultarStatusEpolResult? Status, SyncManifestacaoEpolResult? Sync);
+
+    private sealed record EtapaEpolResposta(bool Ok, string? Erro, List<string>? Logs);
+
+    // The Andamento Processual page helpers; the host serves upload and option clicks only on
+    // that page (…/epol2/…?itemMenu=ANDAMENTO_PROCESSUAL).
+    private const string AndamentoHelpersJs = """
+            const logs = [];
+            const sleep = (ms) => new Promise(resolve => setTimeout(resolve, ms));
+            const limpar = (txt) => String(txt || '').replace(/\u00a0/g, ' ').replace(/\s+/g, ' ').trim();
+            const normalizar = (txt) => limpar(txt).toLowerCase().normalize('NFD').replace(/[\u0300-\u036f]/g, '');
+            const visivel = (el) => !!el && el.isConnected && el.getClientRects().length > 0 && getComputedStyle(el).visibility !== 'hidden';
+            const porTexto = (raiz, seletor, re) => [...raiz.querySelectorAll(seletor)].filter(visivel).find(el => re.test(normalizar(el.innerText || el.textContent || el.value || el.getAttribute('aria-label'))));
+            const clicar = (el) => {
+                el.scrollIntoView({ block: 'center' });
+                el.dispatchEvent(new MouseEvent('mousedown', { bubbles: true, cancelable: true, view: window }));
+                el.dispatchEvent(new MouseEvent('mouseup', { bubbles: true, cancelable: true, view: window }));
+                el.click();
+            };
+            const waitFor = async (resolver, ms) => {
+                for (const fim = Date.now() + ms; Date.now() < fim; await sleep(250)) {
+                    const achado = resolver();
+                    if (achado) return achado;
+                }
+                return null;
+            };
+            const noAndamento = () => /\/epol2\/.*itemMenu=ANDAMENTO_PROCESSUAL/i.test(location.href);
+    """;
+
+    private static string BuildAbrirAndamentoProcessualScript() => $$"""
+        (async () => {
+            {{AndamentoHelpersJs}}
+            if (noAndamento()) return { ok: true, logs: ['Andamento Processual do caso aberto.'] };
+            const menu = porTexto(document, 'a, li, button, span', /^andamento processual$/);
+            if (menu) setTimeout(() => clicar(menu), 50);
+            return { ok: false, erro: menu ? 'O ePol não abriu o Andamento Processual do caso (ePol2).' : 'Menu Andamento Processual do caso ePol não encontrado.', logs };
+        })()
+        """;
+
+    private static string BuildDecisaoArquivamentoScript(string nomeArquivo) => $$"""
+        (async () => {
+            {{AndamentoHelpersJs}}
+            const log = (message) => logs.push(message);
+            const falha = (erro) => ({ ok: false, erro, logs });
+            // The host answers with a CustomEvent "<type>-result" that echoes the requestId.
+            const pedirHost = (type, dados) => new Promise(resolve => {
+                const requestId = `arq-${Date.now()}-${Math.random().toString(36).slice(2)}`, evento = type.replace(/-cdp$/, '-result');
+                const responder = (detail) => { window.removeEventListener(evento, ouvir); clearTimeout(limite); resolve(detail); };
+                const ouvir = (e) => { if (e.detail?.requestId === requestId) responder(e.detail); };
+                const limite = setTimeout(() => responder({ ok: false, error: 'O SolvaLio não respondeu.' }), 60000);
+                window.addEventListener(evento, ouvir);
+                window.chrome.webview.postMessage({ type, requestId, ...dados });
+            });
+            if (!window.chrome?.webview) return falha('A ponte com o SolvaLio não está disponível nesta aba.');
+            if (!noAndamento()) return falha('A aba Caso ePol não está no Andamento Processual.');
+
+            const formulario = () => [...document.querySelectorAll('app-form-decisao')].filter(visivel).pop();
+            const abrirDecisao = () => porTexto(document, 'button, a, li, span', /(nova|incluir|adicionar|registrar|cadastrar).*decisao/) || porTexto(document, 'button, a, li', /^decisao$/);
+            let form = await waitFor(() => formulario() || abrirDecisao(), 15000);
+            if (!form) return falha('Opção de registrar decisão não encontrada no Andamento Processual.');
+            if (form.tagName !== 'APP-FORM-DECISAO') {
+                clicar(form);
+                form = await waitFor(formulario, 15000);
+                if (!form) return falha('Formulário de decisão não abriu no Andamento Processual.');
+            }
+            await sleep(800);
+
+            // The decision type by its label: a native select or a dropdown whose list opens on click.
+            const rotulo = porTexto(form, 'label', /^(tipo|decisao|resultado)\b/);
+            const campo = rotulo && ((rotulo.htmlFor && document.getElementById(rotulo.htmlFor)) || rotulo.parentElement?.querySelector('select, [role="combobox"], [class*="dropdown"]'));
+            if (campo?.tagName === 'SELECT') {
+                const opcao = [...campo.options].find(o => /arquiv/.test(normalizar(o.textContent)));
+                if (!opcao) return falha('Opção Arquivamento não encontrada no tipo de decisão.');
+                campo.value = opcao.value;
+                campo.dispatchEvent(new Event('change', { bubbles: true }));
+            } else {
+                if (!campo) return falha('Campo do tipo de decisão não encontrado no formulário.');
+                clicar(campo);
+                const opcao = await waitFor(() => porTexto(document, '[role="option"], li', /arquiv/), 5000);
+                if (!opcao) return falha('Opção Arquivamento não encontrada no tipo de decisão.');
+                clicar(opcao);
+            }
+            log('Tipo de decisão: arquivamento.');
+            for (const data of [...form.querySelectorAll('input:not([type]), input[type="text"]')].filter(i => !i.value && /^data/.test(normalizar(i.closest('div')?.querySelector('label')?.textContent || i.placeholder)))) {
+                data.value = new Date().toLocaleDateString('pt-BR');
+                for (const tipo of ['input', 'change', 'blur']) data.dispatchEvent(new Event(tipo, { bubbles: true }));
+            }
+
+            const upload = await pedirHost('solvalio-arquivamento-upload-cdp', { fileName: {{JsonSerializer.Serialize(nomeArquivo)}} });
+            if (!upload.ok) return falha('PDF da decisão não carregado: ' + (upload.error || 'falha no upload.'));
+            log(`PDF ${upload.fileName} carregado.`);
+            await sleep(1500);
+
+            // Every penal option of the case is marked: the decision archives the whole case.
+            const multiselect = form.querySelector('.pf-multiselect');
+            if (multiselect) {
+                clicar(multiselect);
+                const itens = await waitFor(() => [...document.querySelectorAll('.pf-multiselect-panel li.pf-multiselect-item')].filter(visivel), 5000) || [];
+                for (const item of itens.filter(i => i.getAttribute('aria-selected') !== 'true' && !i.classList.contains('pf-highlight'))) {
+                    const opcao = limpar(item.getAttribute('aria-label') || item.textContent);
+                    const clique = await pedirHost('solvalio-arquivamento-click-multiselect-cdp', { optionText: opcao });
+                    if (!clique.ok) return falha(`Opção '${opcao}' não marcada: ${clique.error}`);
+                    log(`Opção marcada: ${opcao}.`);
+                    await sleep(500);
+                }
+                document.body.click();
+                await sleep(500);
+            }
+
+            const salvar = porTexto(form, 'button', /^salvar/) || porTexto(document, 'button', /^salvar/);
+            if (!salvar || salvar.disabled) return falha('Botão Salvar da decisão não encontrado ou desabilitado.');
+            clicar(salvar);
+            const sucesso = await waitFor(() => porTexto(document, '.p-toast-message, .toast, .alert, [role="alert"]', /sucesso/), 20000);
+            if (!sucesso) return falha('O ePol não confirmou o salvamento da decisão de arquivamento.');
+            log(limpar(sucesso.innerText));
+            return { ok: true, logs };
+        })()
+        """;
 
     private static string BuildMapearScript(PjeMapeamentoTipo tipo, string subsecaoAlvo, IEnumerable<string> conhecidos)
     {

@@ -115,4 +115,26 @@ public sealed class PjeMapeamentoServiceTests
             Pagina(new { }, new { ok = false, erro = "A ponte com o SolvaLio não está disponível nesta aba." }), item, cache, CancellationToken.None);
         Assert.Equal((false, "A ponte com o SolvaLio não está disponível nesta aba."), (semPonte.Ok, semPonte.Erro));
     }
+    [Fact]
+    public async Task RegistrarArquivamentoEpolAsync_AbreAndamentoEPreencheDecisaoPeloHost()
+    {
+        var pdf = Path.Combine(Path.GetTempPath(), "2024.0000001-arquivamento.pdf");
+        var browser = new FakeBrowser(script => script.Contains("app-form-decisao")
+            ? JsonSerializer.Serialize(new { ok = true, logs = new[] { "PDF 2024.0000001-arquivamento.pdf carregado." } })
+            : JsonSerializer.Serialize(new { ok = true, logs = Array.Empty<string>() }));
+
+        var r = await new PjeMapeamentoService(new Logger()).RegistrarArquivamentoEpolAsync(browser, pdf, CancellationToken.None);
+
+        Assert.Equal("Sucesso", r.Result);
+        Assert.Equal(2, browser.Scripts.Count);
+        Assert.Contains("fileName: \"2024.0000001-arquivamento.pdf\"", browser.Scripts[1]);
+        Assert.Contains("solvalio-arquivamento-click-multiselect-cdp", browser.Scripts[1]);
+        browser.Scripts.ForEach(Js.AssertValidSyntax);
+
+        var semUpload = new FakeBrowser(script => JsonSerializer.Serialize(script.Contains("app-form-decisao")
+            ? new { ok = false, erro = "PDF da decisão não carregado: Arquivo de arquivamento não encontrado em Downloads." }
+            : new { ok = true, erro = "" }));
+        var falha = await new PjeMapeamentoService(new Logger()).RegistrarArquivamentoEpolAsync(semUpload, pdf, CancellationToken.None);
+        Assert.Equal(("Falha", "PDF da decisão não carregado: Arquivo de arquivamento não encontrado em Downloads."), (falha.Result, falha.Observation));
+    }
 }
