@@ -49,6 +49,7 @@ public partial class BrowserWindow
     /// <summary>Bulk capture: every download goes to CaptureTargetDirectory (Downloads when empty) without a dialog.</summary>
     public bool IsCapturingDownloads { get; set; }
     public string? CaptureTargetDirectory { get; set; }
+    public int ActiveCapturedDownloads { get { lock (_downloadsLock) return _activeDownloads.Count; } }
 
     /// <summary>The PJe tab, or the protocol popup while it is open.</summary>
     public WebViewAutomationService? PjeAutomationService { get; private set; }

@@ -39,6 +39,7 @@ public partial class MainWindow : Window
         CadastroAtualizarEpolAposProtocoloCheckBox.IsChecked = _settings.PjeUpdateEpolAfterProtocol;
         CadastroDisponibilizarComprovanteCheckBox.IsChecked = _settings.PjeDisponibilizarComprovanteEpol;
         CadastroMovimentarEpolAposAndamentoCheckBox.IsChecked = _settings.CadastroMovimentarEpolAposAndamento;
+        DefinirSalvarTarefaPosRemessa(_settings.ClicarSalvarTarefaPosRemessa);
     }
 
     private void CadastroFluxoOption_Click(object sender, RoutedEventArgs e)

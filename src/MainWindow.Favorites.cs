@@ -178,6 +178,7 @@ public partial class MainWindow : Window
     private void ManageFavorites_Click(object sender, RoutedEventArgs e)
     {
         var win = new FavoritesWindow(_settings) { Owner = this };
+        win.PreFill(ComboValue(CadastroJurisdictionComboBox), ComboValue(CadastroJudicialClassComboBox), ComboValue(CadastroSubjectComboBox));
         if (win.ShowDialog() == true)
         {
             // Settings are saved only when the dialog returns true; the panels and the

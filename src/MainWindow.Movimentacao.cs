@@ -611,14 +611,14 @@ public partial class MainWindow
                 var lote = await _epolPecasDownloadService.BaixarPecasPorIntervaloAsync(automation, inicial, final, false, token);
                 if (!lote.Ok)
                     return (new AutomationPlaceholderResult("Falha", lote.Erro ?? "Download das peças não executado."), []);
-                // Without a completion per file, the folder is polled until its file count stops changing.
+                // The folder is polled until its file count stops changing and no captured download is running.
                 var limite = DateTime.Now + espera;
                 var anterior = -1;
                 while (DateTime.Now < limite)
                 {
                     await Task.Delay(3000, token);
                     var atual = Directory.Exists(pasta) ? Directory.GetFiles(pasta).Length : 0;
-                    if (atual > 0 && atual == anterior)
+                    if (atual > 0 && atual == anterior && browser.ActiveCapturedDownloads == 0)
                         break;
                     anterior = atual;
                 }
