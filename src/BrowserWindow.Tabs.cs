@@ -113,14 +113,6 @@ public partial class BrowserWindow
         await EnsureWebViewAsync(tab);
     }
 
-    private async void AddressTextBox_KeyDown(object sender, KeyEventArgs e)
-    {
-        if (e.Key == Key.Enter)
-        {
-            await NavigateAsync(AddressTextBox.Text, _activeBrowserTab, force: true);
-        }
-    }
-
     private WebView2 GetWebView(BrowserTabKind tab) => tab switch
     {
         BrowserTabKind.ProcessoPje => ProcessoPjeWebView,

@@ -145,10 +145,6 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (MessageBox.Show(this, "O protocolo no PJe não pode ser desfeito. Protocolar o cadastro e executar as etapas seguintes?",
-                "Finalizar cadastro", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
-            return;
-
         var epolNumber = CadastroEpolInput.EpolNumber;
         // After a restart between Cadastrar and Finalizar the movement is taken from the tab again.
         var snapshot = _cadastroMovimentacaoSnapshot ?? CapturarMovimentacaoSnapshot();

@@ -97,7 +97,7 @@ public partial class MainWindow
     }
 
     private void LoadManifestacaoPrazoFile_Click(object sender, RoutedEventArgs e)
-        => EscolherPdf(ManifestacaoPrazoFileTextBox, ManifestacaoPrazoEpolInput, "Selecionar PDF da manifestação");
+        => EscolherPdf(ManifestacaoPrazoFileTextBox, "Selecionar PDF da manifestação");
 
     /// <summary>
     /// Loads the chosen manifestação PDF into the ePol case and makes it available. The deadline

@@ -700,10 +700,10 @@ public partial class MainWindow
     }
 
     private void LoadPjeMovimentacaoFile_Click(object sender, RoutedEventArgs e)
-        => EscolherPdf(PjeMovimentacaoFileTextBox, MovimentacaoEpolInput, "Selecionar PDF para o PJe");
+        => EscolherPdf(PjeMovimentacaoFileTextBox, "Selecionar PDF para o PJe");
 
-    /// <summary>Puts the chosen PDF into the box and, when empty, its ePol number into the number field.</summary>
-    private void EscolherPdf(TextBox destino, EpolNumberInput numeroEpol, string titulo)
+    /// <summary>Puts the chosen PDF into the box.</summary>
+    private void EscolherPdf(TextBox destino, string titulo)
     {
         var dialog = new Microsoft.Win32.OpenFileDialog
         {
@@ -714,9 +714,6 @@ public partial class MainWindow
         if (dialog.ShowDialog(this) != true)
             return;
         destino.Text = dialog.FileName;
-        var numero = EpolDocumentIdentity.ExtractFromFileName(dialog.FileName);
-        if (numero is not null && numeroEpol.IsEmpty)
-            numeroEpol.EpolNumber = numero;
     }
 
     private async void RunMovimentacao_Click(object sender, RoutedEventArgs e)
@@ -725,7 +722,7 @@ public partial class MainWindow
         await JuntarPdfNoPjeAsync(termo == "" ? "Juntada PJe" : "Remessa PJe – " + termo, PjeMovimentacaoFileTextBox.Text.Trim(), "", PjeMovimentacaoStopButton);
     }
 
-    /// <summary>Validates the PDF against the case and the process, then joins it to the PJe process.</summary>
+    /// <summary>Validates the process and the PDF, then joins it to the PJe process.</summary>
     private async Task JuntarPdfNoPjeAsync(string operacao, string pdf, string sufixoDescricao, Button stopButton)
     {
         var numero = MovimentacaoEpolInput.EpolNumber;
@@ -733,7 +730,7 @@ public partial class MainWindow
         MovimentacaoProcessInput.SetError(!MovimentacaoProcessInput.IsValid);
         var erro = !MovimentacaoProcessInput.IsValid ? "Informe um número de processo válido."
             : !File.Exists(pdf) ? "Selecione o PDF a enviar ao PJe."
-            : EpolDocumentIdentity.TryValidateFileName(pdf, numero, out var mensagem) ? null : mensagem;
+            : null;
         if (erro is not null)
         {
             ShowValidationError(erro);

@@ -44,7 +44,6 @@ public sealed class EpolNumberInput : UserControl
         set => Apply(Format(value, completo: true));
     }
 
-    public bool IsEmpty => string.IsNullOrWhiteSpace(MainTextBox.Text);
     public bool IsValid => EpolRegex.IsMatch(EpolNumber);
 
     public void Clear() => Apply("");

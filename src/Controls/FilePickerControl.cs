@@ -15,7 +15,7 @@ public sealed class FilePickerControl : UserControl
         var procurar = new Button { Content = "Procurar...", Margin = new Thickness(6, 0, 0, 0), Padding = new Thickness(10, 2, 10, 2) };
         procurar.Click += (_, _) =>
         {
-            var dialog = new OpenFileDialog { Filter = Filter, InitialDirectory = InitialDirectory ?? "" };
+            var dialog = new OpenFileDialog { Filter = "PDF (*.pdf)|*.pdf", InitialDirectory = InitialDirectory ?? "" };
             if (dialog.ShowDialog(Window.GetWindow(this)) == true) FilePath = dialog.FileName;
         };
         DockPanel.SetDock(procurar, Dock.Right);
@@ -23,7 +23,6 @@ public sealed class FilePickerControl : UserControl
         _caminho.TextChanged += (_, _) => SetError(false);
     }
 
-    public string Filter { get; set; } = "PDF (*.pdf)|*.pdf";
     public string? InitialDirectory { get; set; }
 
     public string FilePath

@@ -8,7 +8,6 @@ namespace SolvaLio.Controls;
 /// <summary>The log column: Logger lines coloured by kind, newest at the bottom.</summary>
 public sealed class LogPanelControl : UserControl
 {
-    private const int MaxLinhas = 2000;
     private readonly ListBox _linhas = new();
 
     public LogPanelControl()
@@ -39,7 +38,6 @@ public sealed class LogPanelControl : UserControl
             }
         };
         _linhas.Items.Add(item);
-        if (_linhas.Items.Count > MaxLinhas) _linhas.Items.RemoveAt(0);
         _linhas.ScrollIntoView(item);
     }
 }

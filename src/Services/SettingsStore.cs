@@ -6,19 +6,12 @@ namespace SolvaLio.Services;
 /// <summary>The program's settings as one JSON file; a missing or unreadable file gives the defaults.</summary>
 public sealed class SettingsStore
 {
-    private readonly string _path;
-
-    public SettingsStore(string? path = null)
-    {
-        _path = string.IsNullOrWhiteSpace(path) ? AppPaths.SettingsPath : path;
-    }
-
     public AppSettings Load()
     {
         try
         {
-            return File.Exists(_path)
-                ? JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(_path)) ?? new AppSettings()
+            return File.Exists(AppPaths.SettingsPath)
+                ? JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(AppPaths.SettingsPath)) ?? new AppSettings()
                 : new AppSettings();
         }
         catch
@@ -29,6 +22,6 @@ public sealed class SettingsStore
 
     public void Save(AppSettings settings)
     {
-        File.WriteAllText(_path, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(AppPaths.SettingsPath, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
     }
 }

@@ -28,12 +28,10 @@ public sealed class WindowPlacementStore
         }
     }
 
-    /// <summary>Called before Show; a placement that no longer touches any screen is ignored.</summary>
+    /// <summary>Called before Show.</summary>
     public void Restore(Window window, string key)
     {
-        var screen = new Rect(SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenTop, SystemParameters.VirtualScreenWidth, SystemParameters.VirtualScreenHeight);
-        if (!Load().TryGetValue(key, out var saved) || saved.Width < 200 || saved.Height < 150 ||
-            !screen.IntersectsWith(new Rect(saved.Left, saved.Top, saved.Width, saved.Height)))
+        if (!Load().TryGetValue(key, out var saved))
         {
             return;
         }

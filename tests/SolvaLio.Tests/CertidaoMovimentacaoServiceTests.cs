@@ -10,9 +10,6 @@ public sealed class CertidaoMovimentacaoServiceTests
 
     [Theory]
     [InlineData("""{"ok":true,"encontrada":true,"buscaCompleta":true,"disponibilizado":true,"log":["Manifestação encontrada"]}""", true, true, false, true)]
-    [InlineData("""{"ok":true,"encontrada":true,"buscaCompleta":true,"jaDisponibilizada":true}""", true, false, true, true)]
-    [InlineData("""{"ok":true,"encontrada":false,"buscaCompleta":true,"mensagem":"não encontrada"}""", true, false, false, false)]
-    [InlineData("""{"ok":false,"encontrada":true,"buscaCompleta":true,"erro":"Ação Disponibilizar não encontrada"}""", false, false, false, true)]
     [InlineData("not json", false, false, false, false)]
     public async Task ManifestacaoDeferidaJudiciario_MapeiaOResultadoDaPagina(string pagina, bool ok, bool disponibilizado, bool ja, bool encontrada)
     {

@@ -7,11 +7,6 @@ using Xunit;
 
 namespace SolvaLio.Tests;
 
-/// <summary>These tests set DataSyncService.Instance and empty the shared store files, so they run alone.</summary>
-[CollectionDefinition(nameof(DataSyncServiceTests), DisableParallelization = true)]
-public sealed class DataSyncCollection;
-
-[Collection(nameof(DataSyncServiceTests))]
 public sealed class DataSyncServiceTests
 {
     [Fact]

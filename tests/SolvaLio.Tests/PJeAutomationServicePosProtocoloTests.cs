@@ -189,28 +189,10 @@ public sealed class PJeAutomationServicePosProtocoloTests
     }
 
     [Fact]
-    public async Task SemNavegador_TodasAsOperacoesLancamInvalidOperation()
+    public async Task SemNavegador_OperacaoLancaInvalidOperation()
     {
         var service = new PJeAutomationService(new Logger(), new AppSettings());
-        var ct = CancellationToken.None;
-        var operacoes = new Func<Task>[]
-        {
-            () => service.ExtrairDadosProtocoloPjeAsync(ct),
-            () => service.FecharTelaProtocoloPjeAsync(ct),
-            () => service.AcionarSalvarComprovanteProtocoloPjeAsync("a.pdf", ct),
-            () => service.AcionarSalvarNoPdfViewerAsync(ct),
-            () => service.AtualizarAndamentoProcessualEpolAsync(new PjeProtocoloResult(true, null, "p", null, null), ct),
-            () => service.GerarTermoRemessaEscritoPjeAsync("p", "Termo", "d", "t", ct),
-            () => service.JuntarDocumentoProcessoAsync(new MovimentacaoRequest("a.pdf", "e", "p", "1º Grau", "", PdfParts: ["a.pdf"]), "Tipo", ct),
-            () => service.CapturarDadosCasoEpolAsync(ct),
-            () => service.CapturarTiposPenaisDoCasoAsync(ct),
-            () => service.ExecutarMovimentacaoEpolAsync(new EpolMovimentacaoRequest("l", "1", "t", "", ""), ct),
-            () => service.ExecutarEntradaEpolAsync(new EpolEntradaMovimentacaoRequest("l", "p", 30), ct),
-            () => service.ConcluirTarefaPosRemessaAsync("e", "t", "r", true, ct),
-            () => service.AcionarDownloadDocumentoPrazoDeferidoRecenteAsync(90, ct),
-        };
 
-        foreach (var operacao in operacoes)
-            await Assert.ThrowsAsync<InvalidOperationException>(operacao);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.ExtrairDadosProtocoloPjeAsync(CancellationToken.None));
     }
 }

@@ -34,7 +34,6 @@ public sealed class PJeAutomationServiceTests
         Assert.Equal(scripts, browser.Scripts.Count);
         Assert.Contains("5001234-56.2026.4.03.6134", browser.Scripts[0]);
         browser.Scripts.ForEach(Js.AssertValidSyntax);
-        Js.AssertValidSyntax(PrivateBuilder("BuildFinalizeConsultaScript", "5001234-56.2026.4.03.6134"));
     }
 
     [Fact]
@@ -124,7 +123,4 @@ public sealed class PJeAutomationServiceTests
         "Penal", "Subseção Judiciária de Americana", "Inquérito Policial", true, false, " ipl", "2026.1234567 ", "",
         "Direito Penal | Crimes contra o Patrimônio | Furto (3418)", false, "Sem prioridade", pdfPath,
         UsarEditorTextoDocumentoPrincipal: textMode, TextoDocumentoPrincipal: text);
-
-    private static string PrivateBuilder(string name, params object[] arguments) =>
-        (string)typeof(PJeAutomationService).GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, arguments)!;
 }

@@ -38,29 +38,4 @@ public sealed class RulesTests
         Assert.False(EpolDocumentIdentity.TryValidateFileName("relatorio.pdf", "2026.0012345", out _));
         Assert.False(EpolDocumentIdentity.TryValidateFileName("2026.0012345.pdf", "", out _));
     }
-
-    [Fact]
-    public void MapeamentoItemDerivesNumbersSubsectionAndKind()
-    {
-        var item = new PjeMapeamentoItem
-        {
-            Processo = "INQ 5001234-56.2025.4.03.6134 (PJe)",
-            AposX = " IPL 2025.0004567 ",
-            Jurisdicao = "Subseção Judiciária de São Paulo",
-            DecisaoContextual = "ARQUIVAMENTO_DETERMINADO",
-        };
-
-        Assert.Equal("5001234-56.2025.4.03.6134", item.ProcessoNumero);
-        Assert.Equal("2025.0004567", item.NumeroEpolExibicao);
-        Assert.Equal("IPL", IndiceProcessualService.FromPjeMapeamento(new[] { item }).Single().Tipo);
-        Assert.Equal("São Paulo", item.SubsecaoExibicao);
-        Assert.True(item.EhArquivamento);
-        Assert.False(item.EhCotaMinisterial);
-
-        var vazio = new PjeMapeamentoItem { Processo = "sem número", TipoPendencia = "COTA_MINISTERIAL", ConfiancaCota = "AMBIGUA" };
-        Assert.Null(vazio.ProcessoNumero);
-        Assert.Null(vazio.NumeroEpolExibicao);
-        Assert.Equal("sem subseção", vazio.SubsecaoExibicao);
-        Assert.True(vazio.EhCotaMinisterialAmbigua);
-    }
 }

@@ -78,7 +78,7 @@ public sealed class StoreTests
         }, IndiceProcessualStore.FonteMerge.Epol);
 
         // The PJe side brings the process of the first case, matched by its ePol number.
-        store.MergeAndSave(new[] { new IndiceProcessualItem { NumeroEpol = "2024.0000001", NumeroProcesso = "5000001-11.2024.4.03.6134" } }, IndiceProcessualStore.FonteMerge.Pje);
+        store.MergeAndSave(new[] { new IndiceProcessualItem { NumeroEpol = "IPL 2024/1 - DPF/PCA/SP", NumeroProcesso = "5000001-11.2024.4.03.6134" } }, IndiceProcessualStore.FonteMerge.Pje);
         var data = store.MergeAndSave(new[] { new IndiceProcessualItem { NumeroEpol = "2024.0000001", Tipo = "IPL" } }, IndiceProcessualStore.FonteMerge.Epol);
 
         Assert.Equal(2, data.Items.Count);
@@ -124,7 +124,8 @@ public sealed class StoreTests
     [Fact]
     public void PrazoQueueListsRemittancesWithoutManifestacao()
     {
-        var history = new HistoryStore(Path.Combine(TestEnvironment.NewFolder(), "history.json"));
+        File.Delete(AppPaths.HistoryPath);
+        var history = new HistoryStore();
         history.Append(new OperationHistoryRecord { OperationType = "Remessa ePol", EpolNumber = "2024.0000001", ProcessNumber = "P1", Result = "Sucesso" });
         history.Append(new OperationHistoryRecord { OperationType = "Remessa ePol", EpolNumber = "2024.0000002", ProcessNumber = "P2", Result = "Sucesso" });
         history.Append(new OperationHistoryRecord { OperationType = "Disponibilizar manifestação", EpolNumber = "2024.0000002", Result = "Sucesso" });
@@ -138,8 +139,8 @@ public sealed class StoreTests
     [Fact]
     public void SettingsRoundTripAndMissingFileGivesDefaults()
     {
-        var path = Path.Combine(TestEnvironment.NewFolder(), "settings.json");
-        var store = new SettingsStore(path);
+        File.Delete(AppPaths.SettingsPath);
+        var store = new SettingsStore();
         Assert.Equal("OS", store.Load().ProxyMode);
 
         var settings = new AppSettings { ProxyMode = "Sem proxy" };
