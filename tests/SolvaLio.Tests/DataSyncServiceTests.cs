@@ -79,6 +79,42 @@ public sealed class DataSyncServiceTests
         }
     }
 
+    [Fact]
+    public async Task RemocaoDeVencidoChegaAOutroPostoEAPrimeiraCargaPodaOCaso()
+    {
+        var porta = PortaLivre();
+        using var stub = new StubServidor(porta);
+        var url = $"http://127.0.0.1:{porta}";
+        var store = new EpolVencidosStore();
+        EpolVencidoItem Vencido(string numero, string vencimento) => new() { NumeroEpol = numero, Tipo = "IPL", Vencimento = vencimento };
+        var origem = DataSyncService.Configurar(url)!;
+        try
+        {
+            File.Delete(AppPaths.SyncLastTimestampPath);
+            await origem.SincronizarAsync();
+            var desde = File.ReadAllText(AppPaths.SyncLastTimestampPath);
+            store.Save(new EpolVencidosData { Items = { Vencido("2024.0000007", "01/02/2025") } });
+            store.RemoveAndSave(Vencido("2024.0000007", "01/02/2025"), out _);
+            await origem.SincronizarAsync();
+
+            // A workstation that already synced removes the same item.
+            store.Save(new EpolVencidosData { Items = { Vencido("2024.0000007", "01/02/2025") } });
+            File.WriteAllText(AppPaths.SyncLastTimestampPath, desde);
+            await new DataSyncService(url).SincronizarAsync();
+            Assert.Empty(store.Load().Items);
+
+            // A new workstation's first load drops every item of the removed case, whatever its due date.
+            store.Save(new EpolVencidosData { Items = { Vencido("2024.0000007", "09/09/2025"), Vencido("2024.0000008", "01/02/2025") } });
+            File.Delete(AppPaths.SyncLastTimestampPath);
+            await new DataSyncService(url).SincronizarAsync();
+            Assert.Equal("2024.0000008", Assert.Single(store.Load().Items).NumeroEpol);
+        }
+        finally
+        {
+            DataSyncService.Configurar(null);
+        }
+    }
+
     private static int PortaLivre()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
