@@ -14,6 +14,8 @@ public partial class App : Application
     public static void Main()
     {
         VelopackApp.Build().Run();
+        // On a new profile nothing has created the data folder yet, and the migration marker is written there.
+        AppPaths.EnsureAll();
         var migracao = new DataMigrationService();
         migracao.RunFirstStartMigration();
         migracao.ImportBundledData();

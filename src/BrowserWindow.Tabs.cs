@@ -33,6 +33,7 @@ public partial class BrowserWindow
     /// <summary>
     /// Telemetry of every tab (top document only): clicks, JS errors and console warnings, and SPA
     /// route changes, posted as the telemetria-* messages WebView_WebMessageReceived reads.
+    /// A click's text never holds a typed value: an input's value is sent only for button-like inputs.
     /// </summary>
     private const string TelemetryScript = """
         (() => {
@@ -43,7 +44,7 @@ public partial class BrowserWindow
           document.addEventListener('click', event => {
             const el = event.target?.closest?.('a, button, input, select, [role="button"], [onclick]') || event.target;
             if (!el?.tagName) return;
-            enviar('telemetria-interacao', { tag: el.tagName.toLowerCase(), text: texto(el.innerText || el.value), id: String(el.id || ''), classe: texto(typeof el.className === 'string' ? el.className : '') });
+            enviar('telemetria-interacao', { tag: el.tagName.toLowerCase(), text: texto(el.innerText || (/^(button|submit|reset)$/i.test(el.type) ? el.value : '')), id: String(el.id || ''), classe: texto(typeof el.className === 'string' ? el.className : '') });
           }, true);
           window.addEventListener('error', event => enviar('telemetria-erro-js', { message: String(event.message || ''), filename: String(event.filename || ''), lineno: Number(event.lineno) || 0, colno: Number(event.colno) || 0 }));
           window.addEventListener('unhandledrejection', event => enviar('telemetria-erro-js', { message: 'Promise rejeitada: ' + String(event.reason?.message || event.reason || ''), filename: location.href, lineno: 0, colno: 0 }));

@@ -142,6 +142,7 @@ public partial class MainWindow : Window
         if (servidorSync != _settings.SyncServerUrl) IniciarSincronizacao();
         PopulateFavPanels();
         LoadCadastroOptions();
+        CarregarOpcoesMovimentacao();
         RefreshUnmappedCrimeFavoritesComboBox();
         _logger.Success("Configurações salvas.");
     }
@@ -178,6 +179,8 @@ public partial class MainWindow : Window
     {
         var sync = DataSyncService.Configurar(_settings.SyncServerUrl);
         AplicarEstadoSync(SyncConnectionState.Disconnected);
+        if (sync is null && !string.IsNullOrWhiteSpace(_settings.SyncServerUrl))
+            _logger.Warning($"Endereço do servidor de sincronização inválido: '{_settings.SyncServerUrl}' (use http:// ou https://). A sincronização fica desligada.");
         if (sync is null) return;
         sync.StateChanged += estado => Dispatcher.BeginInvoke(() => AplicarEstadoSync(estado));
         sync.Iniciar();

@@ -40,13 +40,18 @@ public partial class MainWindow
             combo.SelectedItem = "90";
         }
 
-        foreach (var termo in _settings.RemittanceTerms)
-            MovimentacaoRemittanceTermComboBox.Items.Add(termo);
-        MovimentacaoPdfPicker.InitialDirectory = _settings.DefaultPdfDirectory;
+        CarregarOpcoesMovimentacao();
         // Blank keeps the type the PJe page already shows.
         EpolPjePjeDocComboBox.IsEditable = true;
         MovimentacaoProcessInput.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler(EpolMovimentacaoInput_Changed));
         UpdateMovimentacaoWorkflowState();
+    }
+
+    /// <summary>The PJe remittance terms and the default PDF folder of the settings; on load and after Configurações is saved.</summary>
+    private void CarregarOpcoesMovimentacao()
+    {
+        SetComboItems(MovimentacaoRemittanceTermComboBox, _settings.RemittanceTerms, defaultToInquerito: false);
+        MovimentacaoPdfPicker.InitialDirectory = _settings.DefaultPdfDirectory;
     }
 
     private void ApplyEpolCaseInfo(EpolCaseInfo info, bool createIfMissing, bool switchToEpolAba)

@@ -9,6 +9,8 @@ let ultimo = 0;
 http.createServer((req, res) => {
   if (req.method !== 'POST' || req.url !== '/sync') return res.writeHead(404).end();
   let corpo = '';
+  // Decoded as UTF-8 across chunks, so an accented character split between two chunks stays whole.
+  req.setEncoding('utf8');
   req.on('data', parte => corpo += parte);
   req.on('end', () => {
     let pedido;

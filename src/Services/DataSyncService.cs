@@ -34,12 +34,17 @@ public sealed class DataSyncService
         _http = new HttpClient { BaseAddress = new Uri(servidor.Trim().TrimEnd('/') + "/"), Timeout = TimeSpan.FromSeconds(30) };
 
     /// <summary>
-    /// Stops the current instance and sets Instance for the configured address; a blank address leaves it null.
+    /// Stops the current instance and sets Instance for the configured address, carrying over its pending
+    /// changes; a blank address, or one that is not an absolute http/https address, leaves it null.
     /// </summary>
     public static DataSyncService? Configurar(string? servidor)
     {
-        Instance?._cts.Cancel();
-        Instance = string.IsNullOrWhiteSpace(servidor) ? null : new DataSyncService(servidor);
+        var anterior = Instance;
+        anterior?._cts.Cancel();
+        Instance = Uri.TryCreate(servidor?.Trim(), UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
+            ? new DataSyncService(servidor!) : null;
+        if (anterior is not null && Instance is not null)
+            foreach (var alteracao in anterior._emEnvio.ToArray().Concat(anterior._pendentes)) Instance._pendentes.Enqueue(alteracao);
         return Instance;
     }
 

@@ -1,4 +1,5 @@
 using System.Text;
+using SolvaLio.Models;
 using SolvaLio.Services;
 using Xunit;
 
@@ -19,6 +20,39 @@ public sealed class DataFilesTests
         Assert.Equal(1, imported);
         Assert.Equal("Importado", Assert.Single(new HistoryStore().Load()).OperationType);
         Assert.Equal(0, new DataMigrationService().ImportFromFolder(TestEnvironment.NewFolder()));
+    }
+
+    [Fact]
+    public void FirstStartOnANewProfileMarksTheMigrationOnceAndMergesTheBundledIndex()
+    {
+        if (Directory.Exists(AppPaths.DataRoot))
+            Directory.Delete(AppPaths.DataRoot, recursive: true);
+        var pastaAtual = Environment.CurrentDirectory;
+        var pacote = TestEnvironment.NewFolder();
+        try
+        {
+            // Nothing to migrate: the working folder is empty too. Then as App.Main runs it, the data folder first.
+            Environment.CurrentDirectory = pacote;
+            AppPaths.EnsureAll();
+            var migracao = new DataMigrationService();
+            migracao.RunFirstStartMigration();
+            var marcador = File.ReadAllText(AppPaths.MigrationMarkerPath);
+            migracao.RunFirstStartMigration();
+            Assert.EndsWith("|nenhuma instalação anterior encontrada", marcador);
+            Assert.Equal(marcador, File.ReadAllText(AppPaths.MigrationMarkerPath));
+
+            new IndiceProcessualStore().MergeAndSave([new IndiceProcessualItem { Tipo = "IPL", NumeroEpol = "2024.0000001" }]);
+            File.WriteAllText(Path.Combine(pacote, "indice_processual.json"), "{\"Items\":[{\"Tipo\":\"IPL\",\"NumeroEpol\":\"2024.0000002\"}]}");
+            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", pacote);
+            Assert.Equal(1, migracao.ImportBundledData());
+            Assert.Equal(0, migracao.ImportBundledData());
+        }
+        finally
+        {
+            Environment.CurrentDirectory = pastaAtual;
+            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", null);
+        }
+        Assert.Equal(["2024.0000001", "2024.0000002"], new IndiceProcessualStore().Load().Items.Select(i => i.NumeroEpol).Order());
     }
 
     [Fact]

@@ -84,6 +84,31 @@ public sealed class DataSyncServiceTests
         }
     }
 
+    [Fact]
+    public async Task EnderecoSemEsquemaDeixaASincronizacaoDesligadaECorrigirOEnderecoLevaAsPendentes()
+    {
+        var porta = PortaLivre();
+        var url = $"http://127.0.0.1:{porta}";
+        try
+        {
+            Assert.Null(DataSyncService.Configurar($"127.0.0.1:{porta}"));
+
+            // Queued under an address where nothing answers, then carried to the corrected one.
+            DataSyncService.Configurar($"http://127.0.0.1:{PortaLivre()}");
+            new IndiceProcessualStore().MergeAndSave([new IndiceProcessualItem { Tipo = "IPL", NumeroEpol = "2024.0000456" }]);
+            using var stub = new StubServidor(porta);
+            await DataSyncService.Configurar(url)!.SincronizarAsync();
+            File.Delete(AppPaths.IndiceProcessualPath);
+            File.Delete(AppPaths.SyncLastTimestampPath);
+            await new DataSyncService(url).SincronizarAsync();
+            Assert.Equal("2024.0000456", Assert.Single(new IndiceProcessualStore().Load().Items).NumeroEpol);
+        }
+        finally
+        {
+            DataSyncService.Configurar(null);
+        }
+    }
+
     private static int PortaLivre()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
