@@ -47,7 +47,8 @@ public partial class MainWindow
         CancellationToken token,
         string? documentoUrlPreferencial = null,
         string? documentoPjeIdPreferencial = null,
-        int prazoPreferencial = 0)
+        int prazoPreferencial = 0,
+        string? subsecaoPreferencial = null)
     {
         var caso = await SearchAndSyncEpolCaseAsync(
             numeroEpol,
@@ -201,7 +202,9 @@ public partial class MainWindow
             }
         }
 
-        var subsecaoEpol = ResolverSubsecaoEndToEnd(processo, numeroEpol);
+        var subsecaoEpol = ResolverSubsecaoEndToEnd(processo, numeroEpol, subsecaoPreferencial);
+        // Every kept ePol action starts with "ePol preservado"; any other means the manifestation is in ePol.
+        var epolConcluido = !acaoEpol.StartsWith("ePol preservado", StringComparison.Ordinal);
         var contextoIntegracao = new IntegracaoMovimentacaoContexto
         {
             NumeroCasoEpol = numeroEpol,
@@ -227,7 +230,7 @@ public partial class MainWindow
         if (pjeAutomation is null)
         {
             _logger.Error("Sessão de automação PJe (WebView2) não está pronta.");
-            return new ManifestacaoPrazoEndToEndResultado(false, false, "Sessão de automação PJe (WebView2) não está pronta.", processo, "");
+            return new ManifestacaoPrazoEndToEndResultado(false, false, "Sessão de automação PJe (WebView2) não está pronta.", processo, "", epolConcluido);
         }
 
         var integracao = await _automacaoEndToEndOrchestrator.ExecutarFluxoMoverParaDelegadoAsync(
@@ -255,7 +258,7 @@ public partial class MainWindow
                 ? "Sincronização End-to-End não concluída."
                 : integracao.MotivoErro;
             _logger.Warning($"[End-to-End] Falha ao mover {processo}: {motivo}");
-            return new ManifestacaoPrazoEndToEndResultado(false, false, motivo, processo, integracao.CaixaDestinoPje);
+            return new ManifestacaoPrazoEndToEndResultado(false, false, motivo, processo, integracao.CaixaDestinoPje, epolConcluido);
         }
 
         var msg = $"End-to-End concluido: {acaoEpol} e expediente movido para {integracao.CaixaDestinoPje}.";
@@ -275,7 +278,7 @@ public partial class MainWindow
         var numeroEpol = ManifestacaoPrazoEpolInput.EpolNumber;
         var history = new OperationHistoryRecord
         {
-            OperationType = "Resolver manifestacao prazo deferida End-to-End",
+            OperationType = EpolPrazoManager.TipoResolucaoEndToEnd,
             EpolNumber = numeroEpol,
             Observation = "Resolucao individual via botao"
         };
@@ -445,7 +448,7 @@ public partial class MainWindow
 
         var history2 = new OperationHistoryRecord
         {
-            OperationType = "Resolver manifestacao prazo deferida End-to-End",
+            OperationType = EpolPrazoManager.TipoResolucaoEndToEnd,
             EpolNumber = numeroEpol,
             ProcessNumber = item.ProcessoNumero,
             Observation = "Resolucao individual pela lista"

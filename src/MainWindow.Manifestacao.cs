@@ -24,12 +24,12 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// The row selected in the Mapeamento PJe grid goes through the row's own Resolver (cota and
-    /// arquivamento rows resume their flows); without a selected row, the typed ePol number.
+    /// The row selected in the Mapeamento PJe grid, when it is the typed case, goes through the row's
+    /// own Resolver (cota and arquivamento rows resume their flows); otherwise the typed ePol number.
     /// </summary>
     private void RunManifestacaoPrazoEndToEndIndividual_Click(object sender, RoutedEventArgs e)
     {
-        if (PjeMapeamentoDataGrid.SelectedItem is PjeMapeamentoItem item)
+        if (PjeMapeamentoDataGrid.SelectedItem is PjeMapeamentoItem item && EpolDocumentIdentity.Matches(item.NumeroEpolExibicao, ManifestacaoPrazoEpolInput.EpolNumber))
             ResolverManifestacaoMapeamentoRow_Click(new Button { Tag = item }, e);
         else
             RunManifestacaoPrazoResolver_Click(sender, e);
@@ -37,7 +37,7 @@ public partial class MainWindow
 
     /// <summary>
     /// Runs the End-to-End for every deadline of the active queue. Each case gets its own history
-    /// entry as "Disponibilizar manifestação", so a resolved deadline leaves the queue.
+    /// entry of the End-to-End type, so a resolved deadline leaves the queue.
     /// </summary>
     private async void RunManifestacaoPrazoEndToEnd_Click(object sender, RoutedEventArgs e)
     {
@@ -64,7 +64,7 @@ public partial class MainWindow
                 FilaPrazosStatusTextBlock.Text = $"Resolvendo {i + 1}/{fila.Count}: ePol {prazo.EpolNumber}";
                 var itemHistory = new OperationHistoryRecord
                 {
-                    OperationType = "Disponibilizar manifestação (End-to-End em lote)",
+                    OperationType = EpolPrazoManager.TipoResolucaoEndToEnd,
                     EpolNumber = prazo.EpolNumber,
                     ProcessNumber = prazo.ProcessNumber
                 };
@@ -186,10 +186,10 @@ public partial class MainWindow
             ?? itens.FirstOrDefault(item => chaveEpol.Length > 0 && NormalizarNumeroEpol(item.NumeroEpol) == chaveEpol);
     }
 
-    /// <summary>PJe jurisdiction of the case (mapping, else index), used to open its inbox.</summary>
-    private string ResolverSubsecaoEndToEnd(string processo, string numeroEpol)
+    /// <summary>PJe jurisdiction of the case (the given one, else mapping, else index), used to open its inbox.</summary>
+    private string ResolverSubsecaoEndToEnd(string processo, string numeroEpol, string? subsecao = null)
     {
-        var jurisdicao = BuscarItemMapeamento(processo, numeroEpol)?.Jurisdicao;
+        var jurisdicao = string.IsNullOrWhiteSpace(subsecao) ? BuscarItemMapeamento(processo, numeroEpol)?.Jurisdicao : subsecao;
         return !string.IsNullOrWhiteSpace(jurisdicao) ? jurisdicao.Trim() : BuscarItemIndice(processo, numeroEpol)?.Subsecao?.Trim() ?? "";
     }
 
@@ -266,23 +266,43 @@ public partial class MainWindow
         var history = new OperationHistoryRecord { OperationType = "Sincronizar manifestação ePol", EpolNumber = numeroEpol, ProcessNumber = processo };
         var browser = await EnsureBrowserWindowAsync();
         if (string.Equals(req.Acao, "resolver_cota", StringComparison.OrdinalIgnoreCase))
-            return await ResolverCotaMinisterialAsync(req, browser, numeroEpol, processo, prazoDias > 0 ? prazoDias : 90, history, token);
+            return RegistrarSyncManifestacaoEpol(req, history, await ResolverCotaMinisterialAsync(req, browser, numeroEpol, processo, prazoDias > 0 ? prazoDias : 90, history, token));
         if (req.Acao.Contains("arquivamento", StringComparison.OrdinalIgnoreCase) || req.DecisaoContextual == "ARQUIVAMENTO_DETERMINADO")
-            return await ResolverArquivamentoAsync(req, browser, numeroEpol, processo, history, token);
+            return RegistrarSyncManifestacaoEpol(req, history, await ResolverArquivamentoAsync(req, browser, numeroEpol, processo, history, token));
 
+        history.OperationType = EpolPrazoManager.TipoResolucaoEndToEnd;
         var e2e = await ExecutarManifestacaoPrazoEndToEndParaCasoAsync(
-            numeroEpol, processo, browser, history, token, req.UrlDocumento, req.DocumentoPjeId, prazoDias);
-        return new SyncManifestacaoEpolResult
+            numeroEpol, processo, browser, history, token, req.UrlDocumento, req.DocumentoPjeId, prazoDias, req.Subsecao);
+        return RegistrarSyncManifestacaoEpol(req, history, new SyncManifestacaoEpolResult
         {
             Ok = e2e.Sucesso,
             ExpedienteMovido = e2e.Sucesso,
-            // A failure that already names the target inbox happened in the PJe move, after the ePol step.
-            SucessoParcial = !e2e.Sucesso && !string.IsNullOrWhiteSpace(e2e.CaixaDestinoPje),
+            // The manifestation is in ePol and a later step (the PJe move) did not finish.
+            SucessoParcial = !e2e.Sucesso && e2e.EpolConcluido,
             Erro = e2e.Sucesso ? "" : e2e.Mensagem,
             PrazoDias = prazoDias,
             Etapa = e2e.Sucesso ? "pje_movido" : e2e.Pulado ? "pulado" : "erro",
             DocumentoPjeId = req.DocumentoPjeId
+        });
+    }
+
+    /// <summary>
+    /// Appends the page's request to the history with its result and the audit fields the page
+    /// sends only to be recorded.
+    /// </summary>
+    private SyncManifestacaoEpolResult RegistrarSyncManifestacaoEpol(SyncManifestacaoEpolRequest req, OperationHistoryRecord history, SyncManifestacaoEpolResult resultado)
+    {
+        history.Result = resultado.Ok ? "Sucesso" : resultado.SucessoParcial ? "Sucesso Parcial" : resultado.Etapa == "pulado" ? "Ignorado" : "Falha";
+        var auditoria = new[]
+        {
+            ("Motivo", req.MotivoClassificacao), ("Evento", req.EventoGatilho), ("Documento âncora", req.DocumentoAncoraTitulo),
+            ("Estado ePol", req.EstadoEpolContexto), ("Decisão", req.DecisaoContextual), ("Justificativa", req.JustificativaContextual),
+            ("Consistência PJe/ePol", req.ConsistenciaPjeEpol)
         };
+        history.Observation = string.Join("; ", auditoria.Where(campo => !string.IsNullOrWhiteSpace(campo.Item2)).Select(campo => $"{campo.Item1}: {campo.Item2}")
+            .Prepend(string.IsNullOrWhiteSpace(resultado.Erro) ? $"Etapa {resultado.Etapa}" : $"Etapa {resultado.Etapa}: {resultado.Erro}"));
+        _historyStore.Append(history);
+        return resultado;
     }
 
     /// <summary>
@@ -377,8 +397,8 @@ public partial class MainWindow
 
     /// <summary>
     /// Arquivamento, resumed from its checkpoint: decision saved as PDF, registered in the Andamento
-    /// Processual of the ePol case (unless the checkpoint dispenses the ePol update), PJe expediente
-    /// moved to the delegado.
+    /// Processual of the ePol case (unless the checkpoint dispenses the ePol update), process remitted
+    /// to the Judiciário by a Termo de Remessa in PJe.
     /// </summary>
     private async Task<SyncManifestacaoEpolResult> ResolverArquivamentoAsync(
         SyncManifestacaoEpolRequest req, BrowserWindow browser, string numeroEpol, string processo, OperationHistoryRecord history, CancellationToken token)
@@ -408,7 +428,6 @@ public partial class MainWindow
             return ResultadoArquivamento(ref arquivamento, caso.Observation);
 
         var epolAutomation = await EnsureEpolCaseAutomationAsync(browser, EpolCaseLinkTextBox.Text, token, requestOnDemandIfBlocked: false);
-        var delegado = await _epolExtrator.ExtrairDelegadoDoCasoAsync(epolAutomation);
         if (ArquivamentoEtapas.Ordem(arquivamento.etapaAtual) < ArquivamentoEtapas.Ordem(ArquivamentoEtapas.EpolAtualizado))
         {
             if (!arquivamento.dispensaAtualizacaoEpol)
@@ -420,13 +439,17 @@ public partial class MainWindow
             AvancarArquivamento(ref arquivamento, ArquivamentoEtapas.EpolAtualizado);
         }
 
-        var mover = await MoverExpedientePjeAsync(browser, epolAutomation, numeroEpol, processo, req.Subsecao, delegado, token);
-        if (mover is not null)
-            return ResultadoArquivamento(ref arquivamento, mover);
-        AvancarArquivamento(ref arquivamento, ArquivamentoEtapas.PjeRemetido);
-        var resultado = ResultadoArquivamento(ref arquivamento);
-        resultado.Delegado = delegado;
-        return resultado;
+        if (ArquivamentoEtapas.Ordem(arquivamento.etapaAtual) < ArquivamentoEtapas.Ordem(ArquivamentoEtapas.PjeRemetido))
+        {
+            if (!await AbrirProcessoPjeOuReconsultarAsync(ResolverPjeUrlManifestacaoPrazo(processo, numeroEpol), processo, token))
+                return ResultadoArquivamento(ref arquivamento, $"Não foi possível abrir o processo {processo} no PJe.");
+            var termo = await _automation.GerarTermoRemessaEscritoPjeAsync(processo, "Termo de Remessa ao Judiciário", "Termo de Remessa ao Judiciário",
+                "Nesta data, faço a remessa destes autos ao Poder Judiciário.", token);
+            if (!termo.Ok)
+                return ResultadoArquivamento(ref arquivamento, termo.Erro ?? termo.Mensagem);
+            AvancarArquivamento(ref arquivamento, ArquivamentoEtapas.PjeRemetido);
+        }
+        return ResultadoArquivamento(ref arquivamento);
     }
 
     private static void AvancarArquivamento(ref jb arquivamento, string etapa)
@@ -490,7 +513,7 @@ public partial class MainWindow
             {
                 NumeroCasoEpol = numeroEpol,
                 NumeroProcessoPje = processo,
-                Subsecao = string.IsNullOrWhiteSpace(subsecao) ? ResolverSubsecaoEndToEnd(processo, numeroEpol) : subsecao,
+                Subsecao = ResolverSubsecaoEndToEnd(processo, numeroEpol, subsecao),
                 DelegadoEpol = delegado
             },
             epolAutomation,
@@ -519,6 +542,8 @@ public partial class MainWindow
         {
             var history = new OperationHistoryRecord { OperationType = "Consultar status ePol", EpolNumber = numeroEpol, ProcessNumber = req.Processo };
             var caso = await SearchAndSyncEpolCaseAsync(numeroEpol, history, token, (caseInfo, caseUrl) => (info, url) = (caseInfo, caseUrl));
+            (history.Result, history.Observation) = (caso.Result, caso.Observation);
+            _historyStore.Append(history);
             if (!string.Equals(caso.Result, "Sucesso", StringComparison.OrdinalIgnoreCase))
                 info = null;
             resultado.Erro = caso.Observation;

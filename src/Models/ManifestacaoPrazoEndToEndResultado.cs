@@ -1,3 +1,3 @@
 namespace SolvaLio.Models;
 
-public sealed record ManifestacaoPrazoEndToEndResultado(bool Sucesso, bool Pulado, string Mensagem, string ProcessNumber, string CaixaDestinoPje);
+public sealed record ManifestacaoPrazoEndToEndResultado(bool Sucesso, bool Pulado, string Mensagem, string ProcessNumber, string CaixaDestinoPje, bool EpolConcluido = false);

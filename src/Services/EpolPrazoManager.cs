@@ -9,6 +9,9 @@ namespace SolvaLio.Services
     /// </summary>
     public sealed class EpolPrazoManager
     {
+        /// <summary>History type of every End-to-End of a case; a successful one closes its deadline.</summary>
+        public const string TipoResolucaoEndToEnd = "Resolver manifestacao prazo deferida End-to-End";
+
         private readonly HistoryStore _historyStore;
 
         public EpolPrazoManager(HistoryStore historyStore)
@@ -48,10 +51,10 @@ namespace SolvaLio.Services
                 if (envioRemessa != null)
                 {
                     // Verifica se alguma manifestação já quitou o prazo
-                    bool temProvidencia = grupo.Any(r => r.OperationType.Contains("Disponibilizar manifestação"));
+                    bool temProvidencia = grupo.Any(r => r.OperationType.Contains("Disponibilizar manifestação") || r.OperationType == TipoResolucaoEndToEnd);
 
-                    // Any manifestation in the group closes the deadline, even one recorded before
-                    // the send. The operation-type matches are case-sensitive substring checks.
+                    // Any manifestation or End-to-End in the group closes the deadline, even one
+                    // recorded before the send. The operation-type matches are case-sensitive.
                     if (!temProvidencia)
                     {
                         ativos.Add(new PrazoAtivoControlado

@@ -129,6 +129,8 @@ public sealed class StoreTests
         history.Append(new OperationHistoryRecord { OperationType = "Remessa ePol", EpolNumber = "2024.0000002", ProcessNumber = "P2", Result = "Sucesso" });
         history.Append(new OperationHistoryRecord { OperationType = "Disponibilizar manifestação", EpolNumber = "2024.0000002", Result = "Sucesso" });
         history.Append(new OperationHistoryRecord { OperationType = "Remessa ePol", EpolNumber = "2024.0000003", Result = "Falha" });
+        history.Append(new OperationHistoryRecord { OperationType = "Remessa ePol", EpolNumber = "2024.0000004", Result = "Sucesso" });
+        history.Append(new OperationHistoryRecord { OperationType = EpolPrazoManager.TipoResolucaoEndToEnd, EpolNumber = "2024.0000004", Result = "Sucesso" });
 
         var fila = new EpolPrazoManager(history).ObterFilaPrazosAtivos();
 
