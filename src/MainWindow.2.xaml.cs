@@ -607,9 +607,9 @@ public partial class MainWindow : Window
 
         // Before moving, the page actually open is compared against the expected ePol number. A
         // mismatch stops the flow with no movement made.
-        var caseInfo = await _automation.CapturarDadosCasoEpolAsync(token, epolNumber);
-        if (!EpolCaseInfoMatchesNumber(caseInfo, epolNumber))
-            return new CadastroMovimentacaoResultado(false, false, $"A página aberta não confirmou o caso ePol {epolNumber}. Caso capturado: {caseInfo.NumeroEpol}.", "CONFIRMAR_CASO_EPOL_MOVIMENTACAO");
+        var (caseInfo, erroCaso) = await ConfirmarCasoEpolAbertoAsync(epolAutomation, epolNumber, token);
+        if (erroCaso is not null)
+            return new CadastroMovimentacaoResultado(false, false, erroCaso, "CONFIRMAR_CASO_EPOL_MOVIMENTACAO");
 
         ApplyEpolCaseInfo(caseInfo, createIfMissing: false, switchToEpolAba: true);
         MovimentacaoProcessInput.ProcessNumber = processo ?? "";

@@ -103,7 +103,7 @@ public partial class MainWindow : Window
             await OpenPjeForGradeAsync("1º Grau");
             // Each failed step returns its own word ("Cadastro não aberto", …); only "Preenchimento concluído" is success.
             var cadastro = await _automation.CadastrarProcessoAsync(request, token);
-            return ResultadoAutomacaoConcluido(cadastro) ? cadastro : new AutomationPlaceholderResult("Falha", $"{cadastro.Result}: {cadastro.Observation}");
+            return PJeAutomationService.CadastroConcluido(cadastro) ? cadastro : new AutomationPlaceholderResult("Falha", $"{cadastro.Result}: {cadastro.Observation}");
         });
     }
 

@@ -237,6 +237,17 @@ public partial class MainWindow
 
     private static bool EpolCaseInfoMatchesNumber(EpolCaseInfo info, string numeroEpol) => EpolDocumentIdentity.Matches(info.NumeroEpol, numeroEpol);
 
+    /// <summary>
+    /// Reads the case open in the automation's page; Erro is set when it is not the case of the number,
+    /// so an operation cannot land on whichever case page happened to be open.
+    /// </summary>
+    private async Task<(EpolCaseInfo Info, string? Erro)> ConfirmarCasoEpolAbertoAsync(IBrowserAutomationService automation, string numeroEpol, CancellationToken token)
+    {
+        _automation.SetBrowserAutomation(automation);
+        var info = await _automation.CapturarDadosCasoEpolAsync(token, numeroEpol);
+        return (info, EpolCaseInfoMatchesNumber(info, numeroEpol) ? null : $"A página aberta não confirmou o caso ePol {numeroEpol}. Caso capturado: {info.NumeroEpol}.");
+    }
+
     /// <summary>Opens (or reloads) the case in the Caso ePol tab without it echoing back as a user click.</summary>
     private async Task ReabrirCasoEpolAsync(BrowserWindow browser, string link)
     {
@@ -325,13 +336,15 @@ public partial class MainWindow
         _logger.Info("Caso sem processo sincronizado. Abrindo seção Cadastro.");
     }
 
-    /// <summary>Reads the case open in the browser's Caso ePol tab into the tab and the index.</summary>
+    /// <summary>Reads the case open in the browser's Caso ePol tab into the tab and the index; a page without a case number is left out.</summary>
     private async Task<EpolCaseInfo> SincronizarCasoEpolAbertoAsync(BrowserWindow browser, string url, CancellationToken token)
     {
         var automation = browser.EpolCaseAutomationService ?? throw new InvalidOperationException("A aba Caso ePol não está pronta para automação.");
         _automation.SetWebViewAutomation(automation);
         await WaitForStableEpolCasePageAsync(automation, token, selectPecasTab: false);
         var info = await _automation.CapturarDadosCasoEpolAsync(token, onProgress: null, autoSelectTipoAndExecute: false);
+        if (string.IsNullOrWhiteSpace(info.NumeroEpol))
+            return info;
         var link = await TryGetBrowserLocationHrefAsync(automation, url) ?? url;
         CarregarCasoNaMovimentacao(info, link);
         await AtualizarIndiceComCasoEpolCapturadoAsync(browser, automation, EpolCaseLinkTextBox.Text, info);
@@ -349,6 +362,8 @@ public partial class MainWindow
             if (!IsEpolCaseOrDocumentUrl(browser.EpolCaseCurrentUrl))
                 return new AutomationPlaceholderResult("Falha", "Abra um caso na aba Caso ePol do navegador para sincronizar.");
             var info = await SincronizarCasoEpolAbertoAsync(browser, browser.EpolCaseCurrentUrl, token);
+            if (string.IsNullOrWhiteSpace(info.NumeroEpol))
+                return new AutomationPlaceholderResult("Falha", "Número do caso ePol não encontrado na página aberta.");
             history.EpolNumber = info.NumeroEpol;
             history.ProcessNumber = info.Processo;
             return new AutomationPlaceholderResult("Sucesso", $"Caso ePol {info.NumeroEpol}: {info.Estado}.");
@@ -447,6 +462,8 @@ public partial class MainWindow
     private async Task<AutomationPlaceholderResult> DisponibilizarCertidaoMovimentacaoAsync(string link, string numero, string tipo, CertidaoMovimentacaoTemplateConfig modelo, CancellationToken token)
     {
         var automation = await EnsureEpolCaseAutomationAsync(await EnsureBrowserWindowAsync(), link, token);
+        if ((await ConfirmarCasoEpolAbertoAsync(automation, numero, token)).Erro is { } erroCaso)
+            return new AutomationPlaceholderResult("Falha", erroCaso);
         var resultado = await _certidaoMovimentacaoService.DisponibilizarCertidaoMovimentacaoAsync(automation, new DisponibilizarCertidaoMovimentacaoRequest
         {
             CaseId = ExtractCaseIdFromLink(link),
@@ -499,8 +516,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Saída (with the entrada of a deadline request when allowed), then the ePol2 task when asked;
-    /// a task that needs manual action does not undo the movement.
+    /// Saída (with the entrada of a deadline request when allowed), then the ePol2 task by the cadastro's
+    /// rule (asked, or an Apreciação type or term); a task that needs manual action is a partial success.
     /// </summary>
     private async Task<AutomationPlaceholderResult> ExecutarSaidaMovimentacaoAsync(string numero, string link, string processo, CadastroMovimentacaoSnapshot snapshot, bool executarEntrada, OperationHistoryRecord history, CancellationToken token)
     {
@@ -509,11 +526,12 @@ public partial class MainWindow
             MarkVencidoRenovacaoConcluida(numero, link);
         if (!movimentacao.Ok)
             return new AutomationPlaceholderResult("Falha", $"{movimentacao.EtapaErro}: {movimentacao.Mensagem}");
-        if (!snapshot.SalvarTarefaPosRemessa)
+        if (!snapshot.SalvarTarefaPosRemessa && !EpolMovimentacaoRulesService.EhApreciacao(snapshot.MovementTypeLabel)
+            && !EpolMovimentacaoRulesService.EhApreciacao(snapshot.RemittanceTermLabel))
             return new AutomationPlaceholderResult("Sucesso", movimentacao.Mensagem);
 
         var tarefa = await ConcluirTarefaAposCadastroAsync(numero, snapshot, _logger.Info, token);
-        return new AutomationPlaceholderResult("Sucesso", $"{movimentacao.Mensagem} Tarefa ePol2: {tarefa.Mensagem}");
+        return new AutomationPlaceholderResult(tarefa.SucessoParcial ? "Sucesso Parcial" : "Sucesso", $"{movimentacao.Mensagem} Tarefa ePol2: {tarefa.Mensagem}");
     }
 
     private void EpolSalvarTarefaPosRemessaCheckBox_Click(object sender, RoutedEventArgs e)
@@ -535,7 +553,8 @@ public partial class MainWindow
         await ExecuteOperationAsync(RobotState.Moving, EpolEntryStopButton, history, async token =>
         {
             var browser = await EnsureBrowserWindowAsync();
-            _automation.SetBrowserAutomation(await EnsureEpolCaseAutomationAsync(browser, link, token));
+            if ((await ConfirmarCasoEpolAbertoAsync(await EnsureEpolCaseAutomationAsync(browser, link, token), numero, token)).Erro is { } erroCaso)
+                return new AutomationPlaceholderResult("Falha", erroCaso);
             var entrada = await _automation.ExecutarEntradaEpolAsync(request, token);
             if (!ResultadoAutomacaoConcluido(entrada))
                 return new AutomationPlaceholderResult("Falha", entrada.Observation);
@@ -553,13 +572,15 @@ public partial class MainWindow
             return;
         var history = new OperationHistoryRecord { OperationType = "Calcular folha final ePol", EpolNumber = numero };
         await ExecuteOperationAsync(RobotState.Consulting, MovimentacaoStopButton, history,
-            token => CalcularFolhaFinalAsync(link, LerFolha(EpolFolhaFinalAntesCertidaoTextBox), EpolIncluirCertidaoDownloadCheckBox.IsChecked == true, token));
+            token => CalcularFolhaFinalAsync(link, numero, LerFolha(EpolFolhaFinalAntesCertidaoTextBox), EpolIncluirCertidaoDownloadCheckBox.IsChecked == true, token));
     }
 
     /// <summary>Last folha above the one before the certidão (and an empty folha inicial); with the certidão included, it must be the last peça.</summary>
-    private async Task<AutomationPlaceholderResult> CalcularFolhaFinalAsync(string link, int folhaAntesCertidao, bool incluirCertidao, CancellationToken token)
+    private async Task<AutomationPlaceholderResult> CalcularFolhaFinalAsync(string link, string numero, int folhaAntesCertidao, bool incluirCertidao, CancellationToken token)
     {
         var automation = await EnsureEpolCaseAutomationAsync(await EnsureBrowserWindowAsync(), link, token);
+        if ((await ConfirmarCasoEpolAbertoAsync(automation, numero, token)).Erro is { } erroCaso)
+            return new AutomationPlaceholderResult("Falha", erroCaso);
         if (LerFolha(EpolFolhaInicialTextBox) < 1 && await _epolPecasDownloadService.CalcularFolhaInicialPrazoAsync(automation, token) is { Ok: true } inicial)
             EpolFolhaInicialTextBox.Text = inicial.FolhaInicial.ToString();
         var maior = await _epolPecasDownloadService.CalcularMaiorFolhaAsync(automation, folhaAntesCertidao > 0 ? folhaAntesCertidao : null, false, token);
@@ -599,6 +620,8 @@ public partial class MainWindow
     {
         var browser = await EnsureBrowserWindowAsync();
         var automation = await EnsureEpolCaseAutomationAsync(browser, link, token);
+        if ((await ConfirmarCasoEpolAbertoAsync(automation, numero, token)).Erro is { } erroCaso)
+            return (new AutomationPlaceholderResult("Falha", erroCaso), []);
         var espera = TimeSpan.FromSeconds(Math.Clamp(_settings.PjeProtocolDownloadTimeoutSeconds, 5, 300));
         var nome = $"{SanitizeFileNamePart(numero)} - fls {inicial} a {final}";
         if (!arquivoUnico)
@@ -674,21 +697,29 @@ public partial class MainWindow
         var dias = int.TryParse(ComboValue(EpolEntryDeadlineDaysComboBox), out var valor) && valor > 0 ? valor : 30;
         var history = new OperationHistoryRecord { OperationType = "Renovar prazo ePol", EpolNumber = numero, ProcessNumber = MovimentacaoProcessInput.ProcessNumber, Observation = $"{dias} dias" };
         await ExecuteOperationAsync(RobotState.Moving, MovimentacaoStopButton, history, async token =>
-            await RenovarPrazoCasoEpolAsync(await EnsureBrowserWindowAsync(), link, ExtractCaseIdFromLink(link), numero, dias, token) is { } erro
+        {
+            var (erro, dataLida) = await RenovarPrazoCasoEpolAsync(await EnsureBrowserWindowAsync(), link, ExtractCaseIdFromLink(link), numero, dias, token);
+            return erro is not null
                 ? new AutomationPlaceholderResult("Falha", erro)
-                : new AutomationPlaceholderResult("Sucesso", $"Prazo do ePol {numero} renovado por {dias} dias."));
+                : new AutomationPlaceholderResult("Sucesso", $"Prazo do ePol {numero} renovado por {dias} dias (a partir de: {dataLida}).");
+        });
     }
 
-    /// <summary>Renews the case's deadline and marks it renewed; null when ePol confirmed the new date, else the reason.</summary>
-    private async Task<string?> RenovarPrazoCasoEpolAsync(BrowserWindow browser, string link, string? caseId, string numero, int dias, CancellationToken token)
+    /// <summary>
+    /// Renews the case's deadline and marks it renewed; Erro is null when ePol confirmed the renewal,
+    /// else the reason, and DataLida is the "a partir de" date read back from the form.
+    /// </summary>
+    private async Task<(string? Erro, string? DataLida)> RenovarPrazoCasoEpolAsync(BrowserWindow browser, string link, string? caseId, string numero, int dias, CancellationToken token)
     {
         var epol = await EnsureEpolCaseAutomationAsync(browser, link, token);
         await WaitForStableEpolCasePageAsync(epol, token, selectPecasTab: false);
+        if ((await ConfirmarCasoEpolAbertoAsync(epol, numero, token)).Erro is { } erroCaso)
+            return (erroCaso, null);
         var resultado = await _certidaoMovimentacaoService.RenovarPrazoAsync(epol, new RenovarPrazoRequest { CaseId = caseId, NumeroEpol = numero, QuantidadeDias = dias }, token);
-        if (!(resultado.Ok && resultado.Confirmado && resultado.DataOk))
-            return resultado.Erro ?? resultado.Etapa ?? "renovação não confirmada";
+        if (!(resultado.Ok && resultado.Confirmado))
+            return (resultado.Erro ?? resultado.Etapa ?? "renovação não confirmada", null);
         MarkVencidoRenovacaoConcluida(numero, link);
-        return null;
+        return (null, resultado.ValorDataAtual);
     }
 
     /// <summary>The PDF of the tab for the PJe: the tab's picker, else the PJe panel's file.</summary>
@@ -742,7 +773,16 @@ public partial class MainWindow
 
         var request = new MovimentacaoRequest(pdf, numero, processo, "1º Grau", ComboValue(MovimentacaoRemittanceTermComboBox), sufixoDescricao);
         var history = new OperationHistoryRecord { OperationType = operacao, EpolNumber = numero, ProcessNumber = processo, DocumentPath = pdf, Grade = "1º Grau" };
-        await ExecuteOperationAsync(RobotState.Moving, stopButton, history, token => JuntarDocumentoNoPjeAsync(request, ComboValue(EpolPjePjeDocComboBox), token));
+        await ExecuteOperationAsync(RobotState.Moving, stopButton, history, async token =>
+        {
+            var juntada = await JuntarDocumentoNoPjeAsync(request, ComboValue(EpolPjePjeDocComboBox), token);
+            if (juntada.Result != "Sucesso" || request.RemittanceTerm == "")
+                return juntada;
+            // The chosen term goes through the Cadastro's termo step (GerarTermoRemessaPjeAsync).
+            var termoConfig = ResolveCadastroTermoRemessaPjeConfig(CapturarMovimentacaoSnapshot() with { RemittanceTermLabel = request.RemittanceTerm });
+            var termo = await GerarTermoRemessaPjeAsync(processo, termoConfig, [], _logger.Info, token);
+            return ResultadoEtapa(termo.Etapa, termo.Erro, $"{juntada.Observation} {termo.Termo?.Mensagem}");
+        });
     }
 
     private async Task<AutomationPlaceholderResult> JuntarDocumentoNoPjeAsync(MovimentacaoRequest request, string tipoDocumento, CancellationToken token)
@@ -750,7 +790,7 @@ public partial class MainWindow
         if (!await AbrirProcessoPjeOuReconsultarAsync(ResolverPjeUrlManifestacaoPrazo(request.ProcessNumber, request.EpolNumber), request.ProcessNumber, token))
             return new AutomationPlaceholderResult("Falha", $"Não foi possível abrir o processo {request.ProcessNumber} no PJe.");
         var juntada = await _automation.JuntarDocumentoProcessoAsync(request, tipoDocumento, token);
-        return new AutomationPlaceholderResult(ResultadoAutomacaoConcluido(juntada) ? "Sucesso" : "Falha", juntada.Observation);
+        return new AutomationPlaceholderResult(PJeAutomationService.JuntadaConcluida(juntada) ? "Sucesso" : "Falha", juntada.Observation);
     }
 
     private async void ConsultarProcessoMovimentacao_Click(object sender, RoutedEventArgs e)
@@ -794,7 +834,7 @@ public partial class MainWindow
     private void ClearEpolMovimentacao_Click(object sender, RoutedEventArgs e)
     {
         ResetEpolMovimentacaoFields(preserveLink: false);
-        DefinirSalvarTarefaPosRemessa(false);
+        DefinirSalvarTarefaPosRemessa(_settings.ClicarSalvarTarefaPosRemessa);
         MovimentacaoPdfPicker.Clear();
         PjeMovimentacaoFileTextBox.Clear();
     }
@@ -842,7 +882,7 @@ public partial class MainWindow
         var passo = await DisponibilizarCertidaoMovimentacaoAsync(link, numero, request.EpolMovementLabel ?? "", modelo, token);
         if (passo.Result != "Sucesso")
             return Falhou("DISPONIBILIZAR_CERTIDAO", passo);
-        passo = await CalcularFolhaFinalAsync(link, request.FolhaFinalAntesCertidao, request.IncluirCertidaoDownload, token);
+        passo = await CalcularFolhaFinalAsync(link, numero, request.FolhaFinalAntesCertidao, request.IncluirCertidaoDownload, token);
         if (passo.Result != "Sucesso")
             return Falhou("CALCULAR_FOLHA_FINAL", passo);
 

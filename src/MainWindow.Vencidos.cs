@@ -120,7 +120,7 @@ public partial class MainWindow : Window
             {
                 token.ThrowIfCancellationRequested();
                 var link = CanonicalizarEpolCaseInfoUrl(item.LinkCompleto) ?? item.LinkCompleto ?? BuildEpolDocumentoCaseUrl(item.CaseId ?? "");
-                if (await RenovarPrazoCasoEpolAsync(browser, link, item.CaseId ?? ExtractCaseIdFromLink(link), item.NumeroEpol ?? "", dias, token) is { } erro)
+                if ((await RenovarPrazoCasoEpolAsync(browser, link, item.CaseId ?? ExtractCaseIdFromLink(link), item.NumeroEpol ?? "", dias, token)).Erro is { } erro)
                     falhas.Add($"{item.NumeroEpol}: {erro}");
             }
 

@@ -41,7 +41,7 @@ public sealed class CertidaoMovimentacaoService
     /// <summary>
     /// Gera a certidão de movimentação pelo modelo do termo de remessa (ResolverTemplate quando a requisição
     /// não traz os textos do modelo) e a disponibiliza. Quando a última peça já é uma certidão de
-    /// movimentação, nada é gerado: a certidão existente é disponibilizada, se ainda não estiver.
+    /// movimentação desse modelo, nada é gerado: a certidão existente é disponibilizada, se ainda não estiver.
     /// </summary>
     public async Task<DisponibilizarCertidaoMovimentacaoResultado> DisponibilizarCertidaoMovimentacaoAsync(
         IBrowserAutomationService epol,
@@ -65,7 +65,7 @@ public sealed class CertidaoMovimentacaoService
             var ultima = await _pecas.ValidarUltimaPecaCertidaoMovimentacaoAsync(epol, ct);
             var config = JsonSerializer.Serialize(new
             {
-                criar = !(ultima.Ok && ultima.UltimaPecaEhCertidaoMovimentacao),
+                criar = !(ultima.Ok && ultima.UltimaPecaEhCertidaoMovimentacao && ultima.UltimaPecaResumo?.Contains(textoDesejado, StringComparison.OrdinalIgnoreCase) == true),
                 textoBuscaTemplate = textoBusca,
                 textoTemplateDesejado = textoDesejado,
                 executarDisponibilizacao = request.ExecutarDisponibilizacao,
@@ -107,7 +107,7 @@ public sealed class CertidaoMovimentacaoService
         resultado.QuantidadeDias = request.QuantidadeDias;
         resultado.DataAPartir ??= request.DataAPartir;
 
-        if (resultado.Ok && resultado.Confirmado && resultado.DataOk)
+        if (resultado.Ok && resultado.Confirmado)
             _logger.Success($"Prazo do ePol {request.NumeroEpol} renovado por {request.QuantidadeDias} dias a partir de {resultado.ValorDataAtual}.");
         else
             _logger.Warning($"Renovação de prazo do ePol {request.NumeroEpol} não confirmada ({resultado.Etapa}): {resultado.Erro ?? "data 'a partir de' " + resultado.ValorDataAtual}");

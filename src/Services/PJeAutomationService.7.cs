@@ -121,6 +121,9 @@ public sealed partial class PJeAutomationService
             abrir.Logs.Concat(termo.Logs).ToList());
     }
 
+    /// <summary>Only "Concluído" is a finished juntada; a failed step returns its own words ("Upload não concluído").</summary>
+    public static bool JuntadaConcluida(AutomationPlaceholderResult resultado) => resultado.Result == "Concluído";
+
     /// <summary>
     /// Juntada of a PDF into the process open in the PJe tab: the first part is the main document,
     /// the other parts go as attachments, and signing joins them to the records.

@@ -152,6 +152,12 @@ public sealed partial class PJeAutomationService
         return new AutomationPlaceholderResult("Consulta enviada", message);
     }
 
+    /// <summary>
+    /// Only the last step's "Preenchimento concluído" is a finished cadastro: each failed step returns
+    /// its own words, some holding "concluído" ("Upload não concluído").
+    /// </summary>
+    public static bool CadastroConcluido(AutomationPlaceholderResult resultado) => resultado.Result == "Preenchimento concluído";
+
     public async Task<AutomationPlaceholderResult> CadastrarProcessoAsync(
         CadastroRequest request,
         CancellationToken cancellationToken)

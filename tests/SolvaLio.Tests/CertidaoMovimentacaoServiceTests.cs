@@ -51,16 +51,20 @@ public sealed class CertidaoMovimentacaoServiceTests
     }
 
     [Fact]
-    public async Task CertidaoMovimentacao_SoDisponibilizaQuandoAUltimaPecaJaECertidao_ERecusaTermoSemModelo()
+    public async Task CertidaoMovimentacao_SoDisponibilizaQuandoAUltimaPecaJaECertidaoDoTermo_ERecusaTermoSemModelo()
     {
         var browser = new FakeBrowser(script => script.Contains("calcularMaiorFolhaEpol")
-            ? """{"ok":true,"maiorFolha":13,"ultimaPecaNome":"Certidão Movimentação","ultimaPecaEhCertidaoMovimentacao":true}"""
+            ? """{"ok":true,"maiorFolha":13,"ultimaPecaNome":"13 Certidão Movimentação - Remessa Judiciário - Relatado (PRESO) Disponibilizada","ultimaPecaEhCertidaoMovimentacao":true}"""
             : """{"ok":true,"encontrada":true,"jaDisponibilizada":true}""");
 
         var existente = await Service.DisponibilizarCertidaoMovimentacaoAsync(browser,
             new DisponibilizarCertidaoMovimentacaoRequest { TermoRemessa = EpolMovimentacaoRulesService.TermoRelatadoPreso }, CancellationToken.None);
         Assert.True(existente.Ok && existente.JaDisponibilizada);
         Assert.Contains("\"criar\":false", browser.Scripts[^1]);
+
+        await Service.DisponibilizarCertidaoMovimentacaoAsync(browser,
+            new DisponibilizarCertidaoMovimentacaoRequest { TermoRemessa = EpolMovimentacaoRulesService.TermoSolicitacaoPrazoPreso }, CancellationToken.None);
+        Assert.Contains("\"criar\":true", browser.Scripts[^1]);
 
         browser.Scripts.Clear();
         var semModelo = await Service.DisponibilizarCertidaoMovimentacaoAsync(browser,

@@ -116,7 +116,7 @@ public sealed class PJeAutomationServicePosProtocoloTests
 
         var resultado = await service.JuntarDocumentoProcessoAsync(request, "Inquérito Policial", CancellationToken.None);
 
-        Assert.Equal("Concluído", resultado.Result);
+        Assert.True(PJeAutomationService.JuntadaConcluida(resultado));
         Assert.Contains(browser.Scripts, s => s.StartsWith("DOM.setFileInputFiles") && s.Contains("parte 2.pdf"));
         Assert.Contains("2024.0012345 - parte 1 - fls. 1 a 10", browser.Scripts[0]);
         foreach (var script in browser.Scripts.Where(s => !s.StartsWith("Runtime.") && !s.StartsWith("DOM.")))
@@ -126,6 +126,13 @@ public sealed class PJeAutomationServicePosProtocoloTests
         var falha = await semJuntada.JuntarDocumentoProcessoAsync(request, "Inquérito Policial", CancellationToken.None);
         Assert.Equal("Juntada não aberta", falha.Result);
         Assert.Single(browserFalha.Scripts);
+
+        var (semUpload, _) = Criar(script => script.Contains("Upload concluído")
+            ? """{"status":"timeout","message":"Upload não concluído."}"""
+            : script.StartsWith("Runtime.evaluate") ? """{"result":{"objectId":"obj-1"}}""" : """{"status":"success","message":"ok","logs":[]}""");
+        var uploadFalhou = await semUpload.JuntarDocumentoProcessoAsync(request, "Inquérito Policial", CancellationToken.None);
+        Assert.Equal("Upload não concluído", uploadFalhou.Result);
+        Assert.False(PJeAutomationService.JuntadaConcluida(uploadFalhou));
     }
 
     [Fact]

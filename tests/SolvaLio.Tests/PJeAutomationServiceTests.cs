@@ -98,6 +98,23 @@ public sealed class PJeAutomationServiceTests
         }
     }
 
+    [Fact]
+    public async Task Cadastro_with_a_failed_upload_is_not_a_finished_cadastro()
+    {
+        var pdf = Path.Combine(TestEnvironment.NewFolder(), "2026.1234567 inicial.pdf");
+        File.WriteAllText(pdf, "%PDF-1.4");
+        var (service, _) = Create(script =>
+            script.StartsWith("Runtime.evaluate") ? """{"result":{"type":"object","subtype":"node","objectId":"no-1"}}"""
+            : script.StartsWith("DOM.") ? "{}"
+            : script.Contains("Upload concluído") ? """{"status":"timeout","message":"Upload não concluído: 2026.1234567 inicial.pdf."}"""
+            : """{"status":"success","message":"ok"}""");
+
+        var outcome = await service.CadastrarProcessoAsync(Request(pdf, false, ""), CancellationToken.None);
+
+        Assert.Equal("Upload não concluído", outcome.Result);
+        Assert.False(PJeAutomationService.CadastroConcluido(outcome));
+    }
+
     [Theory]
     [InlineData(true, true)]
     [InlineData(false, false)]
