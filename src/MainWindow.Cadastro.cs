@@ -367,7 +367,7 @@ public partial class MainWindow : Window
         if (!string.IsNullOrWhiteSpace(item.NumeroEpol))
             CadastroEpolInput.EpolNumber = MovimentacaoEpolInput.EpolNumber = item.NumeroEpol;
         SelectComboItem(CadastroEpolTypeComboBox, item.Tipo);
-        EpolCaseLinkTextBox.Text = CanonicalizarEpolCaseInfoUrl(item.LinkCompleto) ?? item.LinkCompleto ?? EpolCaseLinkTextBox.Text;
+        EpolCaseLinkTextBox.Text = string.IsNullOrWhiteSpace(item.LinkCompleto) ? EpolCaseLinkTextBox.Text : item.LinkCompleto;
         EpolCaseStateTextBox.Text = item.EstadoCaso ?? EpolCaseStateTextBox.Text;
     }
 

@@ -10,7 +10,7 @@ namespace SolvaLio;
 public partial class MainWindow
 {
     /// <summary>The case-id pattern the ePol page scripts use for case links.</summary>
-    private static readonly Regex EpolCaseIdRegex = new(@"/(documento|caso|flagranteIpl|flagrante|inquerito)/(\d+)", RegexOptions.IgnoreCase);
+    private static readonly Regex EpolCaseIdRegex = new(@"/(documento|caso|flagranteIpl|flagrante|inquerito|procedimento)/(\d+)", RegexOptions.IgnoreCase);
 
     /// <summary>
     /// Creates the browser window once and subscribes its three events; a closed window is
@@ -189,7 +189,7 @@ public partial class MainWindow
         var vencido = _vencidosStore.Load().Items.FirstOrDefault(v => NormalizarNumeroEpol(v.NumeroEpol) == numero
             && (!string.IsNullOrWhiteSpace(v.LinkCompleto) || !string.IsNullOrWhiteSpace(v.CaseId)));
         if (vencido is null) return null;
-        return CanonicalizarEpolCaseInfoUrl(vencido.LinkCompleto) ?? BuildEpolDocumentoCaseUrl(vencido.CaseId!);
+        return string.IsNullOrWhiteSpace(vencido.LinkCompleto) ? BuildEpolDocumentoCaseUrl(vencido.CaseId!) : vencido.LinkCompleto;
     }
 
     /// <summary>Waits until the case page's Angular requests settle, then opens the Peças or Movimentação tab.</summary>

@@ -119,9 +119,15 @@ public partial class MainWindow : Window
             foreach (var item in itens)
             {
                 token.ThrowIfCancellationRequested();
-                var link = CanonicalizarEpolCaseInfoUrl(item.LinkCompleto) ?? item.LinkCompleto ?? BuildEpolDocumentoCaseUrl(item.CaseId ?? "");
-                if (await RenovarPrazoCasoEpolAsync(browser, link, item.CaseId ?? ExtractCaseIdFromLink(link), item.NumeroEpol ?? "", dias, token) is { } erro)
+                var link = LinkDoVencido(item);
+                var erro = link is null ? "caso sem link no ePol" : await RenovarPrazoCasoEpolAsync(browser, link, item.CaseId ?? ExtractCaseIdFromLink(link), item.NumeroEpol ?? "", dias, token);
+                if (erro is not null)
                     falhas.Add($"{item.NumeroEpol}: {erro}");
+                var data = _vencidosStore.Load();
+                foreach (var salvo in data.Items.Where(v => EpolVencidosStore.MatchesKey(v, EpolVencidosStore.BuildKey(item))))
+                    salvo.Resultado = erro is null ? $"Renovado ({dias} dias)" : "Falha: " + erro;
+                _vencidosStore.Save(data);
+                CarregarVencidosNaTela(data);
             }
 
             var renovados = itens.Count - falhas.Count;
@@ -129,6 +135,10 @@ public partial class MainWindow : Window
             return new AutomationPlaceholderResult(falhas.Count == 0 ? "Sucesso" : renovados > 0 ? "Sucesso Parcial" : "Falha", mensagem);
         });
     }
+
+    /// <summary>The item's link, else the indexed URL of its number, else a stored case id's; null when none is known.</summary>
+    private string? LinkDoVencido(EpolVencidoItem item) =>
+        string.IsNullOrWhiteSpace(item.LinkCompleto) ? LocalizarUrlCasoEpol(NormalizarNumeroEpol(item.NumeroEpol)) : item.LinkCompleto;
 
     /// <summary>
     /// Opens an overdue item's case, fills the Movimentação tab from it (with the task's movement
@@ -138,7 +148,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            var url = CanonicalizarEpolCaseInfoUrl(item.LinkCompleto) ?? item.LinkCompleto ?? BuildEpolDocumentoCaseUrl(item.CaseId ?? "");
+            var url = LinkDoVencido(item) ?? throw new InvalidOperationException("o item não tem link do caso no ePol.");
             var browser = await EnsureBrowserWindowAsync();
             var automation = await EnsureEpolCaseAutomationAsync(browser, url, CancellationToken.None);
             _automation.SetWebViewAutomation(automation);

@@ -231,10 +231,19 @@ namespace SolvaLio
 
             internal async System.Threading.Tasks.Task<SolvaLio.Models.AutomationPlaceholderResult> bqr(System.Threading.CancellationToken token)
             {
-                SolvaLio.BrowserWindow browser = await bqq.EnsureBrowserWindowAsync();
-                SolvaLio.Services.IBrowserAutomationService executor = await bqq.EnsureEpolTarefasAutomationAsync(browser, token);
-                SolvaLio.Models.EpolVencidosResultado resultado = await bqq._vencidosService.ObterTarefasPendentesAsync(executor, bqq._settings.TaskRules, token);
-                return bqq.AplicarDeteccaoVencidos(resultado, existingVencidos, "tarefa(s) pendente(s)");
+                try
+                {
+                    SolvaLio.BrowserWindow browser = await bqq.EnsureBrowserWindowAsync();
+                    SolvaLio.Services.IBrowserAutomationService executor = await bqq.EnsureEpolTarefasAutomationAsync(browser, token);
+                    SolvaLio.Models.EpolVencidosResultado resultado = await bqq._vencidosService.ObterTarefasPendentesAsync(executor, bqq._settings.TaskRules, token);
+                    return bqq.AplicarDeteccaoVencidos(resultado, existingVencidos, "tarefa(s) pendente(s)");
+                }
+                catch
+                {
+                    // The run cleared the grid; a detection that never ran shows the stored items again.
+                    bqq.CarregarVencidosNaTela();
+                    throw;
+                }
             }
         }
 
@@ -249,10 +258,19 @@ namespace SolvaLio
 
             internal async System.Threading.Tasks.Task<SolvaLio.Models.AutomationPlaceholderResult> bqv(System.Threading.CancellationToken token)
             {
-                // The ePol home tab that the task run uses also lists "Meus Casos".
-                SolvaLio.Services.IBrowserAutomationService executor = await bqu.EnsureEpolTarefasAutomationAsync(await bqu.EnsureBrowserWindowAsync(), token);
-                SolvaLio.Models.EpolVencidosResultado resultado = await bqu._vencidosService.ObterProcedimentosVencidosAsync(executor, token);
-                return bqu.AplicarDeteccaoVencidos(resultado, existingTasks, "procedimento(s) vencido(s)");
+                try
+                {
+                    // The ePol home tab that the task run uses also lists "Meus Casos".
+                    SolvaLio.Services.IBrowserAutomationService executor = await bqu.EnsureEpolTarefasAutomationAsync(await bqu.EnsureBrowserWindowAsync(), token);
+                    SolvaLio.Models.EpolVencidosResultado resultado = await bqu._vencidosService.ObterProcedimentosVencidosAsync(executor, token);
+                    return bqu.AplicarDeteccaoVencidos(resultado, existingTasks, "procedimento(s) vencido(s)");
+                }
+                catch
+                {
+                    // As in the task run: the stored items come back to the cleared grid.
+                    bqu.CarregarVencidosNaTela();
+                    throw;
+                }
             }
         }
 

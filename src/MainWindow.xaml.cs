@@ -177,14 +177,14 @@ namespace SolvaLio
                 }
             }
 
-            // A matching overdue item is found by normalized ePol number or by exact link, and its
+            // A matching overdue item is found by normalized ePol number or by its case link, and its
             // link is used only when the index gave none.
             EpolVencidoItem? matchedVencidoItem = null;
             if (VencidosDataGrid.ItemsSource is IEnumerable<EpolVencidoItem> vencidos)
             {
                 matchedVencidoItem = vencidos.FirstOrDefault(v =>
                     (!string.IsNullOrWhiteSpace(numberNorm) && string.Equals(NormalizarNumeroEpol(v.NumeroEpol), numberNorm, StringComparison.OrdinalIgnoreCase)) ||
-                    (!string.IsNullOrWhiteSpace(targetUrl) && string.Equals(v.LinkCompleto, targetUrl, StringComparison.OrdinalIgnoreCase)));
+                    (!string.IsNullOrWhiteSpace(targetUrl) && string.Equals(CanonicalizarEpolCaseInfoUrl(v.LinkCompleto) ?? v.LinkCompleto, CanonicalizarEpolCaseInfoUrl(targetUrl) ?? targetUrl, StringComparison.OrdinalIgnoreCase)));
             }
 
             if (string.IsNullOrWhiteSpace(targetUrl) && matchedVencidoItem != null)

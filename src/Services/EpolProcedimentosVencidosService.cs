@@ -352,7 +352,7 @@ namespace SolvaLio.Services
     }
     obj.caseId = caseId;
     obj.epolCaseId = caseId;
-    obj.linkCompleto = caseId ? `https://epol.example/epol/app/caso/${caseId}/info` : """";
+    obj.linkCompleto = caseId ? `https://epol.pf.gov.br/epol/app/caso/${caseId}/info` : """";
     obj.epolUrl = obj.linkCompleto;
     obj.origem = ""ePol"";
 
@@ -1465,7 +1465,7 @@ namespace SolvaLio.Services
         numeroEpol: d.casoEpol.match(/\b20\d{2}\.\d{6,}\b/)?.[0] || d.casoEpol,
         estadoCaso: ""Tarefa Pendente"",
         vencimento: d.prazo || """",
-        linkCompleto: caseId ? `https://epol.example/epol/app/${tipoRota}/${caseId}/info` : """",
+        linkCompleto: caseId ? `https://epol.pf.gov.br/epol/app/${tipoRota}/${caseId}/info` : """",
         caseId: caseId,
         tarefa: d.tarefa,
         descricaoTarefa: d.descricaoTarefa,
