@@ -331,14 +331,25 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Runs the query in the PJe tab; the process it opens is adopted by the Processo PJe tab, which
-    /// the automation then targets. A process already open in the PJe tab stays the target.
+    /// Runs the query in the PJe tab (in the Processo PJe tab while a mapping holds the PJe tab); the
+    /// process it opens is adopted by the Processo PJe tab, which the automation then targets. A
+    /// process already open in the PJe tab stays the target.
     /// </summary>
     private async Task<AutomationPlaceholderResult> ConsultarProcessoNaAbaProcessoPjeAsync(ConsultaRequest request, CancellationToken token)
     {
         var browser = UseChromeCdp() ? null : await EnsureBrowserWindowAsync();
         browser?.PrepararEsperaPosProtocolo();
-        var consulta = await _automation.ConsultarProcessoAsync(request, token);
+        AutomationPlaceholderResult consulta;
+        try
+        {
+            consulta = await _automation.ConsultarProcessoAsync(request, token);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            consulta = new AutomationPlaceholderResult("Falha", $"Consulta do processo {request.ProcessNumber} no PJe falhou: {ex.Message}");
+            _logger.Warning(consulta.Observation);
+        }
+
         if (browser is null) return consulta;
         if (ConsultaPjeOk(consulta)
             && await browser.AguardarTransicaoPosProtocoloAsync(TimeSpan.FromSeconds(30), token)

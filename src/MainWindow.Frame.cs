@@ -266,6 +266,9 @@ public partial class MainWindow : Window
     {
         if (_cts is null) return;
         _cts.Cancel();
+        // The token only stops the waiting: the page scripts of the PJe tabs stop on this flag.
+        foreach (var aba in new[] { _browserWindow?.PjeAutomationService, _browserWindow?.ProcessoPjeAutomationService })
+            _ = aba?.ExecuteScriptAsync("window.__solvalioAbortAutomation = true;");
         _logger.Warning("Interrupção solicitada pelo usuário.");
     }
 }

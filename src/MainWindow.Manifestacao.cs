@@ -251,6 +251,8 @@ public partial class MainWindow
     /// </summary>
     private async Task<SyncManifestacaoEpolResult> HandleSyncManifestacaoEpolRequestedAsync(SyncManifestacaoEpolRequest req)
     {
+        if (_cts is null)
+            return new SyncManifestacaoEpolResult { Erro = "Nenhuma operação em execução: pedido da página recusado.", DocumentoPjeId = req.DocumentoPjeId };
         var token = _cts?.Token ?? CancellationToken.None;
         var prazoDias = int.TryParse(Regex.Match(req.Dias, @"\d+").Value, out var dias) ? dias : 0;
         var processo = NormalizeProcessoNumber(req.Processo);
@@ -508,6 +510,8 @@ public partial class MainWindow
     /// </summary>
     private async Task<ConsultarStatusEpolResult> HandleConsultarStatusEpolRequestedAsync(ConsultarStatusEpolRequest req)
     {
+        if (_cts is null)
+            return new ConsultarStatusEpolResult { Erro = "Nenhuma operação em execução: pedido da página recusado.", Processo = req.Processo };
         var token = _cts?.Token ?? CancellationToken.None;
         var numeroEpol = !string.IsNullOrWhiteSpace(req.NumeroEpol)
             ? req.NumeroEpol.Trim()

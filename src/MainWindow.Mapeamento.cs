@@ -78,9 +78,13 @@ public partial class MainWindow : Window
                 return new AutomationPlaceholderResult("Falha", resultado.Erro ?? "Mapeamento PJe não concluído.");
 
             var substituirEscopo = resultado.ExecucaoCompleta && tipo != PjeMapeamentoTipo.Pendentes;
-            var data = tipo != PjeMapeamentoTipo.Pendentes && resultado.Pastas.Count > 0
-                ? _pjeMapeamentoStore.MergeFolderSnapshotsAndSave(resultado.Itens, resultado.Pastas)
+            var snapshot = tipo != PjeMapeamentoTipo.Pendentes && resultado.Pastas.Count > 0;
+            var data = snapshot
+                ? _pjeMapeamentoStore.MergeFolderSnapshotsAndSave(resultado.Itens.Where(i => !i.RemessaExecutada), resultado.Pastas)
                 : _pjeMapeamentoStore.MergeAndSave(resultado.Itens, subsecao, substituirEscopo);
+            // Forwarded items leave the mapping, and their removal is pushed, by MergeAndSave's rule.
+            if (snapshot)
+                data = _pjeMapeamentoStore.MergeAndSave(resultado.Itens.Where(i => i.RemessaExecutada));
             MergeIndiceFromPjeMapeamento(resultado.TodosItensAnalisados, substituirEscopo, subsecao);
             ApplyPjeMapeamentoData(data);
             _pjeMapeamentoStore.SalvarUltimoDiagnostico(resultado.TodosItensAnalisados, escopo);

@@ -277,7 +277,16 @@ public partial class MainWindow
 
         if (string.IsNullOrWhiteSpace(processo))
             return false;
-        await OpenPjeForGradeAsync("1º Grau", keepAtCurrentPage: true);
+        try
+        {
+            await OpenPjeForGradeAsync("1º Grau", keepAtCurrentPage: true, preferProcessoWindow: true);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.Warning($"PJe não abriu para consultar o processo {processo}: {ex.Message}");
+            return false;
+        }
+
         var consulta = await ConsultarProcessoNaAbaProcessoPjeAsync(new ConsultaRequest(processo, "1º Grau"), token);
         _logger.Info(consulta.Observation);
         return ConsultaPjeOk(consulta);

@@ -60,8 +60,13 @@ public partial class MainWindow
         }
 
         var browser = await EnsureBrowserWindowAsync();
+        // While a mapping holds the PJe tab's page, the PJe work that prefers the Processo PJe tab is
+        // pointed there, on the PJe home; the PJe tab is still opened (and shown) as before.
+        var abaProcesso = preferProcessoWindow && _mapeamentoPjeEmCurso;
+        if (abaProcesso)
+            await browser.OpenPjeProcessUrlAsync(_settings.PjeFirstGradeUrl);
         await browser.OpenPjeForGradeAsync(grade, forceHome: !keepAtCurrentPage);
-        _automation.SetWebViewAutomation(browser.PjeAutomationService
+        _automation.SetWebViewAutomation((abaProcesso ? browser.ProcessoPjeAutomationService : browser.PjeAutomationService)
             ?? throw new InvalidOperationException("A aba PJe do navegador não está pronta para automação."));
     }
 

@@ -604,7 +604,8 @@ public sealed class ChromeCdpAutomationService : IBrowserAutomationService, IAsy
     internal static bool IsMissingExecutionContextMessage(string? message)
     {
         return message?.Contains("Cannot find default execution context", StringComparison.OrdinalIgnoreCase) == true ||
-               message?.Contains("Execution context was destroyed", StringComparison.OrdinalIgnoreCase) == true;
+               message?.Contains("Execution context was destroyed", StringComparison.OrdinalIgnoreCase) == true ||
+               message?.Contains("Inspected target navigated or closed", StringComparison.OrdinalIgnoreCase) == true;
     }
 
     private static bool ShouldAcceptPjeAccessDialog(string message)

@@ -387,6 +387,7 @@ namespace SolvaLio.Services
             // token only stops awaiting and does not stop the script.
             return @"(async function() {
   const config = __CONFIG__;
+  window.__solvalioAbortAutomation = false;
 
   const cancelado = () => window.__solvalioAbortAutomation === true || window.__solvalioAbortAndamento === true;
   const esperar = async ms => {

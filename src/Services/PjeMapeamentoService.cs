@@ -199,6 +199,8 @@ public sealed class PjeMapeamentoService
             if (item.EhArquivamento) (item.EtapaArquivamento, item.ErroArquivamento) = (NuloSeVazio(sync.Etapa) ?? item.EtapaArquivamento, NuloSeVazio(sync.Erro));
             else if (item.EhCotaMinisterial) (item.EtapaCota, item.ErroCota) = (NuloSeVazio(sync.Etapa) ?? item.EtapaCota, NuloSeVazio(sync.Erro));
             item.RemessaExecutada = sync.Ok && (sync.ExpedienteMovido || sync.Etapa == ArquivamentoEtapas.PjeRemetido);
+            // The diagnosis reads PRAZO_DEFERIDO as the fast track done: only a synced row gets it.
+            if (item.RemessaExecutada && item.TipoPendencia == "PRAZO_DEFERIDO") item.DecisaoContextual = "PRAZO_DEFERIDO";
             if (!sync.Ok && !sync.SucessoParcial)
             {
                 falhas++;
@@ -232,19 +234,22 @@ public sealed class PjeMapeamentoService
         var diasMatch = Regex.Match(texto, @"(\d{1,3})\s*(?:\([^)]*\)\s*)?dias", RegexOptions.IgnoreCase);
         int? dias = diasMatch.Success ? int.Parse(diasMatch.Groups[1].Value) : null;
         var documento = item.TituloPeca ?? item.UltimoMovimento;
+        // Only a granting decision is actionable: a denial ("indeferido") or a party's request is not.
+        var concedido = Tem(@"\b(deferid|concedid)");
+        var negadoOuPedido = Tem("indeferid") || (Tem(@"\b(peti[cç][aã]o|pedido)\b") && !concedido);
 
         if ((Tem("medida cautelar") || Tem(@"busca e apreens")) && Tem("deferid"))
             (item.TipoPendencia, item.DecisaoContextual) = ("CAUTELAR_POLICIAL_DEFERIDA", "CAUTELAR_POLICIAL_DEFERIDA");
-        else if (Tem("arquivamento") && !Tem("desarquiv"))
+        else if (Tem("arquivamento") && !Tem("desarquiv") && !negadoOuPedido)
             (item.TipoPendencia, item.DecisaoContextual) = ("ARQUIVAMENTO", "ARQUIVAMENTO_DETERMINADO");
-        else if (Tem(@"(dila[cç][aã]o|dilata[cç][aã]o|prorroga[cç][aã]o)") || (Tem("prazo") && Tem("(deferid|concedid)")))
+        else if (Tem(@"(dila[cç][aã]o|dilata[cç][aã]o|prorroga[cç][aã]o|prazo)") && concedido && !negadoOuPedido)
         {
             item.TemPecaDilatacaoPrazo = "SIM";
             item.PrazoManifestacaoDias = dias;
             if (item.DataPeca == DateTime.Today.ToString("dd/MM/yyyy"))
                 (item.TipoPendencia, item.DocumentoAncoraTipo, item.DecisaoContextual) = ("PRAZO_DEFERIDO_HOJE", "MANIFESTACAO_DILATACAO_DEFERIDA_HOJE", "NENHUMA_ACAO");
             else
-                (item.TipoPendencia, item.DecisaoContextual) = ("PRAZO_DEFERIDO", "PRAZO_DEFERIDO");
+                item.TipoPendencia = "PRAZO_DEFERIDO";
         }
         else if (Tem(@"\bcota\b") || Tem(@"minist[eé]rio p[uú]blico") || Tem(@"\bMPF\b"))
         {
@@ -419,6 +424,7 @@ public sealed class PjeMapeamentoService
         return $$"""
         (async () => {
             const config = {{config}};
+            window.__solvalioAbortAutomation = false;
             const sleep = (ms) => new Promise(resolve => setTimeout(resolve, ms));
             const cancelado = () => window.__solvalioAbortAutomation === true;
             const log = (message, level = 'log') => {
@@ -594,6 +600,7 @@ public sealed class PjeMapeamentoService
         (async () => {
             const pedidos = {{pedidosJson}};
             const confirmar = {{(confirmar ? "true" : "false")}};
+            window.__solvalioAbortAutomation = false;
             const host = window.chrome?.webview;
             if (!host) return { ok: false, erro: 'A ponte com o SolvaLio não está disponível nesta aba.' };
             const pedirHost = (type, resolver, dados) => new Promise(resolve => {

@@ -38,6 +38,26 @@ public sealed class PJeAutomationServiceTests
     }
 
     [Fact]
+    public async Task Consulta_from_another_PJe_page_reruns_the_prepare_after_the_menu_navigates()
+    {
+        // The menu click navigates while the prepare waits: Chrome's first answer is "Inspected target
+        // navigated or closed", the prepare run again on Consulta Processos answers ready_to_paste.
+        const string html = """
+            <html><body><a href="/pje/Processo/ConsultaProcesso/listView.seam">Consultar processos</a>
+            <script>if (location.pathname.includes('listView')) document.body.innerHTML = '<input id="fPP:numeroProcesso:numeroSequencial" maxlength="7">';</script></body></html>
+            """;
+        await ChromePage.RunAsync(html, "/pje/Painel/painel_usuario/advogado.seam", async chrome =>
+        {
+            var (service, _) = Create(_ => "null");
+            service.SetBrowserAutomation(chrome);
+
+            // The paste that follows ready_to_paste needs the WPF clipboard, which the test host does not load.
+            await Assert.ThrowsAsync<FileNotFoundException>(() => service.ConsultarProcessoAsync(new ConsultaRequest("5001234-56.2026.4.03.6134", "1"), CancellationToken.None));
+            Assert.Equal("\"fPP:numeroProcesso:numeroSequencial\"", await chrome.ExecuteScriptAsync("document.activeElement.id"));
+        });
+    }
+
+    [Fact]
     public async Task Cadastro_validates_the_document_before_any_page_step()
     {
         var (service, browser) = Create(_ => throw new InvalidOperationException("nenhum script esperado"));

@@ -35,7 +35,11 @@ public sealed class PjeMapeamentoServiceTests
                     Linha("0000002-00.2024.4.03.6109", "IPL 2024.0000002", "Decisão - deferida a dilação de prazo por 60 (sessenta) dias", "Expedição"),
                     Linha("0000003-00.2024.4.03.6109", "RE 2024.0000003", "Manifestação do MPF", "Juntada"),
                     Linha("0000004-00.2024.4.03.6109", "IPL 2024.0000004", null, "Juntada"),
-                    Linha("0000005-00.2024.4.03.6109", "", "Ciência", "Juntada")
+                    Linha("0000005-00.2024.4.03.6109", "", "Ciência", "Juntada"),
+                    // a denial or a party's request is not an order to execute
+                    Linha("0000006-00.2024.4.03.6109", "IPL 2024.0000006", "Decisão - Indeferido o pedido de dilação de prazo", "Expedição"),
+                    Linha("0000007-00.2024.4.03.6109", "IPL 2024.0000007", "Petição - Pedido de dilação de prazo (Polícia Federal)", "Juntada"),
+                    Linha("0000008-00.2024.4.03.6109", "IPL 2024.0000008", "Decisão - Indeferido o pedido de arquivamento", "Conclusos")
                 }
             },
             new
@@ -52,14 +56,14 @@ public sealed class PjeMapeamentoServiceTests
 
         Assert.True(r.Ok);
         Assert.Equal("TodosPca", r.Tipo);
-        Assert.Equal((5, 4, 1), (r.Quantidade, r.Vinculados, r.Conflitos));
+        Assert.Equal((8, 7, 1), (r.Quantidade, r.Vinculados, r.Conflitos));
         var t = r.TodosItensAnalisados;
         Assert.Equal(("ARQUIVAMENTO", true, "Em Andamento", "https://epol.pf.gov.br/caso/1"), (t[0].TipoPendencia, t[0].RemessaExecutada, t[0].StatusEpol, t[0].EpolUrl));
-        Assert.Equal(("PRAZO_DEFERIDO", 60, "SIM", false), (t[1].TipoPendencia, t[1].PrazoManifestacaoDias, t[1].TemPecaDilatacaoPrazo, t[1].RemessaExecutada));
+        Assert.Equal(("PRAZO_DEFERIDO", 60, "SIM", false, null), (t[1].TipoPendencia, t[1].PrazoManifestacaoDias, t[1].TemPecaDilatacaoPrazo, t[1].RemessaExecutada, t[1].DecisaoContextual));
         Assert.Equal(("COTA_MINISTERIAL", "AMBIGUA"), (t[2].TipoPendencia, t[2].ConfiancaCota));
         Assert.Equal("MERA_CIENCIA", t[3].TipoPendencia);
         Assert.Equal("MERA_CIENCIA", t[4].TipoPendencia);
-        Assert.Equal(4, r.Pendentes);
+        Assert.Equal(6, r.Pendentes);
         Assert.DoesNotContain(t[4], r.Itens);
 
         Assert.Equal(2, browser.Scripts.Count);
@@ -67,6 +71,7 @@ public sealed class PjeMapeamentoServiceTests
         Assert.Contains("\"acao\":\"arquivamento\"", browser.Scripts[1]);
         Assert.Contains("\"dias\":\"60 dias\"", browser.Scripts[1]);
         Assert.DoesNotContain("0000003-00", browser.Scripts[1]);
+        Assert.All(new[] { "0000006-00", "0000007-00", "0000008-00" }, processo => Assert.DoesNotContain(processo, browser.Scripts[1]));
         browser.Scripts.ForEach(Js.AssertValidSyntax);
     }
 
