@@ -25,6 +25,8 @@ public sealed class AutomacaoEndToEndOrchestratorTests
         Assert.Equal(2, pje.Scripts.Count);
         Assert.Contains("\"jurisdicao\":\"Piracicaba\"", pje.Scripts[0]);
         Assert.Contains("{\"processo\":\"5001234-56.2024.4.03.6109\",\"caixaDestino\":\"PCA/DPF RAFAEL\",\"clicarBotaoFinal\":false}", pje.Scripts[1]);
+        // Stop's flag from an earlier run is cleared when the move starts.
+        Assert.Contains("window.__solvalioAbortAutomation = false;", pje.Scripts[1]);
         epol.Scripts.Concat(pje.Scripts).ToList().ForEach(Js.AssertValidSyntax);
     }
 }

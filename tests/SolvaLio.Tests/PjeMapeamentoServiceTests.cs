@@ -23,7 +23,8 @@ public sealed class PjeMapeamentoServiceTests
     [Fact]
     public async Task MapearAsync_ClassificaReusaCacheESincronizaComEpol()
     {
-        var conhecido = new PjeMapeamentoItem { Processo = "0000004-00.2024.4.03.6109", Jurisdicao = Jur, Pasta = "PCA/DPF FERRAZ", UltimoMovimento = "Juntada", TipoPendencia = "MERA_CIENCIA", DocumentoAncoraTipo = "MERA_CIENCIA" };
+        // A cota already known from the cache, confirmed without a deadline.
+        var conhecido = new PjeMapeamentoItem { Processo = "0000004-00.2024.4.03.6109", Jurisdicao = Jur, Pasta = "PCA/DPF FERRAZ", UltimoMovimento = "Juntada", TipoPendencia = "COTA_MINISTERIAL", ConfiancaCota = "ALTA" };
         var browser = Pagina(
             new
             {
@@ -52,7 +53,10 @@ public sealed class PjeMapeamentoServiceTests
                 }
             });
 
-        var r = await new PjeMapeamentoService(new Logger()).MapearAsync(browser, PjeMapeamentoTipo.TodosPca, "Piracicaba", [conhecido], false, CancellationToken.None);
+        var automacao = new PJeAutomationService(new Logger(), new AppSettings());
+        automacao.SetBrowserAutomation(browser);
+
+        var r = await automacao.MapearPjeAsync(new PjeMapeamentoService(new Logger()), PjeMapeamentoTipo.TodosPca, "Piracicaba", [conhecido], false, CancellationToken.None);
 
         Assert.True(r.Ok);
         Assert.Equal("TodosPca", r.Tipo);
@@ -61,7 +65,7 @@ public sealed class PjeMapeamentoServiceTests
         Assert.Equal(("ARQUIVAMENTO", true, "Em Andamento", "https://epol.pf.gov.br/caso/1"), (t[0].TipoPendencia, t[0].RemessaExecutada, t[0].StatusEpol, t[0].EpolUrl));
         Assert.Equal(("PRAZO_DEFERIDO", 60, "SIM", false, null), (t[1].TipoPendencia, t[1].PrazoManifestacaoDias, t[1].TemPecaDilatacaoPrazo, t[1].RemessaExecutada, t[1].DecisaoContextual));
         Assert.Equal(("COTA_MINISTERIAL", "AMBIGUA"), (t[2].TipoPendencia, t[2].ConfiancaCota));
-        Assert.Equal("MERA_CIENCIA", t[3].TipoPendencia);
+        Assert.Equal("COTA_MINISTERIAL", t[3].TipoPendencia);
         Assert.Equal("MERA_CIENCIA", t[4].TipoPendencia);
         Assert.Equal(6, r.Pendentes);
         Assert.DoesNotContain(t[4], r.Itens);
@@ -70,6 +74,7 @@ public sealed class PjeMapeamentoServiceTests
         Assert.Contains(JsonSerializer.Serialize($"0000004-00.2024.4.03.6109|{Jur}|PCA/DPF FERRAZ|Juntada"), browser.Scripts[0]);
         Assert.Contains("\"acao\":\"arquivamento\"", browser.Scripts[1]);
         Assert.Contains("\"dias\":\"60 dias\"", browser.Scripts[1]);
+        Assert.Contains("\"dias\":\"90 dias\",\"urlDocumento\":\"\",\"subsecao\":\"Piracicaba\",\"acao\":\"resolver_cota\"", browser.Scripts[1]);
         Assert.DoesNotContain("0000003-00", browser.Scripts[1]);
         Assert.All(new[] { "0000006-00", "0000007-00", "0000008-00" }, processo => Assert.DoesNotContain(processo, browser.Scripts[1]));
         browser.Scripts.ForEach(Js.AssertValidSyntax);
