@@ -31,9 +31,9 @@ public sealed class EpolProcedimentosVencidosServiceTests
 
         Assert.True(vencidos.Ok && tarefas.Ok);
         Assert.Equal(2, vencidos.Quantidade);
-        Assert.Equal<(string?, string?, bool)>(new[] { ("2024.0000101", "https://epol.pf.gov.br/epol/app/caso/101/info", false), ("2024.0000103", "", false) },
+        Assert.Equal(new (string?, string?, bool)[] { ("2024.0000101", "https://epol.pf.gov.br/epol/app/caso/101/info", false), ("2024.0000103", "", false) },
             vencidos.Itens.Select(i => (i.NumeroEpol, i.LinkCompleto, i.IsTarefaPendente)));
-        Assert.Equal<(string?, string?, bool)>(new[] { ("https://epol.pf.gov.br/epol/app/procedimento/201/info", "RELATORIO", true), ("https://epol.pf.gov.br/epol/app/caso/202/info", "PRAZO", true) },
+        Assert.Equal(new (string?, string?, bool)[] { ("https://epol.pf.gov.br/epol/app/procedimento/201/info", "RELATORIO", true), ("https://epol.pf.gov.br/epol/app/caso/202/info", "PRAZO", true) },
             tarefas.Itens.Select(i => (i.LinkCompleto, i.TipoAcaoTarefa, i.IsTarefaPendente)));
         browser.Scripts.ForEach(Js.AssertValidSyntax);
     }
