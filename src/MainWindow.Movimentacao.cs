@@ -792,7 +792,10 @@ public partial class MainWindow
             // The chosen term goes through the Cadastro's termo step (GerarTermoRemessaPjeAsync).
             var termoConfig = ResolveCadastroTermoRemessaPjeConfig(CapturarMovimentacaoSnapshot() with { RemittanceTermLabel = request.RemittanceTerm });
             var termo = await GerarTermoRemessaPjeAsync(processo, termoConfig, [], _logger.Info, token);
-            return ResultadoEtapa(termo.Etapa, termo.Erro, $"{juntada.Observation} {termo.Termo?.Mensagem}");
+            // The juntada stays done when the termo fails, so that is a partial success.
+            return termo.Etapa is null
+                ? new AutomationPlaceholderResult("Sucesso", $"{juntada.Observation} {termo.Termo?.Mensagem}")
+                : new AutomationPlaceholderResult("Sucesso Parcial", $"{juntada.Observation} Termo de remessa não gerado ({termo.Etapa}: {termo.Erro}).");
         });
     }
 
