@@ -72,7 +72,7 @@ public partial class MainWindow : Window
             if (!_settings.PjeDisponibilizarComprovanteEpol)
             {
                 var winBrowser = await EnsureBrowserWindowAsync();
-                if (_settings.PjeCloseProtocolScreenAfterReceipt && winBrowser.PopupProtocoloAtivo)
+                if (winBrowser.PopupProtocoloAtivo)
                 {
                     Log("Fechando a janela de resultado da protocolação (popup inicial).");
                     var finalizacao = await _automation.FecharTelaProtocoloPjeAsync(token);
@@ -502,7 +502,7 @@ public partial class MainWindow : Window
 
         _cadastroManualCaminhoComprovante = caminhoComprovante;
 
-        if (_settings.PjeCloseProtocolScreenAfterReceipt && winBrowser.PopupProtocoloAtivo)
+        if (winBrowser.PopupProtocoloAtivo)
         {
             Log("Fechando a janela do visualizador de PDF.");
             var finalizacao = await _automation.FecharTelaProtocoloPjeAsync(token);

@@ -340,8 +340,8 @@ public partial class MainWindow
             return;
         }
 
-        // An archiving item resumes from its saved stage. It needs the process URL because it runs
-        // in the Processo PJe tab.
+        // An archiving item resumes from its saved stage through the host's arquivamento, which opens
+        // the process in the Processo PJe tab for the Termo de Remessa.
         if (item.EhArquivamento)
         {
             if (string.IsNullOrWhiteSpace(item.Url))
@@ -364,33 +364,24 @@ public partial class MainWindow
                 history,
                 async token =>
                 {
-                    var browser = await EnsureBrowserWindowAsync();
-                    await browser.OpenPjeProcessUrlAsync(item.Url);
-                    var automation = browser.ProcessoPjeAutomationService
-                        ?? throw new InvalidOperationException("A aba Processo PJe não está pronta para retomar o arquivamento.");
-                    var resultado = await _pjeMapeamentoService.ProcessarPendenteAsync(automation, item, BuildPjeMapeamentoCache(), token);
-                    if (!resultado.Ok)
-                    {
-                        return new AutomationPlaceholderResult("Falha", resultado.Erro ?? "Retomada do arquivamento não concluída.");
-                    }
-
-                    var atualizado = resultado.Itens.FirstOrDefault();
-                    // Only a completed remittance removes the row. A partial result is merged back
-                    // into the saved mapping so its stage and error are kept.
-                    if (atualizado?.RemessaExecutada == true)
+                    // The host finds the saved checkpoint by document id: take it from the saved mapping when the row lost it.
+                    var salvo = BuildPjeMapeamentoCache().FirstOrDefault(i => i.ProcessoNumero == item.ProcessoNumero && !string.IsNullOrWhiteSpace(i.DocumentoPjeId));
+                    item.DocumentoPjeId ??= salvo?.DocumentoPjeId;
+                    item.DocumentoPjeUrl ??= salvo?.DocumentoPjeUrl;
+                    var resultado = await HandleSyncManifestacaoEpolRequestedAsync(PjeMapeamentoService.PedidoSync(item));
+                    // Only a completed remittance removes the row. Otherwise the reached stage and
+                    // error are merged back into the saved mapping so the next retry can resume.
+                    if (resultado.ExpedienteMovido)
                     {
                         RemoverItemMapeamentoPorNumeroEpolOuProcesso(numeroEpol, item.ProcessoNumero);
                         return new AutomationPlaceholderResult("Sucesso", "Arquivamento atualizado no ePol e remetido ao Judiciário.");
                     }
 
-                    if (atualizado is not null)
-                    {
-                        var mergedModel = _pjeMapeamentoStore.MergeAndSave(new[] { atualizado });
-                        ApplyPjeMapeamentoData(mergedModel);
-                        return new AutomationPlaceholderResult("Falha", atualizado.ErroArquivamento ?? "O arquivamento permaneceu pendente.");
-                    }
-
-                    return new AutomationPlaceholderResult("Falha", "A retomada não retornou dados do processo.");
+                    item.EtapaArquivamento = resultado.Etapa;
+                    item.ErroArquivamento = resultado.Erro;
+                    var mergedModel = _pjeMapeamentoStore.MergeAndSave(new[] { item });
+                    ApplyPjeMapeamentoData(mergedModel);
+                    return new AutomationPlaceholderResult(resultado.SucessoParcial ? "Sucesso Parcial" : "Falha", resultado.Erro);
                 });
             return;
         }

@@ -851,6 +851,7 @@ public partial class MainWindow
         DefinirSalvarTarefaPosRemessa(_settings.ClicarSalvarTarefaPosRemessa);
         MovimentacaoPdfPicker.Clear();
         PjeMovimentacaoFileTextBox.Clear();
+        MovimentacaoRemittanceTermComboBox.SelectedIndex = -1;
     }
 
     /// <summary>The ePol panel's or the PJe panel's choices (by the button clicked) as one ePol + PJe request.</summary>

@@ -61,7 +61,8 @@ public partial class MainWindow
 
         var browser = await EnsureBrowserWindowAsync();
         // While a mapping holds the PJe tab's page, the PJe work that prefers the Processo PJe tab is
-        // pointed there, on the PJe home; the PJe tab is still opened (and shown) as before.
+        // pointed there, on the PJe home. The PJe tab is opened (and shown) in either case;
+        // keepAtCurrentPage keeps the PJe page it already shows.
         var abaProcesso = preferProcessoWindow && _mapeamentoPjeEmCurso;
         if (abaProcesso)
             await browser.OpenPjeProcessUrlAsync(_settings.PjeFirstGradeUrl);

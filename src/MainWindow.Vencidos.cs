@@ -142,13 +142,14 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Opens an overdue item's case, fills the Movimentação tab from it (with the task's movement
-    /// type for a pending task) and refreshes the index with the type the item already knows.
+    /// type for a pending task) and refreshes the index with the type the item already knows. The
+    /// caller's already opened case URL stands in for an item without a link.
     /// </summary>
-    private async Task ExecutarNavegacaoESincronizacaoVencidoAsync(EpolVencidoItem item)
+    private async Task ExecutarNavegacaoESincronizacaoVencidoAsync(EpolVencidoItem item, string? urlAberta = null)
     {
         try
         {
-            var url = LinkDoVencido(item) ?? throw new InvalidOperationException("o item não tem link do caso no ePol.");
+            var url = LinkDoVencido(item) ?? urlAberta ?? throw new InvalidOperationException("o item não tem link do caso no ePol.");
             var browser = await EnsureBrowserWindowAsync();
             var automation = await EnsureEpolCaseAutomationAsync(browser, url, CancellationToken.None);
             _automation.SetWebViewAutomation(automation);

@@ -207,7 +207,7 @@ namespace SolvaLio
             if (matchedVencidoItem != null)
             {
                 _logger.Info("Sincronizando caso com o item vencido correspondente.");
-                await ExecutarNavegacaoESincronizacaoVencidoAsync(matchedVencidoItem);
+                await ExecutarNavegacaoESincronizacaoVencidoAsync(matchedVencidoItem, targetUrl);
             }
             else
             {

@@ -426,11 +426,11 @@ public sealed partial class PJeAutomationService
             {{PageHelpersJs}}
             if (estaEmLoginPje()) return done('login_required', 'Faça login no PJe antes de consultar o processo.');
             const campoNumero = () => first('input[id*="numeroProcesso"][id*="numeroSequencial"]');
+            const menuConsulta = () => queryAll('a').find(a => /ConsultaProcesso\/listView\.seam/i.test(a.getAttribute('href') || '') ||
+                /^consultar? processos?$/.test(normalizar(a.innerText || a.textContent)));
+            if (!await waitFor(() => campoNumero() || menuConsulta(), 30000)) return done('not_found', 'Menu Consulta Processos não encontrado no PJe.');
             if (!campoNumero()) {
-                const menu = queryAll('a').find(a => /ConsultaProcesso\/listView\.seam/i.test(a.getAttribute('href') || '') ||
-                    /^consultar? processos?$/.test(normalizar(a.innerText || a.textContent)));
-                if (!menu) return done('not_found', 'Menu Consulta Processos não encontrado no PJe.');
-                click(menu);
+                click(menuConsulta());
                 logs.push('Menu Consulta Processos acionado.');
             }
             const campo = await waitFor(campoNumero, 30000);

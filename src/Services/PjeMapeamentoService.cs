@@ -86,35 +86,6 @@ public sealed class PjeMapeamentoService
     }
 
     /// <summary>
-    /// Resumes one arquivamento item from the Processo PJe tab: the page asks the host to run the
-    /// arquivamento steps (checkpointed by the host) and the item comes back with the reached stage.
-    /// </summary>
-    public async Task<PjeMapeamentoResultado> ProcessarPendenteAsync(
-        IBrowserAutomationService automation,
-        PjeMapeamentoItem item,
-        IEnumerable<PjeMapeamentoItem> cache,
-        CancellationToken cancellationToken)
-    {
-        // The host finds the saved checkpoint by document id: take it from the saved mapping when the row lost it.
-        var salvo = cache.FirstOrDefault(i => i.ProcessoNumero == item.ProcessoNumero && !string.IsNullOrWhiteSpace(i.DocumentoPjeId));
-        item.DocumentoPjeId ??= salvo?.DocumentoPjeId;
-        item.DocumentoPjeUrl ??= salvo?.DocumentoPjeUrl;
-        _logger.Info($"Retomando arquivamento de {item.ProcessoNumero} (etapa {item.EtapaArquivamento ?? ArquivamentoEtapas.Detectado}).");
-
-        var sincronizacao = await SincronizarAsync(automation, [item], false, false, cancellationToken);
-        return new PjeMapeamentoResultado
-        {
-            Ok = sincronizacao.Ok,
-            Erro = sincronizacao.Erro,
-            Tipo = "Arquivamento",
-            Quantidade = 1,
-            Itens = [item],
-            TodosItensAnalisados = [item],
-            ExecucaoCompleta = sincronizacao.Ok
-        };
-    }
-
-    /// <summary>
     /// Registers the arquivamento decision in the Andamento Processual of the case open in the Caso
     /// ePol tab: the decision form gets the type, the host injects the PDF (Downloads,
     /// "2024.1234567-arquivamento.pdf") and clicks the penal options by DevTools input, and the form is saved.
@@ -158,24 +129,7 @@ public sealed class PjeMapeamentoService
             status = consultarStatus
                 ? new ConsultarStatusEpolRequest { Processo = item.ProcessoNumero ?? "", NumeroEpol = item.NumeroEpolExibicao ?? "", EpolUrl = item.EpolUrl ?? "", ManterEpolAtivoParaSincronizacao = true }
                 : null,
-            sync = new SyncManifestacaoEpolRequest
-            {
-                Processo = item.ProcessoNumero ?? "",
-                Ipl = item.NumeroEpolExibicao ?? "",
-                TipoCasoEpol = IndiceProcessualService.FromPjeMapeamento([item]).FirstOrDefault()?.Tipo ?? "",
-                Dias = AcaoEpol(item) == "resolver_cota" ? $"{item.PrazoCotaDias ?? 90} dias" : item.PrazoManifestacaoDias is int dias ? $"{dias} dias" : "",
-                UrlDocumento = item.DocumentoPjeUrl ?? "",
-                Subsecao = item.SubsecaoExibicao,
-                Acao = AcaoEpol(item) ?? "arquivamento",
-                DocumentoPjeId = item.DocumentoPjeId ?? "",
-                MotivoClassificacao = item.MotivoClassificacaoCota ?? item.UltimoMovimento ?? "",
-                EventoGatilho = item.EventoGatilho ?? "",
-                DocumentoAncoraTitulo = item.DocumentoAncoraTitulo ?? "",
-                EstadoEpolContexto = item.EstadoEpolContexto ?? "",
-                DecisaoContextual = item.DecisaoContextual ?? "",
-                JustificativaContextual = item.JustificativaContextual ?? "",
-                ConsistenciaPjeEpol = item.ConsistenciaPjeEpol ?? ""
-            }
+            sync = PedidoSync(item)
         });
 
         var raw = await browser.ExecuteScriptAwaitingPromiseOnceAsync(
@@ -211,6 +165,26 @@ public sealed class PjeMapeamentoService
         return (true, null, falhas);
     }
 
+    /// <summary>The host's "sync-manifestacao-epol" request for a classified item, as the mapping page sends it.</summary>
+    internal static SyncManifestacaoEpolRequest PedidoSync(PjeMapeamentoItem item) => new()
+    {
+        Processo = item.ProcessoNumero ?? "",
+        Ipl = item.NumeroEpolExibicao ?? "",
+        TipoCasoEpol = IndiceProcessualService.FromPjeMapeamento([item]).FirstOrDefault()?.Tipo ?? "",
+        Dias = AcaoEpol(item) == "resolver_cota" ? $"{item.PrazoCotaDias ?? 90} dias" : item.PrazoManifestacaoDias is int dias ? $"{dias} dias" : "",
+        UrlDocumento = item.DocumentoPjeUrl ?? "",
+        Subsecao = item.SubsecaoExibicao,
+        Acao = AcaoEpol(item) ?? "arquivamento",
+        DocumentoPjeId = item.DocumentoPjeId ?? "",
+        MotivoClassificacao = item.MotivoClassificacaoCota ?? item.UltimoMovimento ?? "",
+        EventoGatilho = item.EventoGatilho ?? "",
+        DocumentoAncoraTitulo = item.DocumentoAncoraTitulo ?? "",
+        EstadoEpolContexto = item.EstadoEpolContexto ?? "",
+        DecisaoContextual = item.DecisaoContextual ?? "",
+        JustificativaContextual = item.JustificativaContextual ?? "",
+        ConsistenciaPjeEpol = item.ConsistenciaPjeEpol ?? ""
+    };
+
     /// <summary>What the host must do in ePol for a classified item; null when the item needs nothing automatic.</summary>
     private static string? AcaoEpol(PjeMapeamentoItem item)
     {
@@ -238,7 +212,7 @@ public sealed class PjeMapeamentoService
         var concedido = Tem(@"\b(deferid|concedid)");
         var negadoOuPedido = Tem("indeferid") || (Tem(@"\b(peti[cç][aã]o|pedido)\b") && !concedido);
 
-        if ((Tem("medida cautelar") || Tem(@"busca e apreens")) && Tem("deferid"))
+        if ((Tem("medida cautelar") || Tem(@"busca e apreens")) && concedido)
             (item.TipoPendencia, item.DecisaoContextual) = ("CAUTELAR_POLICIAL_DEFERIDA", "CAUTELAR_POLICIAL_DEFERIDA");
         else if (Tem("arquivamento") && !Tem("desarquiv") && !negadoOuPedido)
             (item.TipoPendencia, item.DecisaoContextual) = ("ARQUIVAMENTO", "ARQUIVAMENTO_DETERMINADO");

@@ -40,10 +40,11 @@ public sealed class PJeAutomationServiceTests
     public async Task Consulta_from_another_PJe_page_reruns_the_prepare_after_the_menu_navigates()
     {
         // The menu click navigates while the prepare waits: Chrome's first answer is "Inspected target
-        // navigated or closed", the prepare run again on Consulta Processos answers ready_to_paste.
+        // navigated or closed", the prepare run again on Consulta Processos, whose form arrives a second
+        // later, waits for it and answers ready_to_paste.
         const string html = """
             <html><body><a href="/pje/Processo/ConsultaProcesso/listView.seam">Consultar processos</a>
-            <script>if (location.pathname.includes('listView')) document.body.innerHTML = '<input id="fPP:numeroProcesso:numeroSequencial" maxlength="7">';</script></body></html>
+            <script>if (location.pathname.includes('listView')) { document.body.innerHTML = ''; setTimeout(() => document.body.innerHTML = '<input id="fPP:numeroProcesso:numeroSequencial" maxlength="7">', 1000); }</script></body></html>
             """;
         await ChromePage.RunAsync(html, "/pje/Painel/painel_usuario/advogado.seam", async chrome =>
         {

@@ -40,7 +40,9 @@ public sealed class PjeMapeamentoServiceTests
                     // a denial or a party's request is not an order to execute
                     Linha("0000006-00.2024.4.03.6109", "IPL 2024.0000006", "Decisão - Indeferido o pedido de dilação de prazo", "Expedição"),
                     Linha("0000007-00.2024.4.03.6109", "IPL 2024.0000007", "Petição - Pedido de dilação de prazo (Polícia Federal)", "Juntada"),
-                    Linha("0000008-00.2024.4.03.6109", "IPL 2024.0000008", "Decisão - Indeferido o pedido de arquivamento", "Conclusos")
+                    Linha("0000008-00.2024.4.03.6109", "IPL 2024.0000008", "Decisão - Indeferido o pedido de arquivamento", "Conclusos"),
+                    Linha("0000009-00.2024.4.03.6109", "IPL 2024.0000009", "Indeferida a medida cautelar de busca e apreensão", "Conclusos"),
+                    Linha("0000010-00.2024.4.03.6109", "IPL 2024.0000010", "Decisão - concedida a prorrogação de prazo por 30 (trinta) dias", "Expedição")
                 }
             },
             new
@@ -49,7 +51,9 @@ public sealed class PjeMapeamentoServiceTests
                 resultados = new[]
                 {
                     new { status = new { ok = true, statusEpol = "Em Andamento", emAndamentoEpol = true, epolUrl = "https://epol.pf.gov.br/caso/1" }, sync = new { ok = true, expedienteMovido = false, etapa = "pje_remetido", erro = "" } },
-                    new { status = new { ok = true, statusEpol = "Relatado", emAndamentoEpol = false, epolUrl = "" }, sync = new { ok = false, expedienteMovido = false, etapa = "", erro = "Caso não encontrado" } }
+                    new { status = new { ok = true, statusEpol = "Relatado", emAndamentoEpol = false, epolUrl = "" }, sync = new { ok = false, expedienteMovido = false, etapa = "", erro = "Caso não encontrado" } },
+                    new { status = new { ok = true, statusEpol = "Em Andamento", emAndamentoEpol = true, epolUrl = "" }, sync = new { ok = true, expedienteMovido = true, etapa = "pje_movido", erro = "" } },
+                    new { status = new { ok = true, statusEpol = "Em Andamento", emAndamentoEpol = true, epolUrl = "" }, sync = new { ok = true, expedienteMovido = true, etapa = "pje_movido", erro = "" } }
                 }
             });
 
@@ -60,14 +64,17 @@ public sealed class PjeMapeamentoServiceTests
 
         Assert.True(r.Ok);
         Assert.Equal("TodosPca", r.Tipo);
-        Assert.Equal((8, 7, 1), (r.Quantidade, r.Vinculados, r.Conflitos));
+        Assert.Equal((10, 9, 1), (r.Quantidade, r.Vinculados, r.Conflitos));
         var t = r.TodosItensAnalisados;
         Assert.Equal(("ARQUIVAMENTO", true, "Em Andamento", "https://epol.pf.gov.br/caso/1"), (t[0].TipoPendencia, t[0].RemessaExecutada, t[0].StatusEpol, t[0].EpolUrl));
         Assert.Equal(("PRAZO_DEFERIDO", 60, "SIM", false, null), (t[1].TipoPendencia, t[1].PrazoManifestacaoDias, t[1].TemPecaDilatacaoPrazo, t[1].RemessaExecutada, t[1].DecisaoContextual));
         Assert.Equal(("COTA_MINISTERIAL", "AMBIGUA"), (t[2].TipoPendencia, t[2].ConfiancaCota));
         Assert.Equal("COTA_MINISTERIAL", t[3].TipoPendencia);
         Assert.Equal("MERA_CIENCIA", t[4].TipoPendencia);
-        Assert.Equal(6, r.Pendentes);
+        // a denied cautelar is not a granted one; a synced deadline is the fast track done
+        Assert.Null(t[8].TipoPendencia);
+        Assert.Equal(("PRAZO_DEFERIDO", true, "PRAZO_DEFERIDO"), (t[9].TipoPendencia, t[9].RemessaExecutada, t[9].DecisaoContextual));
+        Assert.Equal(5, r.Pendentes);
         Assert.DoesNotContain(t[4], r.Itens);
 
         Assert.Equal(2, browser.Scripts.Count);
@@ -103,28 +110,6 @@ public sealed class PjeMapeamentoServiceTests
         Assert.NotNull(ilegivel.Erro);
     }
 
-    [Fact]
-    public async Task ProcessarPendenteAsync_RetomaArquivamentoPeloHostEGuardaEtapa()
-    {
-        var item = new PjeMapeamentoItem { Processo = "0000001-00.2024.4.03.6109", Jurisdicao = Jur, AposX = "IPL 2024.0000001", TipoPendencia = "ARQUIVAMENTO", EtapaArquivamento = "pdf_salvo" };
-        var cache = new[] { new PjeMapeamentoItem { Processo = item.Processo, DocumentoPjeId = "998877" } };
-        var browser = Pagina(new { }, new { ok = true, resultados = new[] { new { status = (object?)null, sync = new { ok = false, sucessoParcial = true, etapa = "epol_atualizado", erro = "Remessa no PJe pendente" } } } });
-
-        var r = await new PjeMapeamentoService(new Logger()).ProcessarPendenteAsync(browser, item, cache, CancellationToken.None);
-
-        Assert.True(r.Ok);
-        var atualizado = Assert.Single(r.Itens);
-        Assert.Equal(("epol_atualizado", "Remessa no PJe pendente", false), (atualizado.EtapaArquivamento, atualizado.ErroArquivamento, atualizado.RemessaExecutada));
-        var script = Assert.Single(browser.Scripts);
-        Assert.Contains("\"documentoPjeId\":\"998877\"", script);
-        Assert.Contains("\"tipoCasoEpol\":\"IPL\"", script);
-        Assert.Contains("\"status\":null", script);
-        Js.AssertValidSyntax(script);
-
-        var semPonte = await new PjeMapeamentoService(new Logger()).ProcessarPendenteAsync(
-            Pagina(new { }, new { ok = false, erro = "A ponte com o SolvaLio não está disponível nesta aba." }), item, cache, CancellationToken.None);
-        Assert.Equal((false, "A ponte com o SolvaLio não está disponível nesta aba."), (semPonte.Ok, semPonte.Erro));
-    }
     [Fact]
     public async Task RegistrarArquivamentoEpolAsync_AbreAndamentoEPreencheDecisaoPeloHost()
     {
