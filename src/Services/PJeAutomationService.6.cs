@@ -428,9 +428,10 @@ public sealed partial class PJeAutomationService
             const campoNumero = () => first('input[id*="numeroProcesso"][id*="numeroSequencial"]');
             const menuConsulta = () => queryAll('a').find(a => /ConsultaProcesso\/listView\.seam/i.test(a.getAttribute('href') || '') ||
                 /^consultar? processos?$/.test(normalizar(a.innerText || a.textContent)));
-            if (!await waitFor(() => campoNumero() || menuConsulta(), 30000)) return done('not_found', 'Menu Consulta Processos não encontrado no PJe.');
+            const inicio = await waitFor(() => campoNumero() || menuConsulta(), 30000);
+            if (!inicio) return done('not_found', 'Menu Consulta Processos não encontrado no PJe.');
             if (!campoNumero()) {
-                click(menuConsulta());
+                click(inicio);
                 logs.push('Menu Consulta Processos acionado.');
             }
             const campo = await waitFor(campoNumero, 30000);
