@@ -410,21 +410,24 @@ public partial class BrowserWindow : Window
                     // While the popup is open, PJe automation targets the popup's WebView instead
                     // of the main PJe tab.
                     SetPjeAutomationService(new WebViewAutomationService(popupWebView));
-                    // On close, the handlers are detached and the popup fields cleared only if
-                    // they still point at this window, so a newer popup is left alone. Automation
-                    // goes back to the main PJe tab only if that tab is ready. Errors in cleanup
-                    // are swallowed.
+                    // On close, the handlers are detached and the popup flag and fields cleared
+                    // only if they still point at this window, so a newer popup is left alone.
+                    // Automation goes back to the main PJe tab when no popup is left and that tab
+                    // is ready. Errors in cleanup are swallowed.
                     popupWindow.Closed += (_, _) =>
                     {
                         try
                         {
                             popupWebView.CoreWebView2.DownloadStarting -= WebView_DownloadStarting;
                             popupWebView.CoreWebView2.ClientCertificateRequested -= WebView_ClientCertificateRequested;
-                            _popupProtocoloAtivo = false;
-                            if (ReferenceEquals(_popupProtocoloWindow, popupWindow)) _popupProtocoloWindow = null;
+                            if (ReferenceEquals(_popupProtocoloWindow, popupWindow))
+                            {
+                                _popupProtocoloAtivo = false;
+                                _popupProtocoloWindow = null;
+                            }
                             if (ReferenceEquals(_popupProtocoloWebView, popupWebView)) _popupProtocoloWebView = null;
                             popupWebView.Dispose();
-                            if (_pjeWebViewReady) SetPjeAutomationService(new WebViewAutomationService(PjeWebView));
+                            if (_popupProtocoloWindow is null && _pjeWebViewReady) SetPjeAutomationService(new WebViewAutomationService(PjeWebView));
                         }
                         catch
                         {
@@ -493,11 +496,14 @@ public partial class BrowserWindow : Window
                         {
                             popupWebView.CoreWebView2.DownloadStarting -= WebView_DownloadStarting;
                             popupWebView.CoreWebView2.ClientCertificateRequested -= WebView_ClientCertificateRequested;
-                            _popupProtocoloAtivo = false;
-                            if (ReferenceEquals(_popupProtocoloWindow, popupWindow)) _popupProtocoloWindow = null;
+                            if (ReferenceEquals(_popupProtocoloWindow, popupWindow))
+                            {
+                                _popupProtocoloAtivo = false;
+                                _popupProtocoloWindow = null;
+                            }
                             if (ReferenceEquals(_popupProtocoloWebView, popupWebView)) _popupProtocoloWebView = null;
                             popupWebView.Dispose();
-                            if (_pjeWebViewReady) SetPjeAutomationService(new WebViewAutomationService(PjeWebView));
+                            if (_popupProtocoloWindow is null && _pjeWebViewReady) SetPjeAutomationService(new WebViewAutomationService(PjeWebView));
                         }
                         catch
                         {

@@ -366,6 +366,18 @@ public partial class BrowserWindow
         _automaticDownloadDuplicateGuardUntil = DateTime.UtcNow.AddSeconds(15);
     }
 
+    /// <summary>
+    /// Ends the wait of an armed download: the path once the file is complete, an error when it is
+    /// interrupted for good. A resumable interruption may resume by itself, so the caller's timeout
+    /// still covers it.
+    /// </summary>
+    private static void CompleteAutomaticDownload(CoreWebView2DownloadOperation download, TaskCompletionSource<string> completion, string path)
+    {
+        if (download.State == CoreWebView2DownloadState.Completed) completion.TrySetResult(path);
+        else if (download.State == CoreWebView2DownloadState.Interrupted && !download.CanResume)
+            completion.TrySetException(new IOException($"O download de {Path.GetFileName(path)} foi interrompido ({download.InterruptReason})."));
+    }
+
     private bool ShouldCancelAutomaticDownloadDuplicate(CoreWebView2DownloadStartingEventArgs e)
     {
         var uri = e.DownloadOperation?.Uri ?? "";

@@ -122,7 +122,7 @@ namespace SolvaLio
                 ArmAutomaticDownloadDuplicateGuard(path, e.DownloadOperation?.Uri);
                 if (e.DownloadOperation != null)
                 {
-                    e.DownloadOperation.StateChanged += (s, args) => completion.TrySetResult(path);
+                    e.DownloadOperation.StateChanged += (s, args) => CompleteAutomaticDownload((CoreWebView2DownloadOperation)s!, completion, path);
                 }
                 _logger.Info("Download automático (limpeza de data) direcionado para: " + path);
                 return;
@@ -139,7 +139,7 @@ namespace SolvaLio
                 ArmAutomaticDownloadDuplicateGuard(path, e.DownloadOperation?.Uri);
                 if (e.DownloadOperation != null)
                 {
-                    e.DownloadOperation.StateChanged += (s, args) => completion.TrySetResult(path);
+                    e.DownloadOperation.StateChanged += (s, args) => CompleteAutomaticDownload((CoreWebView2DownloadOperation)s!, completion, path);
                 }
                 _logger.Info("Download automático direcionado para: " + path);
                 return;

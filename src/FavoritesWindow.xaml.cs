@@ -215,11 +215,12 @@ public partial class FavoritesWindow : Window
     }
 
     /// <summary>
-    /// Space removes the selected row and is marked handled so the grid does not also act on it.
+    /// Space removes the selected row and is marked handled so the grid does not also act on it;
+    /// in a cell being edited it types the space.
     /// </summary>
     private void FavoritesDataGrid_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Space)
+        if (e.Key == Key.Space && e.OriginalSource is not TextBox)
         {
             Remove_Click(sender, e);
             e.Handled = true;

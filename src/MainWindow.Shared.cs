@@ -175,7 +175,7 @@ public partial class MainWindow
         onCaseResolved(info, url);
         if (refreshVencidos)
         {
-            var vencidos = _vencidosStore.Load();
+            var vencidos = _vencidosStore.Load(paraGravar: true);
             foreach (var item in vencidos.Items.Where(v => NormalizarNumeroEpol(v.NumeroEpol) == numero))
                 item.EstadoCaso = info.Estado;
             _vencidosStore.Save(vencidos);

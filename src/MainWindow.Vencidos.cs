@@ -29,8 +29,8 @@ public partial class MainWindow : Window
         VencidosDataGrid.ItemsSource = null;
         await ExecuteOperationAsync(RobotState.Moving, VencidosStopButton, history, async token =>
         {
-            var tarefas = await new hh { bqq = this, existingVencidos = _vencidosStore.Load().Items.Where(i => !i.IsTarefaPendente).ToList() }.bqr(token);
-            var vencidos = await new hj { bqu = this, existingTasks = _vencidosStore.Load().Items.Where(i => i.IsTarefaPendente).ToList() }.bqv(token);
+            var tarefas = await new hh { bqq = this, existingVencidos = _vencidosStore.Load(paraGravar: true).Items.Where(i => !i.IsTarefaPendente).ToList() }.bqr(token);
+            var vencidos = await new hj { bqu = this, existingTasks = _vencidosStore.Load(paraGravar: true).Items.Where(i => i.IsTarefaPendente).ToList() }.bqv(token);
             var sucessos = new[] { tarefas, vencidos }.Count(r => r.Result == "Sucesso");
             return new AutomationPlaceholderResult(sucessos == 2 ? "Sucesso" : sucessos == 1 ? "Sucesso Parcial" : "Falha", tarefas.Observation + " " + vencidos.Observation);
         });
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
                 var erro = link is null ? "caso sem link no ePol" : (await RenovarPrazoCasoEpolAsync(browser, link, item.CaseId ?? ExtractCaseIdFromLink(link), item.NumeroEpol ?? "", dias, token)).Erro;
                 if (erro is not null)
                     falhas.Add($"{item.NumeroEpol}: {erro}");
-                var data = _vencidosStore.Load();
+                var data = _vencidosStore.Load(paraGravar: true);
                 foreach (var salvo in data.Items.Where(v => EpolVencidosStore.MatchesKey(v, EpolVencidosStore.BuildKey(item))))
                     salvo.Resultado = erro is null ? $"Renovado ({dias} dias)" : "Falha: " + erro;
                 _vencidosStore.Save(data);

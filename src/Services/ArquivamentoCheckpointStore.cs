@@ -57,7 +57,7 @@ public sealed class ArquivamentoCheckpointStore
     {
         lock (_gate)
         {
-            var data = LoadCore();
+            var data = LoadCore(paraGravar: true);
             var checkpoint = data.Items.FirstOrDefault(existing =>
                 string.Equals(existing.DocumentoPjeId, documentoPjeId, StringComparison.OrdinalIgnoreCase) &&
                 string.Equals(NormalizeProcesso(existing.Processo), NormalizeProcesso(processo), StringComparison.OrdinalIgnoreCase));
@@ -85,16 +85,17 @@ public sealed class ArquivamentoCheckpointStore
         }
     }
 
-    private ArquivamentoCheckpointData LoadCore()
+    private ArquivamentoCheckpointData LoadCore(bool paraGravar = false)
     {
         try
         {
-            // A missing, empty or unreadable file yields an empty list, so the next save
-            // overwrites a corrupt file instead of failing.
+            // A missing or empty file yields an empty list; so does an unreadable or corrupt one for
+            // a lookup, while a save (paraGravar) throws rather than write over checkpoints it
+            // could not read.
             if (!File.Exists(_path)) return new ArquivamentoCheckpointData();
             return JsonSerializer.Deserialize<ArquivamentoCheckpointData>(File.ReadAllText(_path), JsonOptions) ?? new ArquivamentoCheckpointData();
         }
-        catch
+        catch when (!paraGravar || new FileInfo(_path).Length == 0)
         {
             return new ArquivamentoCheckpointData();
         }

@@ -33,7 +33,7 @@ public sealed class CotaMinisterialCheckpointStore
     {
         lock (_gate)
         {
-            var data = LoadCore();
+            var data = LoadCore(paraGravar: true);
             // Case numbers are compared after normalization, so the same case written with extra
             // text around the formatted number matches the existing entry.
             var item = data.Items.FirstOrDefault(existing =>
@@ -65,10 +65,10 @@ public sealed class CotaMinisterialCheckpointStore
     }
 
     /// <summary>
-    /// A missing, unreadable or malformed file yields an empty set, so the next save replaces it
-    /// with only the items known from then on.
+    /// A missing or empty file yields an empty set; so does an unreadable or malformed one for a
+    /// lookup, while a save (paraGravar) throws rather than replace checkpoints it could not read.
     /// </summary>
-    private static CotaMinisterialCheckpointData LoadCore()
+    private static CotaMinisterialCheckpointData LoadCore(bool paraGravar = false)
     {
         try
         {
@@ -76,7 +76,7 @@ public sealed class CotaMinisterialCheckpointStore
                 ? JsonSerializer.Deserialize<CotaMinisterialCheckpointData>(File.ReadAllText(AppPaths.CotasMinisteriaisPath), JsonOptions) ?? new()
                 : new();
         }
-        catch
+        catch when (!paraGravar || new FileInfo(AppPaths.CotasMinisteriaisPath).Length == 0)
         {
             return new();
         }

@@ -1384,7 +1384,7 @@ namespace SolvaLio.Services
     const linhasAtualizadas = obterLinhasPendentes();
     let linhaAlvo = null;
     for (const tr of linhasAtualizadas) {
-      if (texto(tr).includes(d.tarefa)) {
+      if (d.tarefa && extrairDadosDaLinha(tr, 0)?.tarefa === d.tarefa) {
         linhaAlvo = tr;
         break;
       }

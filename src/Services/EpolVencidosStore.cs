@@ -5,7 +5,11 @@ namespace SolvaLio.Services;
 
 public sealed class EpolVencidosStore
 {
-    public EpolVencidosData Load()
+    /// <summary>
+    /// A missing or empty file gives an empty list; so does an unreadable or corrupt one for a
+    /// reader, while a caller that saves what it loaded (paraGravar) gets the error instead.
+    /// </summary>
+    public EpolVencidosData Load(bool paraGravar = false)
     {
         try
         {
@@ -41,7 +45,7 @@ public sealed class EpolVencidosStore
 
             return new EpolVencidosData();
         }
-        catch
+        catch when (!paraGravar || new FileInfo(AppPaths.EpolVencidosPath).Length == 0)
         {
             return new EpolVencidosData();
         }
@@ -123,13 +127,9 @@ public sealed class EpolVencidosStore
         var filtered = new List<EpolVencidoItem>(data.Items.Count);
         foreach (var item in data.Items)
         {
-            var key = BuildKey(item);
-            // Besides an exact key hit, an item is dropped when any removed key starts with its
-            // normalized EPOL number. For example, number "12/2024.A" gives "122024A", which
-            // matches every key starting "122024A|..." whatever its other fields are.
-            if (removedKeys.Contains(key) ||
-                (!string.IsNullOrWhiteSpace(item.NumeroEpol) &&
-                 removedKeys.Any(rk => rk.StartsWith(NormalizeEpolNumber(item.NumeroEpol), StringComparison.OrdinalIgnoreCase))))
+            // An item is dropped when a removed key matches it by MatchesKey's rule, as one remote
+            // removal does: the whole key, or its id, tipo and task flag whatever the due date.
+            if (removedKeys.Any(rk => MatchesKey(item, rk)))
             {
                 removedCount++;
                 continue;

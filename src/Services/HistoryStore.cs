@@ -6,7 +6,11 @@ namespace SolvaLio.Services;
 /// <summary>JSON list of every operation the robot ran, in the order they ran.</summary>
 public sealed class HistoryStore
 {
-    public List<OperationHistoryRecord> Load()
+    /// <summary>
+    /// A missing or empty file gives an empty list; so does an unreadable or corrupt one for a
+    /// reader, while Append (paraGravar) throws rather than write over the history it could not read.
+    /// </summary>
+    public List<OperationHistoryRecord> Load(bool paraGravar = false)
     {
         try
         {
@@ -14,7 +18,7 @@ public sealed class HistoryStore
                 ? JsonSerializer.Deserialize<List<OperationHistoryRecord>>(File.ReadAllText(AppPaths.HistoryPath)) ?? new()
                 : new();
         }
-        catch
+        catch when (!paraGravar || new FileInfo(AppPaths.HistoryPath).Length == 0)
         {
             return new();
         }
@@ -22,7 +26,7 @@ public sealed class HistoryStore
 
     public void Append(OperationHistoryRecord record)
     {
-        var records = Load();
+        var records = Load(paraGravar: true);
         records.Add(record);
         File.WriteAllText(AppPaths.HistoryPath, JsonSerializer.Serialize(records, new JsonSerializerOptions { WriteIndented = true }));
     }

@@ -24,10 +24,10 @@ public sealed class IndiceProcessualStore
     private readonly JsonSerializerOptions _jsonOptions = new() { WriteIndented = true };
 
     /// <summary>
-    /// A missing, unreadable or corrupt file gives an empty index, so the next save replaces a
-    /// corrupt file with only the data merged in that call.
+    /// A missing or empty file gives an empty index; so does an unreadable or corrupt one for a
+    /// reader, while a merge (paraGravar) throws rather than save over the index it could not read.
     /// </summary>
-    public IndiceProcessualData Load() {
+    public IndiceProcessualData Load(bool paraGravar = false) {
         try {
             if (!File.Exists(AppPaths.IndiceProcessualPath)) {
             return new IndiceProcessualData();
@@ -35,7 +35,7 @@ public sealed class IndiceProcessualStore
 
         return JsonSerializer.Deserialize<IndiceProcessualData>(File.ReadAllText(AppPaths.IndiceProcessualPath), _jsonOptions)
             ?? new IndiceProcessualData();
-        } catch {
+        } catch when (!paraGravar || new FileInfo(AppPaths.IndiceProcessualPath).Length == 0) {
             return new IndiceProcessualData();
         }
     }
@@ -46,8 +46,8 @@ public sealed class IndiceProcessualStore
         // saved value.
         data.LastUpdated = DateTime.Now;
         var json = JsonSerializer.Serialize(data, _jsonOptions);
-        // The lock is static, so saves from every instance in this process take turns. It does not
-        // guard Load, so two merges running at the same time can still lose each other's changes.
+        // The lock is static, so saves from every instance in this process take turns. The merges
+        // hold it from their Load to their Save, so two of them never lose each other's changes.
         lock (SaveLock) {
             SaveAtomicallyWithRetry(AppPaths.IndiceProcessualPath, json);
         }
@@ -91,74 +91,76 @@ public sealed class IndiceProcessualStore
     }
 
     public IndiceProcessualData MergeAndSave(IEnumerable<IndiceProcessualItem> novosItens, FonteMerge fonte = FonteMerge.Auto) {
-        var atual = Load();
-        // Stored items with neither number, or with an ignored type, are dropped here and are gone
-        // after the save.
-        var itens = atual.Items
-            .Where(item => !string.IsNullOrWhiteSpace(item.NumeroEpol) || !string.IsNullOrWhiteSpace(item.NumeroProcesso))
-            .Where(item => !TipoIgnorado(item.Tipo))
-            .ToList();
+        lock (SaveLock) {
+            var atual = Load(paraGravar: true);
+            // Stored items with neither number, or with an ignored type, are dropped here and are gone
+            // after the save.
+            var itens = atual.Items
+                .Where(item => !string.IsNullOrWhiteSpace(item.NumeroEpol) || !string.IsNullOrWhiteSpace(item.NumeroProcesso))
+                .Where(item => !TipoIgnorado(item.Tipo))
+                .ToList();
 
-        // An ePol import is taken as the full list of ongoing cases: every stored case is first
-        // marked as outside it, and only the ones matched again below are set back to ongoing.
-        if (fonte == FonteMerge.Epol) {
-            foreach (var antigo in itens) {
-                antigo.EmAndamentoEpol = false;
-                antigo.StatusEpol = "Fora da lista ePol";
+            // An ePol import is taken as the full list of ongoing cases: every stored case is first
+            // marked as outside it, and only the ones matched again below are set back to ongoing.
+            if (fonte == FonteMerge.Epol) {
+                foreach (var antigo in itens) {
+                    antigo.EmAndamentoEpol = false;
+                    antigo.StatusEpol = "Fora da lista ePol";
+                }
             }
+
+            foreach (var novo in novosItens) {
+                if (novo is null || TipoIgnorado(novo.Tipo)) {
+                    continue;
+                }
+
+                var chaveEpol = NormalizarEpol(novo.NumeroEpol);
+                var chaveProcesso = NormalizarProcesso(novo.NumeroProcesso);
+                if (string.IsNullOrWhiteSpace(chaveEpol) && string.IsNullOrWhiteSpace(chaveProcesso)) {
+                    continue;
+                }
+
+                // This is a linear scan for each incoming item, so a case matches on either key. A
+                // match on the ePol number comes from whichever stored item is first in the list, not
+                // from a lookup that prefers ePol.
+                var existente = itens.FirstOrDefault(item =>
+                    (!string.IsNullOrWhiteSpace(chaveEpol) && NormalizarEpol(item.NumeroEpol) == chaveEpol) ||
+                    (!string.IsNullOrWhiteSpace(chaveProcesso) && NormalizarProcesso(item.NumeroProcesso) == chaveProcesso));
+
+                if (existente is null) {
+                    novo.NumeroEpol = Limpar(novo.NumeroEpol);
+                    novo.Tipo = Limpar(novo.Tipo);
+                    novo.NumeroProcesso = Limpar(novo.NumeroProcesso);
+                    novo.Vencimento = Limpar(novo.Vencimento);
+                    novo.Subsecao = Limpar(novo.Subsecao);
+                    novo.Vara = Limpar(novo.Vara);
+                    novo.EpolUrl = Limpar(novo.EpolUrl);
+                    novo.EpolCaseId = Limpar(novo.EpolCaseId);
+                    novo.PjeUrl = Limpar(novo.PjeUrl);
+                    novo.StatusEpol = Limpar(novo.StatusEpol);
+                    novo.Origem = Limpar(novo.Origem);
+                    novo.EmAndamentoEpol = DefinirEmAndamento(novo, fonte);
+                    novo.EmAndamentoPje = DefinirEmAndamentoPje(novo, fonte);
+                    novo.UltimaVerificacao = DateTime.Now;
+                    itens.Add(novo);
+                } else {
+                    Mesclar(existente, novo, fonte);
+                }
+            }
+
+            // Items with an ePol number sort first, then by their normalized keys, so the saved file
+            // order does not depend on import order.
+            atual.Items = itens
+                .OrderBy(item => string.IsNullOrWhiteSpace(item.NumeroEpol) ? 1 : 0)
+                .ThenBy(item => NormalizarEpol(item.NumeroEpol))
+                .ThenBy(item => NormalizarProcesso(item.NumeroProcesso))
+                .ToList();
+            Save(atual);
+            // The incoming items are enqueued as given, including ignored or keyless ones. This runs
+            // only after the local save has succeeded.
+            DataSyncService.Instance?.EnqueueIndicePush(novosItens);
+            return atual;
         }
-
-        foreach (var novo in novosItens) {
-            if (novo is null || TipoIgnorado(novo.Tipo)) {
-                continue;
-            }
-
-            var chaveEpol = NormalizarEpol(novo.NumeroEpol);
-            var chaveProcesso = NormalizarProcesso(novo.NumeroProcesso);
-            if (string.IsNullOrWhiteSpace(chaveEpol) && string.IsNullOrWhiteSpace(chaveProcesso)) {
-                continue;
-            }
-
-            // This is a linear scan for each incoming item, so a case matches on either key. A
-            // match on the ePol number comes from whichever stored item is first in the list, not
-            // from a lookup that prefers ePol.
-            var existente = itens.FirstOrDefault(item =>
-                (!string.IsNullOrWhiteSpace(chaveEpol) && NormalizarEpol(item.NumeroEpol) == chaveEpol) ||
-                (!string.IsNullOrWhiteSpace(chaveProcesso) && NormalizarProcesso(item.NumeroProcesso) == chaveProcesso));
-
-            if (existente is null) {
-                novo.NumeroEpol = Limpar(novo.NumeroEpol);
-                novo.Tipo = Limpar(novo.Tipo);
-                novo.NumeroProcesso = Limpar(novo.NumeroProcesso);
-                novo.Vencimento = Limpar(novo.Vencimento);
-                novo.Subsecao = Limpar(novo.Subsecao);
-                novo.Vara = Limpar(novo.Vara);
-                novo.EpolUrl = Limpar(novo.EpolUrl);
-                novo.EpolCaseId = Limpar(novo.EpolCaseId);
-                novo.PjeUrl = Limpar(novo.PjeUrl);
-                novo.StatusEpol = Limpar(novo.StatusEpol);
-                novo.Origem = Limpar(novo.Origem);
-                novo.EmAndamentoEpol = DefinirEmAndamento(novo, fonte);
-                novo.EmAndamentoPje = DefinirEmAndamentoPje(novo, fonte);
-                novo.UltimaVerificacao = DateTime.Now;
-                itens.Add(novo);
-            } else {
-                Mesclar(existente, novo, fonte);
-            }
-        }
-
-        // Items with an ePol number sort first, then by their normalized keys, so the saved file
-        // order does not depend on import order.
-        atual.Items = itens
-            .OrderBy(item => string.IsNullOrWhiteSpace(item.NumeroEpol) ? 1 : 0)
-            .ThenBy(item => NormalizarEpol(item.NumeroEpol))
-            .ThenBy(item => NormalizarProcesso(item.NumeroProcesso))
-            .ToList();
-        Save(atual);
-        // The incoming items are enqueued as given, including ignored or keyless ones. This runs
-        // only after the local save has succeeded.
-        DataSyncService.Instance?.EnqueueIndicePush(novosItens);
-        return atual;
     }
 
     /// <summary>
@@ -171,70 +173,72 @@ public sealed class IndiceProcessualStore
     /// Retorna a quantidade de linhas acrescentadas ou que receberam preenchimento.
     /// </summary>
     public int MergeBundledAndSave(IEnumerable<IndiceProcessualItem> bundledItems) {
-        var atual = Load();
-        var itens = atual.Items
-            .Where(item => item is not null)
-            .Where(item => !string.IsNullOrWhiteSpace(item.NumeroEpol) || !string.IsNullOrWhiteSpace(item.NumeroProcesso))
-            .Where(item => !TipoIgnorado(item.Tipo))
-            .ToList();
+        lock (SaveLock) {
+            var atual = Load(paraGravar: true);
+            var itens = atual.Items
+                .Where(item => item is not null)
+                .Where(item => !string.IsNullOrWhiteSpace(item.NumeroEpol) || !string.IsNullOrWhiteSpace(item.NumeroProcesso))
+                .Where(item => !TipoIgnorado(item.Tipo))
+                .ToList();
 
-        var byEpol = new Dictionary<string, IndiceProcessualItem>(StringComparer.OrdinalIgnoreCase);
-        var byProcess = new Dictionary<string, IndiceProcessualItem>(StringComparer.OrdinalIgnoreCase);
-        foreach (var item in itens) {
-            IndexItem(item, byEpol, byProcess);
+            var byEpol = new Dictionary<string, IndiceProcessualItem>(StringComparer.OrdinalIgnoreCase);
+            var byProcess = new Dictionary<string, IndiceProcessualItem>(StringComparer.OrdinalIgnoreCase);
+            foreach (var item in itens) {
+                IndexItem(item, byEpol, byProcess);
+            }
+
+            var changes = 0;
+            foreach (var bundled in bundledItems.Where(item => item is not null)) {
+                if (TipoIgnorado(bundled.Tipo)) {
+                    continue;
+                }
+
+                var chaveEpol = NormalizarEpol(bundled.NumeroEpol);
+                var chaveProcesso = NormalizarProcesso(bundled.NumeroProcesso);
+                if (string.IsNullOrWhiteSpace(chaveEpol) && string.IsNullOrWhiteSpace(chaveProcesso)) {
+                    continue;
+                }
+
+                // The ePol key is tried first and the process number only when ePol finds nothing, so
+                // an item whose two keys point to different records joins the ePol one.
+                IndiceProcessualItem? existente = null;
+                if (!string.IsNullOrWhiteSpace(chaveEpol)) {
+                    byEpol.TryGetValue(chaveEpol, out existente);
+                }
+
+                if (existente is null && !string.IsNullOrWhiteSpace(chaveProcesso)) {
+                    byProcess.TryGetValue(chaveProcesso, out existente);
+                }
+
+                if (existente is null) {
+                    NormalizeBundledItem(bundled);
+                    itens.Add(bundled);
+                    // The new item is indexed at once, so a later duplicate in the same batch merges
+                    // into it instead of being added twice.
+                    IndexItem(bundled, byEpol, byProcess);
+                    changes++;
+                } else if (MergeBundledFields(existente, bundled)) {
+                    // The record is indexed again because filling an empty number field can give it a
+                    // key it did not have.
+                    IndexItem(existente, byEpol, byProcess);
+                    changes++;
+                }
+            }
+
+            // When nothing was added or filled, the file is not rewritten and LastUpdated keeps its
+            // old value.
+            if (changes == 0) {
+                return 0;
+            }
+
+            atual.Items = itens
+                .OrderBy(item => string.IsNullOrWhiteSpace(item.NumeroEpol) ? 1 : 0)
+                .ThenBy(item => NormalizarEpol(item.NumeroEpol))
+                .ThenBy(item => NormalizarProcesso(item.NumeroProcesso))
+                .ToList();
+            Save(atual);
+            return changes;
         }
-
-        var changes = 0;
-        foreach (var bundled in bundledItems.Where(item => item is not null)) {
-            if (TipoIgnorado(bundled.Tipo)) {
-                continue;
-            }
-
-            var chaveEpol = NormalizarEpol(bundled.NumeroEpol);
-            var chaveProcesso = NormalizarProcesso(bundled.NumeroProcesso);
-            if (string.IsNullOrWhiteSpace(chaveEpol) && string.IsNullOrWhiteSpace(chaveProcesso)) {
-                continue;
-            }
-
-            // The ePol key is tried first and the process number only when ePol finds nothing, so
-            // an item whose two keys point to different records joins the ePol one.
-            IndiceProcessualItem? existente = null;
-            if (!string.IsNullOrWhiteSpace(chaveEpol)) {
-                byEpol.TryGetValue(chaveEpol, out existente);
-            }
-
-            if (existente is null && !string.IsNullOrWhiteSpace(chaveProcesso)) {
-                byProcess.TryGetValue(chaveProcesso, out existente);
-            }
-
-            if (existente is null) {
-                NormalizeBundledItem(bundled);
-                itens.Add(bundled);
-                // The new item is indexed at once, so a later duplicate in the same batch merges
-                // into it instead of being added twice.
-                IndexItem(bundled, byEpol, byProcess);
-                changes++;
-            } else if (MergeBundledFields(existente, bundled)) {
-                // The record is indexed again because filling an empty number field can give it a
-                // key it did not have.
-                IndexItem(existente, byEpol, byProcess);
-                changes++;
-            }
-        }
-
-        // When nothing was added or filled, the file is not rewritten and LastUpdated keeps its
-        // old value.
-        if (changes == 0) {
-            return 0;
-        }
-
-        atual.Items = itens
-            .OrderBy(item => string.IsNullOrWhiteSpace(item.NumeroEpol) ? 1 : 0)
-            .ThenBy(item => NormalizarEpol(item.NumeroEpol))
-            .ThenBy(item => NormalizarProcesso(item.NumeroProcesso))
-            .ToList();
-        Save(atual);
-        return changes;
     }
 
     private static void IndexItem(
@@ -337,70 +341,72 @@ public sealed class IndiceProcessualStore
     public IndiceProcessualData MergePjeSnapshotAndSave(
         IEnumerable<IndiceProcessualItem> novosItens,
         string? subsecaoAlvo = null) {
-        var atual = Load();
-        var itens = atual.Items
-            .Where(item => !string.IsNullOrWhiteSpace(item.NumeroEpol) || !string.IsNullOrWhiteSpace(item.NumeroProcesso))
-            .Where(item => !TipoIgnorado(item.Tipo))
-            .ToList();
-        var novos = novosItens
-            .Where(item => item is not null)
-            .Where(item => !TipoIgnorado(item.Tipo))
-            .Where(item => !string.IsNullOrWhiteSpace(item.NumeroEpol) || !string.IsNullOrWhiteSpace(item.NumeroProcesso))
-            .ToList();
+        lock (SaveLock) {
+            var atual = Load(paraGravar: true);
+            var itens = atual.Items
+                .Where(item => !string.IsNullOrWhiteSpace(item.NumeroEpol) || !string.IsNullOrWhiteSpace(item.NumeroProcesso))
+                .Where(item => !TipoIgnorado(item.Tipo))
+                .ToList();
+            var novos = novosItens
+                .Where(item => item is not null)
+                .Where(item => !TipoIgnorado(item.Tipo))
+                .Where(item => !string.IsNullOrWhiteSpace(item.NumeroEpol) || !string.IsNullOrWhiteSpace(item.NumeroProcesso))
+                .ToList();
 
-        var escopo = NormalizeSearch(subsecaoAlvo);
+            var escopo = NormalizeSearch(subsecaoAlvo);
 
-        // The PJe page is the full list for its subsection. Cases in scope lose their PJe flag,
-        // link and origin mark before the page is applied, so cases that dropped off the page stay
-        // cleared. With no target subsection every case is in scope.
-        foreach (var item in itens.Where(item => ItemNoEscopoPje(item, escopo))) {
-            item.EmAndamentoPje = false;
-            item.PjeUrl = null;
-            item.Origem = RemoverOrigem(item.Origem, "PJe");
-        }
-
-        foreach (var novo in novos) {
-            // The mark is set before the key check so that Mesclar, through DefinirEmAndamentoPje,
-            // sets the ongoing flag on the matched record as well.
-            novo.EmAndamentoPje = true;
-            novo.Origem = MesclarOrigem(novo.Origem, "PJe");
-            var chaveEpol = NormalizarEpol(novo.NumeroEpol);
-            var chaveProcesso = NormalizarProcesso(novo.NumeroProcesso);
-            if (string.IsNullOrWhiteSpace(chaveEpol) && string.IsNullOrWhiteSpace(chaveProcesso)) {
-                continue;
+            // The PJe page is the full list for its subsection. Cases in scope lose their PJe flag,
+            // link and origin mark before the page is applied, so cases that dropped off the page stay
+            // cleared. With no target subsection every case is in scope.
+            foreach (var item in itens.Where(item => ItemNoEscopoPje(item, escopo))) {
+                item.EmAndamentoPje = false;
+                item.PjeUrl = null;
+                item.Origem = RemoverOrigem(item.Origem, "PJe");
             }
 
-            var existente = itens.FirstOrDefault(item =>
-                (!string.IsNullOrWhiteSpace(chaveEpol) && NormalizarEpol(item.NumeroEpol) == chaveEpol) ||
-                (!string.IsNullOrWhiteSpace(chaveProcesso) && NormalizarProcesso(item.NumeroProcesso) == chaveProcesso));
+            foreach (var novo in novos) {
+                // The mark is set before the key check so that Mesclar, through DefinirEmAndamentoPje,
+                // sets the ongoing flag on the matched record as well.
+                novo.EmAndamentoPje = true;
+                novo.Origem = MesclarOrigem(novo.Origem, "PJe");
+                var chaveEpol = NormalizarEpol(novo.NumeroEpol);
+                var chaveProcesso = NormalizarProcesso(novo.NumeroProcesso);
+                if (string.IsNullOrWhiteSpace(chaveEpol) && string.IsNullOrWhiteSpace(chaveProcesso)) {
+                    continue;
+                }
 
-            if (existente is null) {
-                novo.NumeroEpol = Limpar(novo.NumeroEpol);
-                novo.Tipo = Limpar(novo.Tipo);
-                novo.NumeroProcesso = Limpar(novo.NumeroProcesso);
-                novo.Vencimento = Limpar(novo.Vencimento);
-                novo.Subsecao = Limpar(novo.Subsecao);
-                novo.Vara = Limpar(novo.Vara);
-                novo.EpolUrl = Limpar(novo.EpolUrl);
-                novo.EpolCaseId = Limpar(novo.EpolCaseId);
-                novo.PjeUrl = Limpar(novo.PjeUrl);
-                novo.StatusEpol = Limpar(novo.StatusEpol);
-                novo.Origem = Limpar(novo.Origem);
-                novo.UltimaVerificacao = DateTime.Now;
-                itens.Add(novo);
-            } else {
-                Mesclar(existente, novo, FonteMerge.Pje);
+                var existente = itens.FirstOrDefault(item =>
+                    (!string.IsNullOrWhiteSpace(chaveEpol) && NormalizarEpol(item.NumeroEpol) == chaveEpol) ||
+                    (!string.IsNullOrWhiteSpace(chaveProcesso) && NormalizarProcesso(item.NumeroProcesso) == chaveProcesso));
+
+                if (existente is null) {
+                    novo.NumeroEpol = Limpar(novo.NumeroEpol);
+                    novo.Tipo = Limpar(novo.Tipo);
+                    novo.NumeroProcesso = Limpar(novo.NumeroProcesso);
+                    novo.Vencimento = Limpar(novo.Vencimento);
+                    novo.Subsecao = Limpar(novo.Subsecao);
+                    novo.Vara = Limpar(novo.Vara);
+                    novo.EpolUrl = Limpar(novo.EpolUrl);
+                    novo.EpolCaseId = Limpar(novo.EpolCaseId);
+                    novo.PjeUrl = Limpar(novo.PjeUrl);
+                    novo.StatusEpol = Limpar(novo.StatusEpol);
+                    novo.Origem = Limpar(novo.Origem);
+                    novo.UltimaVerificacao = DateTime.Now;
+                    itens.Add(novo);
+                } else {
+                    Mesclar(existente, novo, FonteMerge.Pje);
+                }
             }
-        }
 
-        atual.Items = itens
-            .OrderBy(item => string.IsNullOrWhiteSpace(item.NumeroEpol) ? 1 : 0)
-            .ThenBy(item => NormalizarEpol(item.NumeroEpol))
-            .ThenBy(item => NormalizarProcesso(item.NumeroProcesso))
-            .ToList();
-        Save(atual);
-        DataSyncService.Instance?.EnqueueIndicePush(novos);
-        return atual;
+            atual.Items = itens
+                .OrderBy(item => string.IsNullOrWhiteSpace(item.NumeroEpol) ? 1 : 0)
+                .ThenBy(item => NormalizarEpol(item.NumeroEpol))
+                .ThenBy(item => NormalizarProcesso(item.NumeroProcesso))
+                .ToList();
+            Save(atual);
+            DataSyncService.Instance?.EnqueueIndicePush(novos);
+            return atual;
+        }
     }
 
     private static void Mesclar(IndiceProcessualItem destino, IndiceProcessualItem origem, FonteMerge fonte) {
@@ -566,58 +572,60 @@ public sealed class IndiceProcessualStore
     /// inseridos ou alterados.
     /// </summary>
     public IReadOnlyList<IndiceProcessualItem> ApplyRemoteDelta(IEnumerable<IndiceProcessualItem> remoteItems) {
-        var atual = Load();
-        var itens = atual.Items
-            .Where(item => item is not null)
-            .Where(item => !string.IsNullOrWhiteSpace(item.NumeroEpol) || !string.IsNullOrWhiteSpace(item.NumeroProcesso))
-            .Where(item => !TipoIgnorado(item.Tipo))
-            .ToList();
-
-        var byEpol = new Dictionary<string, IndiceProcessualItem>(StringComparer.OrdinalIgnoreCase);
-        var byProcess = new Dictionary<string, IndiceProcessualItem>(StringComparer.OrdinalIgnoreCase);
-        foreach (var item in itens) {
-            IndexItem(item, byEpol, byProcess);
-        }
-
-        var changed = new List<IndiceProcessualItem>();
-        foreach (var remoto in remoteItems.Where(i => i is not null)) {
-            if (TipoIgnorado(remoto.Tipo)) {
-                continue;
-            }
-            var chaveEpol = NormalizarEpol(remoto.NumeroEpol);
-            var chaveProcesso = NormalizarProcesso(remoto.NumeroProcesso);
-            if (string.IsNullOrWhiteSpace(chaveEpol) && string.IsNullOrWhiteSpace(chaveProcesso)) {
-                continue;
-            }
-
-            IndiceProcessualItem? existente = null;
-            if (!string.IsNullOrWhiteSpace(chaveEpol)) {
-                byEpol.TryGetValue(chaveEpol, out existente);
-            }
-            if (existente is null && !string.IsNullOrWhiteSpace(chaveProcesso)) {
-                byProcess.TryGetValue(chaveProcesso, out existente);
-            }
-
-            if (existente is null) {
-                NormalizeBundledItem(remoto);
-                itens.Add(remoto);
-                IndexItem(remoto, byEpol, byProcess);
-                changed.Add(remoto);
-            } else if (MergeBundledFields(existente, remoto)) {
-                IndexItem(existente, byEpol, byProcess);
-                changed.Add(existente);
-            }
-        }
-
-        if (changed.Count > 0) {
-            atual.Items = itens
-                .OrderBy(item => string.IsNullOrWhiteSpace(item.NumeroEpol) ? 1 : 0)
-                .ThenBy(item => NormalizarEpol(item.NumeroEpol))
-                .ThenBy(item => NormalizarProcesso(item.NumeroProcesso))
+        lock (SaveLock) {
+            var atual = Load(paraGravar: true);
+            var itens = atual.Items
+                .Where(item => item is not null)
+                .Where(item => !string.IsNullOrWhiteSpace(item.NumeroEpol) || !string.IsNullOrWhiteSpace(item.NumeroProcesso))
+                .Where(item => !TipoIgnorado(item.Tipo))
                 .ToList();
-            Save(atual);
-        }
 
-        return changed;
+            var byEpol = new Dictionary<string, IndiceProcessualItem>(StringComparer.OrdinalIgnoreCase);
+            var byProcess = new Dictionary<string, IndiceProcessualItem>(StringComparer.OrdinalIgnoreCase);
+            foreach (var item in itens) {
+                IndexItem(item, byEpol, byProcess);
+            }
+
+            var changed = new List<IndiceProcessualItem>();
+            foreach (var remoto in remoteItems.Where(i => i is not null)) {
+                if (TipoIgnorado(remoto.Tipo)) {
+                    continue;
+                }
+                var chaveEpol = NormalizarEpol(remoto.NumeroEpol);
+                var chaveProcesso = NormalizarProcesso(remoto.NumeroProcesso);
+                if (string.IsNullOrWhiteSpace(chaveEpol) && string.IsNullOrWhiteSpace(chaveProcesso)) {
+                    continue;
+                }
+
+                IndiceProcessualItem? existente = null;
+                if (!string.IsNullOrWhiteSpace(chaveEpol)) {
+                    byEpol.TryGetValue(chaveEpol, out existente);
+                }
+                if (existente is null && !string.IsNullOrWhiteSpace(chaveProcesso)) {
+                    byProcess.TryGetValue(chaveProcesso, out existente);
+                }
+
+                if (existente is null) {
+                    NormalizeBundledItem(remoto);
+                    itens.Add(remoto);
+                    IndexItem(remoto, byEpol, byProcess);
+                    changed.Add(remoto);
+                } else if (MergeBundledFields(existente, remoto)) {
+                    IndexItem(existente, byEpol, byProcess);
+                    changed.Add(existente);
+                }
+            }
+
+            if (changed.Count > 0) {
+                atual.Items = itens
+                    .OrderBy(item => string.IsNullOrWhiteSpace(item.NumeroEpol) ? 1 : 0)
+                    .ThenBy(item => NormalizarEpol(item.NumeroEpol))
+                    .ThenBy(item => NormalizarProcesso(item.NumeroProcesso))
+                    .ToList();
+                Save(atual);
+            }
+
+            return changed;
+        }
     }
 }

@@ -212,6 +212,7 @@ namespace SolvaLio.Services {
     editor.innerHTML = '';
 
     // Usar execCommand para que o ProseMirror detecte a alteração nativamente
+    const textoTermoHtml = textoTermo.replace(/&/g, '&amp;').replace(/</g, '&lt;').replace(/>/g, '&gt;').replace(/\n/g, '<br>');
     try {
         const sel = editorWin.getSelection();
         sel.removeAllRanges();
@@ -222,12 +223,12 @@ namespace SolvaLio.Services {
         if (editorDoc.queryCommandSupported('insertText')) {
             editorDoc.execCommand('insertText', false, textoTermo);
         } else {
-            editorDoc.execCommand('insertHTML', false, `<p>${textoTermo}</p>`);
+            editorDoc.execCommand('insertHTML', false, `<p>${textoTermoHtml}</p>`);
         }
         log('Escrita via execCommand realizada com sucesso.');
     } catch (e) {
         log('Falha no execCommand, usando fallback de innerHTML:', e.message);
-        editor.innerHTML = `<p>${textoTermo}</p>`;
+        editor.innerHTML = `<p>${textoTermoHtml}</p>`;
     }
 
     try {

@@ -148,6 +148,8 @@ namespace SolvaLio.Services
                 _logger.Info($"PJe: Caixa da subseção '{subsecaoSegura}' já está aberta. Reutilizando o painel atual.");
                 return true;
             }
+            // The open below may leave the panel on another subsection's nodes, even when it fails.
+            InvalidarCaixaAtual();
 
             _logger.Info($"PJe: Abrindo a caixa alvo para a subseção '{subsecaoSegura}'...");
             // São Paulo has its own box name; every other subsection uses the generic inbox.
@@ -172,7 +174,7 @@ namespace SolvaLio.Services
                 {
                     if (result.Sucesso)
                     {
-                        // The cache is updated only on success, and stored trimmed to match the
+                        // The cache is set again only on success, and stored trimmed to match the
                         // comparison above.
                         _subsecaoCaixaAtual = subsecaoSegura.Trim();
                         _logger.Success($"PJe: Caixa '{nomeCaixa}' da subseção '{subsecaoSegura}' aberta com sucesso.");
@@ -478,7 +480,7 @@ namespace SolvaLio.Services
 
     const processoAlvo = extrairNumeroProcesso(config.processo);
 
-    if (!processoAlvo) return linhas.length ? [linhas[0]] : [];
+    if (!processoAlvo) return [];
 
     return linhas.filter(linha => {
       const texto = limpar(linha.innerText || linha.textContent);

@@ -12,10 +12,17 @@ namespace SolvaLio.Services
             WriteIndented = true
         };
 
-        public PjeMapeamentoData Load()
+        /// <summary>
+        /// Held by every merge and removal from its Load to its Save, so the sync thread and the
+        /// window never save over each other's changes.
+        /// </summary>
+        private static readonly object MergeLock = new();
+
+        public PjeMapeamentoData Load(bool paraGravar = false)
         {
-            // A missing, corrupt or unreadable file yields an empty cache instead of an exception.
-            // A later save then overwrites the file.
+            // A missing or empty file yields an empty cache; so does a corrupt or unreadable one
+            // for a reader, while a merge (paraGravar) throws rather than save over the cache it
+            // could not read.
             try
             {
                 if (!File.Exists(AppPaths.PjeMapeamentoPath))
@@ -24,7 +31,7 @@ namespace SolvaLio.Services
                 var json = File.ReadAllText(AppPaths.PjeMapeamentoPath);
                 return JsonSerializer.Deserialize<PjeMapeamentoData>(json, JsonOptions) ?? new PjeMapeamentoData();
             }
-            catch
+            catch when (!paraGravar || new FileInfo(AppPaths.PjeMapeamentoPath).Length == 0)
             {
                 return new PjeMapeamentoData();
             }
@@ -40,76 +47,79 @@ namespace SolvaLio.Services
 
         public PjeMapeamentoData MergeAndSave(IEnumerable<PjeMapeamentoItem> novosItens, string? subsecaoAlvo = null, bool replaceScope = false)
         {
-            var atual = Load();
-            var novos = novosItens.ToList();
-            var mapa = new Dictionary<string, PjeMapeamentoItem>(StringComparer.OrdinalIgnoreCase);
-
-            // Items already forwarded are dropped on every merge, so a reload never brings them
-            // back.
-            foreach (var item in atual.Items.Where(i => !i.RemessaExecutada))
+            lock (MergeLock)
             {
-                var key = BuildKey(item);
-                if (!string.IsNullOrWhiteSpace(key))
-                    mapa[key] = item;
-            }
+                var atual = Load(paraGravar: true);
+                var novos = novosItens.ToList();
+                var mapa = new Dictionary<string, PjeMapeamentoItem>(StringComparer.OrdinalIgnoreCase);
 
-            // When replaceScope is on and no target is given, the whole cache is cleared before
-            // the new items go in. With a target, only entries whose Jurisdicao or
-            // SubsecaoExibicao equals it are cleared, ignoring case.
-            if (replaceScope && string.IsNullOrWhiteSpace(subsecaoAlvo))
-            {
-                mapa.Clear();
-            }
-            else if (replaceScope)
-            {
-                var keysDoEscopo = mapa
-                    .Where(kv =>
-                        string.Equals(kv.Value.Jurisdicao, subsecaoAlvo, StringComparison.OrdinalIgnoreCase) ||
-                        string.Equals(kv.Value.SubsecaoExibicao, subsecaoAlvo, StringComparison.OrdinalIgnoreCase))
-                    .Select(kv => kv.Key)
-                    .ToList();
-
-                foreach (var key in keysDoEscopo)
-                    mapa.Remove(key);
-            }
-
-            foreach (var item in novos)
-            {
-                var key = BuildKey(item);
-                if (string.IsNullOrWhiteSpace(key))
-                    continue;
-
-                // This removal matches by case number in every folder, not by key. A forwarded
-                // item is never added back.
-                if (item.RemessaExecutada)
+                // Items already forwarded are dropped on every merge, so a reload never brings them
+                // back.
+                foreach (var item in atual.Items.Where(i => !i.RemessaExecutada))
                 {
-                    // Executada no EPOL: remove o processo do cache local para que
-                    // qualquer entrada antiga (com key diferente) também saia.
-                    RemoveProcesso(mapa, item.Processo);
-                    continue;
+                    var key = BuildKey(item);
+                    if (!string.IsNullOrWhiteSpace(key))
+                        mapa[key] = item;
                 }
 
-                item.UltimaVerificacao = DateTime.Now;
-                // On a key collision the fields are combined: non-blank new values win and
-                // existing ones fill the gaps.
-                mapa[key] = mapa.TryGetValue(key, out var existente)
-                    ? MergeItem(existente, item)
-                    : item;
+                // When replaceScope is on and no target is given, the whole cache is cleared before
+                // the new items go in. With a target, only entries whose Jurisdicao or
+                // SubsecaoExibicao equals it are cleared, ignoring case.
+                if (replaceScope && string.IsNullOrWhiteSpace(subsecaoAlvo))
+                {
+                    mapa.Clear();
+                }
+                else if (replaceScope)
+                {
+                    var keysDoEscopo = mapa
+                        .Where(kv =>
+                            string.Equals(kv.Value.Jurisdicao, subsecaoAlvo, StringComparison.OrdinalIgnoreCase) ||
+                            string.Equals(kv.Value.SubsecaoExibicao, subsecaoAlvo, StringComparison.OrdinalIgnoreCase))
+                        .Select(kv => kv.Key)
+                        .ToList();
+
+                    foreach (var key in keysDoEscopo)
+                        mapa.Remove(key);
+                }
+
+                foreach (var item in novos)
+                {
+                    var key = BuildKey(item);
+                    if (string.IsNullOrWhiteSpace(key))
+                        continue;
+
+                    // This removal matches by case number in every folder, not by key. A forwarded
+                    // item is never added back.
+                    if (item.RemessaExecutada)
+                    {
+                        // Executada no EPOL: remove o processo do cache local para que
+                        // qualquer entrada antiga (com key diferente) também saia.
+                        RemoveProcesso(mapa, item.Processo);
+                        continue;
+                    }
+
+                    item.UltimaVerificacao = DateTime.Now;
+                    // On a key collision the fields are combined: non-blank new values win and
+                    // existing ones fill the gaps.
+                    mapa[key] = mapa.TryGetValue(key, out var existente)
+                        ? MergeItem(existente, item)
+                        : item;
+                }
+
+                atual.Items = mapa.Values
+                    .OrderBy(item => item.Jurisdicao)
+                    .ThenBy(item => item.Pasta)
+                    .ThenBy(item => item.Processo)
+                    .ToList();
+                atual.LastUpdated = DateTime.Now;
+                Save(atual);
+
+                // The raw input is pushed, forwarded items included, so the cloud learns about
+                // removals as well.
+                DataSyncService.Instance?.EnqueueMapeamentoPush(novos);
+
+                return atual;
             }
-
-            atual.Items = mapa.Values
-                .OrderBy(item => item.Jurisdicao)
-                .ThenBy(item => item.Pasta)
-                .ThenBy(item => item.Processo)
-                .ToList();
-            atual.LastUpdated = DateTime.Now;
-            Save(atual);
-
-            // The raw input is pushed, forwarded items included, so the cloud learns about
-            // removals as well.
-            DataSyncService.Instance?.EnqueueMapeamentoPush(novos);
-
-            return atual;
         }
 
         /// <summary>
@@ -123,82 +133,85 @@ namespace SolvaLio.Services
             IEnumerable<PjeMapeamentoItem> novosItens,
             IEnumerable<PjePastaIndexacaoStatus> pastas)
         {
-            var atual = Load();
-
-            var pastasConcluidas = pastas
-                .Where(pasta => pasta.Concluida)
-                .Select(pasta => BuildFolderKey(pasta.Jurisdicao, pasta.Pasta))
-                .Where(key => !string.IsNullOrWhiteSpace(key))
-                .ToHashSet(StringComparer.OrdinalIgnoreCase);
-
-            // Nenhuma pasta concluída: preserva o cache existente como está.
-            if (pastasConcluidas.Count == 0)
-                return atual;
-
-            // Light indexing records outside the PCA scope are dropped here, so a full snapshot
-            // purges them even from folders that are not finished. Items already forwarded are
-            // dropped in every case.
-            var cacheAtual = atual.Items
-                .Where(item => !item.RemessaExecutada)
-                .Where(item => PastaNoEscopoPca(item.Jurisdicao, item.Pasta) || !EhRegistroIndexacaoLeve(item))
-                .ToList();
-
-            // One cached item per normalized case number, the first one met. A new item can then
-            // inherit data from a cached entry stored under another folder, so enrichment survives
-            // a case moving between folders.
-            var processosCacheNoEscopo = cacheAtual
-                .Where(item => !string.IsNullOrWhiteSpace(NormalizeProcesso(item.Processo)))
-                .GroupBy(item => NormalizeProcesso(item.Processo), StringComparer.OrdinalIgnoreCase)
-                .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
-
-            var mapa = new Dictionary<string, PjeMapeamentoItem>(StringComparer.OrdinalIgnoreCase);
-            // Only items from folders that are not finished are carried over. Items from finished
-            // folders come back only if the new snapshot lists them, so cases that left a folder
-            // disappear from the cache.
-            foreach (var item in cacheAtual)
+            lock (MergeLock)
             {
-                if (!pastasConcluidas.Contains(BuildFolderKey(item.Jurisdicao, item.Pasta)))
+                var atual = Load(paraGravar: true);
+
+                var pastasConcluidas = pastas
+                    .Where(pasta => pasta.Concluida)
+                    .Select(pasta => BuildFolderKey(pasta.Jurisdicao, pasta.Pasta))
+                    .Where(key => !string.IsNullOrWhiteSpace(key))
+                    .ToHashSet(StringComparer.OrdinalIgnoreCase);
+
+                // Nenhuma pasta concluída: preserva o cache existente como está.
+                if (pastasConcluidas.Count == 0)
+                    return atual;
+
+                // Light indexing records outside the PCA scope are dropped here, so a full snapshot
+                // purges them even from folders that are not finished. Items already forwarded are
+                // dropped in every case.
+                var cacheAtual = atual.Items
+                    .Where(item => !item.RemessaExecutada)
+                    .Where(item => PastaNoEscopoPca(item.Jurisdicao, item.Pasta) || !EhRegistroIndexacaoLeve(item))
+                    .ToList();
+
+                // One cached item per normalized case number, the first one met. A new item can then
+                // inherit data from a cached entry stored under another folder, so enrichment survives
+                // a case moving between folders.
+                var processosCacheNoEscopo = cacheAtual
+                    .Where(item => !string.IsNullOrWhiteSpace(NormalizeProcesso(item.Processo)))
+                    .GroupBy(item => NormalizeProcesso(item.Processo), StringComparer.OrdinalIgnoreCase)
+                    .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
+
+                var mapa = new Dictionary<string, PjeMapeamentoItem>(StringComparer.OrdinalIgnoreCase);
+                // Only items from folders that are not finished are carried over. Items from finished
+                // folders come back only if the new snapshot lists them, so cases that left a folder
+                // disappear from the cache.
+                foreach (var item in cacheAtual)
                 {
+                    if (!pastasConcluidas.Contains(BuildFolderKey(item.Jurisdicao, item.Pasta)))
+                    {
+                        var key = BuildKey(item);
+                        if (!string.IsNullOrWhiteSpace(key))
+                            mapa[key] = item;
+                    }
+                }
+
+                // New items for folders that are not finished are ignored. A partial scan never
+                // overwrites or adds to those folders.
+                foreach (var item in novosItens)
+                {
+                    if (!pastasConcluidas.Contains(BuildFolderKey(item.Jurisdicao, item.Pasta)))
+                        continue;
+
                     var key = BuildKey(item);
-                    if (!string.IsNullOrWhiteSpace(key))
-                        mapa[key] = item;
-                }
-            }
+                    if (string.IsNullOrWhiteSpace(key))
+                        continue;
 
-            // New items for folders that are not finished are ignored. A partial scan never
-            // overwrites or adds to those folders.
-            foreach (var item in novosItens)
-            {
-                if (!pastasConcluidas.Contains(BuildFolderKey(item.Jurisdicao, item.Pasta)))
-                    continue;
+                    item.UltimaVerificacao = DateTime.Now;
+                    var valor = item;
+                    var processoNormalizado = NormalizeProcesso(item.Processo);
+                    if (!string.IsNullOrWhiteSpace(processoNormalizado) &&
+                        processosCacheNoEscopo.TryGetValue(processoNormalizado, out var existente))
+                    {
+                        valor = MergeItem(existente, item);
+                    }
 
-                var key = BuildKey(item);
-                if (string.IsNullOrWhiteSpace(key))
-                    continue;
-
-                item.UltimaVerificacao = DateTime.Now;
-                var valor = item;
-                var processoNormalizado = NormalizeProcesso(item.Processo);
-                if (!string.IsNullOrWhiteSpace(processoNormalizado) &&
-                    processosCacheNoEscopo.TryGetValue(processoNormalizado, out var existente))
-                {
-                    valor = MergeItem(existente, item);
+                    mapa[key] = valor;
                 }
 
-                mapa[key] = valor;
+                atual.Items = mapa.Values
+                    .OrderBy(item => item.Jurisdicao)
+                    .ThenBy(item => item.Pasta)
+                    .ThenBy(item => item.Processo)
+                    .ToList();
+                atual.LastUpdated = DateTime.Now;
+                Save(atual);
+
+                // The whole input is pushed, including items skipped above for unfinished folders.
+                DataSyncService.Instance?.EnqueueMapeamentoPush(novosItens);
+                return atual;
             }
-
-            atual.Items = mapa.Values
-                .OrderBy(item => item.Jurisdicao)
-                .ThenBy(item => item.Pasta)
-                .ThenBy(item => item.Processo)
-                .ToList();
-            atual.LastUpdated = DateTime.Now;
-            Save(atual);
-
-            // The whole input is pushed, including items skipped above for unfinished folders.
-            DataSyncService.Instance?.EnqueueMapeamentoPush(novosItens);
-            return atual;
         }
 
         /// <summary>
@@ -207,146 +220,155 @@ namespace SolvaLio.Services
         /// </summary>
         public IReadOnlyList<PjeMapeamentoItem> ApplyRemoteDelta(IEnumerable<PjeMapeamentoItem> remoteItems)
         {
-            var atual = Load();
-            var indice = new Dictionary<string, PjeMapeamentoItem>(StringComparer.OrdinalIgnoreCase);
-            foreach (var item in atual.Items)
+            lock (MergeLock)
             {
-                var key = BuildKey(item);
-                if (!string.IsNullOrWhiteSpace(key))
-                    indice[key] = item;
-            }
-
-            var merged = new List<PjeMapeamentoItem>();
-
-            foreach (var remote in remoteItems)
-            {
-                if (remote == null) continue;
-
-                var key = BuildKey(remote);
-                if (string.IsNullOrWhiteSpace(key)) continue;
-
-                // A deletion sent by the server is reported in the result only when something
-                // local was actually removed. The fallback adds the same remote item once for each
-                // key it removes.
-                if (remote.ServerDeleted)
+                var atual = Load(paraGravar: true);
+                var indice = new Dictionary<string, PjeMapeamentoItem>(StringComparer.OrdinalIgnoreCase);
+                foreach (var item in atual.Items)
                 {
-                    if (indice.Remove(key))
+                    var key = BuildKey(item);
+                    if (!string.IsNullOrWhiteSpace(key))
+                        indice[key] = item;
+                }
+
+                var merged = new List<PjeMapeamentoItem>();
+
+                foreach (var remote in remoteItems)
+                {
+                    if (remote == null) continue;
+
+                    var key = BuildKey(remote);
+                    if (string.IsNullOrWhiteSpace(key)) continue;
+
+                    // A deletion sent by the server is reported in the result only when something
+                    // local was actually removed. The fallback adds the same remote item once for each
+                    // key it removes.
+                    if (remote.ServerDeleted)
                     {
-                        merged.Add(remote);
+                        if (indice.Remove(key))
+                        {
+                            merged.Add(remote);
+                        }
+                        else
+                        {
+                            // Key diferente no cache local.
+                            // Remove por número de processo para cobrir o desvio de key.
+                            var procNorm = NormalizeProcesso(remote.Processo);
+                            if (!string.IsNullOrWhiteSpace(procNorm))
+                            {
+                                var paraRemover = indice
+                                    .Where(kv => NormalizeProcesso(kv.Value.Processo) == procNorm)
+                                    .Select(kv => kv.Key)
+                                    .ToList();
+                                foreach (var k in paraRemover)
+                                {
+                                    indice.Remove(k);
+                                    merged.Add(remote);
+                                }
+                            }
+                        }
+                        continue;
+                    }
+
+                    // ApplyRemoteDelta, unlike the local merges, keeps items that were already
+                    // forwarded.
+                    if (indice.TryGetValue(key, out var existing))
+                    {
+                        var m = MergeItem(existing, remote);
+                        indice[key] = m;
+                        merged.Add(m);
                     }
                     else
                     {
-                        // Key diferente no cache local.
-                        // Remove por número de processo para cobrir o desvio de key.
-                        var procNorm = NormalizeProcesso(remote.Processo);
-                        if (!string.IsNullOrWhiteSpace(procNorm))
-                        {
-                            var paraRemover = indice
-                                .Where(kv => NormalizeProcesso(kv.Value.Processo) == procNorm)
-                                .Select(kv => kv.Key)
-                                .ToList();
-                            foreach (var k in paraRemover)
-                            {
-                                indice.Remove(k);
-                                merged.Add(remote);
-                            }
-                        }
+                        indice[key] = remote;
+                        merged.Add(remote);
                     }
-                    continue;
                 }
 
-                // ApplyRemoteDelta, unlike the local merges, keeps items that were already
-                // forwarded.
-                if (indice.TryGetValue(key, out var existing))
+                // Nothing is saved when nothing changed. The return value lists what changed,
+                // including deletions.
+                if (merged.Count > 0)
                 {
-                    var m = MergeItem(existing, remote);
-                    indice[key] = m;
-                    merged.Add(m);
+                    atual.Items = indice.Values
+                        .OrderBy(i => i.Jurisdicao)
+                        .ThenBy(i => i.Pasta)
+                        .ThenBy(i => i.Processo)
+                        .ToList();
+                    atual.LastUpdated = DateTime.Now;
+                    Save(atual);
                 }
-                else
-                {
-                    indice[key] = remote;
-                    merged.Add(remote);
-                }
-            }
 
-            // Nothing is saved when nothing changed. The return value lists what changed,
-            // including deletions.
-            if (merged.Count > 0)
-            {
-                atual.Items = indice.Values
-                    .OrderBy(i => i.Jurisdicao)
-                    .ThenBy(i => i.Pasta)
-                    .ThenBy(i => i.Processo)
-                    .ToList();
-                atual.LastUpdated = DateTime.Now;
-                Save(atual);
+                return merged;
             }
-
-            return merged;
         }
 
         public PjeMapeamentoData RemoveAndSave(PjeMapeamentoItem item, out int removedCount)
         {
-            removedCount = 0;
-            var key = BuildKey(item);
-            var atual = Load();
-            if (string.IsNullOrWhiteSpace(key))
-                return atual;
-
-            // Equal keys are compared ignoring case, the same rule the dictionaries use.
-            removedCount = atual.Items.RemoveAll(existing => string.Equals(BuildKey(existing), key, StringComparison.OrdinalIgnoreCase));
-            if (removedCount > 0)
+            lock (MergeLock)
             {
-                atual.LastUpdated = DateTime.Now;
-                Save(atual);
-                // The removal is queued only when a local item was actually removed.
-                DataSyncService.Instance?.EnqueueMapeamentoRemoval(key, item.ProcessoNumero, item.NumeroEpolExibicao, "REMOVIDO");
-            }
+                removedCount = 0;
+                var key = BuildKey(item);
+                var atual = Load();
+                if (string.IsNullOrWhiteSpace(key))
+                    return atual;
 
-            return atual;
+                // Equal keys are compared ignoring case, the same rule the dictionaries use.
+                removedCount = atual.Items.RemoveAll(existing => string.Equals(BuildKey(existing), key, StringComparison.OrdinalIgnoreCase));
+                if (removedCount > 0)
+                {
+                    atual.LastUpdated = DateTime.Now;
+                    Save(atual);
+                    // The removal is queued only when a local item was actually removed.
+                    DataSyncService.Instance?.EnqueueMapeamentoRemoval(key, item.ProcessoNumero, item.NumeroEpolExibicao, "REMOVIDO");
+                }
+
+                return atual;
+            }
         }
 
         public PjeMapeamentoData ApplyRemoteRemoval(string? itemKey, string? processo, string? numeroEpol, out int removedCount)
         {
-            removedCount = 0;
-            var atual = Load();
-
-            var procDigits = string.IsNullOrWhiteSpace(processo) ? "" : NormalizeProcesso(processo);
-            var epolNorm = string.IsNullOrWhiteSpace(numeroEpol) ? "" : new string((numeroEpol ?? "").Where(char.IsLetterOrDigit).ToArray());
-
-            // Match tries run in order and the first hit removes the item: the exact key, then the
-            // case number read from Processo or ProcessoCompleto, then the E-pol number with only
-            // its letters and digits kept. One call can remove several items that share a case
-            // number across folders.
-            removedCount = atual.Items.RemoveAll(item =>
+            lock (MergeLock)
             {
-                // 1ª tentativa: match exato por ItemKey
-                if (!string.IsNullOrWhiteSpace(itemKey) &&
-                    string.Equals(BuildKey(item), itemKey, StringComparison.OrdinalIgnoreCase))
-                    return true;
+                removedCount = 0;
+                var atual = Load();
 
-                // 2ª tentativa: fallback por número de processo (ItemKey diferente)
-                if (!string.IsNullOrWhiteSpace(procDigits) &&
-                    (NormalizeProcesso(item.Processo) == procDigits ||
-                     NormalizeProcesso(item.ProcessoCompleto) == procDigits))
-                    return true;
+                var procDigits = string.IsNullOrWhiteSpace(processo) ? "" : NormalizeProcesso(processo);
+                var epolNorm = string.IsNullOrWhiteSpace(numeroEpol) ? "" : new string((numeroEpol ?? "").Where(char.IsLetterOrDigit).ToArray());
 
-                // 3ª tentativa: número E-pol (AposX)
-                if (!string.IsNullOrWhiteSpace(epolNorm) &&
-                    string.Equals(new string((item.AposX ?? item.NumeroEpolExibicao ?? "").Where(char.IsLetterOrDigit).ToArray()), epolNorm, StringComparison.OrdinalIgnoreCase))
-                    return true;
+                // Match tries run in order and the first hit removes the item: the exact key, then the
+                // case number read from Processo or ProcessoCompleto, then the E-pol number with only
+                // its letters and digits kept. One call can remove several items that share a case
+                // number across folders.
+                removedCount = atual.Items.RemoveAll(item =>
+                {
+                    // 1ª tentativa: match exato por ItemKey
+                    if (!string.IsNullOrWhiteSpace(itemKey) &&
+                        string.Equals(BuildKey(item), itemKey, StringComparison.OrdinalIgnoreCase))
+                        return true;
 
-                return false;
-            });
+                    // 2ª tentativa: fallback por número de processo (ItemKey diferente)
+                    if (!string.IsNullOrWhiteSpace(procDigits) &&
+                        (NormalizeProcesso(item.Processo) == procDigits ||
+                         NormalizeProcesso(item.ProcessoCompleto) == procDigits))
+                        return true;
 
-            if (removedCount > 0)
-            {
-                atual.LastUpdated = DateTime.Now;
-                Save(atual);
+                    // 3ª tentativa: número E-pol (AposX)
+                    if (!string.IsNullOrWhiteSpace(epolNorm) &&
+                        string.Equals(new string((item.AposX ?? item.NumeroEpolExibicao ?? "").Where(char.IsLetterOrDigit).ToArray()), epolNorm, StringComparison.OrdinalIgnoreCase))
+                        return true;
+
+                    return false;
+                });
+
+                if (removedCount > 0)
+                {
+                    atual.LastUpdated = DateTime.Now;
+                    Save(atual);
+                }
+
+                return atual;
             }
-
-            return atual;
         }
 
         /// <summary>

@@ -29,4 +29,20 @@ public sealed class AutomacaoEndToEndOrchestratorTests
         Assert.Contains("window.__solvalioAbortAutomation = false;", pje.Scripts[1]);
         epol.Scripts.Concat(pje.Scripts).ToList().ForEach(Js.AssertValidSyntax);
     }
+
+    [Fact]
+    public async Task MoverParaDelegado_NumeroForaDoFormato_NaoMoveOutroExpedienteDaCaixa()
+    {
+        var pagina = "<html><body><form id='formExpedientes'><table id='formExpedientes:tbExpedientes'><tbody>" +
+            "<tr class='rich-table-row'><td><input type='checkbox'></td><td>5009999-11.2024.4.03.6109 Intimação</td></tr></tbody></table>" +
+            "<a id='moverPara' onclick=\"document.getElementById('modalMoverPara').style.display = 'block'\">Mover</a></form>" +
+            "<div id='modalMoverPara' style='display:none'>Selecione a caixa de destino<select><option>PCA/DPF RAFAEL</option></select></div></body></html>";
+        await ChromePage.RunAsync(pagina, "/pje/painel", async chrome =>
+        {
+            var r = await new PJeMovimentacaoDelegadoService(new Logger()).MoverExpedienteParaCaixaAsync(chrome, "50012345620244036109", "PCA/DPF RAFAEL", dryRun: true);
+
+            Assert.Equal((false, "localizar_processo"), (r.Sucesso, r.EtapaFalha));
+            Assert.Equal("false", await chrome.ExecuteScriptAsync("document.querySelector('input').checked"));
+        });
+    }
 }

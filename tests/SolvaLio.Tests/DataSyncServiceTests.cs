@@ -103,11 +103,14 @@ public sealed class DataSyncServiceTests
             await new DataSyncService(url).SincronizarAsync();
             Assert.Empty(store.Load().Items);
 
-            // A new workstation's first load drops every item of the removed case, whatever its due date.
-            store.Save(new EpolVencidosData { Items = { Vencido("2024.0000007", "09/09/2025"), Vencido("2024.0000008", "01/02/2025") } });
+            // A new workstation's first load drops the removed case whatever its due date, and keeps the
+            // case's pending task and a case whose number is a prefix of the removed one.
+            var tarefa = Vencido("2024.0000007", "01/02/2025");
+            tarefa.IsTarefaPendente = true;
+            store.Save(new EpolVencidosData { Items = { Vencido("2024.0000007", "09/09/2025"), Vencido("2024.0000008", "01/02/2025"), tarefa, Vencido("2024.000000", "01/02/2025") } });
             File.Delete(AppPaths.SyncLastTimestampPath);
             await new DataSyncService(url).SincronizarAsync();
-            Assert.Equal("2024.0000008", Assert.Single(store.Load().Items).NumeroEpol);
+            Assert.Equal(new[] { "2024.0000008|False", "2024.0000007|True", "2024.000000|False" }, store.Load().Items.Select(v => $"{v.NumeroEpol}|{v.IsTarefaPendente}"));
         }
         finally
         {

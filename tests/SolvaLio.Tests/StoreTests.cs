@@ -122,6 +122,66 @@ public sealed class StoreTests
     }
 
     [Fact]
+    public void SaveOverADamagedFileFailsAndLeavesItWhileAnEmptyFileIsReplaced()
+    {
+        var arquivamentos = Path.Combine(TestEnvironment.NewFolder(), "arq.json");
+        var gravacoes = new (string Path, Action Gravar)[]
+        {
+            (arquivamentos, () => new ArquivamentoCheckpointStore(arquivamentos).Save("doc", "5000001-11.2024.4.03.6134", "2024.0000001", ArquivamentoEtapas.PdfSalvo)),
+            (AppPaths.CotasMinisteriaisPath, () => new CotaMinisterialCheckpointStore().Save("doc", "5000001-11.2024.4.03.6134", "2024.0000001", 90, CotaMinisterialEtapas.PdfSalvo)),
+            (AppPaths.IndiceProcessualPath, () => new IndiceProcessualStore().MergeAndSave(new[] { new IndiceProcessualItem { NumeroEpol = "2024.0000001", NumeroProcesso = "5000001-11.2024.4.03.6134", Tipo = "IPL" } })),
+            (AppPaths.PjeMapeamentoPath, () => new PjeMapeamentoStore().MergeAndSave(new[] { Item("5000001-11.2024.4.03.6134") })),
+            (AppPaths.HistoryPath, () => new HistoryStore().Append(new OperationHistoryRecord { ProcessNumber = "5000001-11.2024.4.03.6134" })),
+        };
+        // A file cut short while another process wrote it.
+        const string danificado = "{\"Items\":[{\"Processo\":\"5000009-99.2024.4.03.6134\"";
+        try
+        {
+            foreach (var (path, gravar) in gravacoes)
+            {
+                File.WriteAllText(path, danificado);
+                Assert.ThrowsAny<Exception>(gravar);
+                Assert.Equal(danificado, File.ReadAllText(path));
+
+                File.WriteAllText(path, "");
+                gravar();
+                Assert.Contains("5000001-11.2024.4.03.6134", File.ReadAllText(path));
+            }
+        }
+        finally
+        {
+            foreach (var (path, _) in gravacoes)
+                File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public void ConcurrentLocalAndRemoteMergesKeepEveryItem()
+    {
+        new IndiceProcessualStore().Save(new IndiceProcessualData());
+        new PjeMapeamentoStore().Save(new PjeMapeamentoData());
+
+        Parallel.For(0, 40, i =>
+        {
+            var processo = $"5{i:D6}-11.2024.4.03.6134";
+            var indice = new[] { new IndiceProcessualItem { NumeroProcesso = processo, Tipo = "IPL" } };
+            if (i % 2 == 0)
+            {
+                new IndiceProcessualStore().MergeAndSave(indice);
+                new PjeMapeamentoStore().MergeAndSave(new[] { Item(processo) });
+            }
+            else
+            {
+                new IndiceProcessualStore().ApplyRemoteDelta(indice);
+                new PjeMapeamentoStore().ApplyRemoteDelta(new[] { Item(processo) });
+            }
+        });
+
+        Assert.Equal(40, new IndiceProcessualStore().Load().Items.Count);
+        Assert.Equal(40, new PjeMapeamentoStore().Load().Items.Count);
+    }
+
+    [Fact]
     public void PrazoQueueListsRemittancesWithoutManifestacao()
     {
         File.Delete(AppPaths.HistoryPath);
