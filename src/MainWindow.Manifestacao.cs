@@ -315,9 +315,9 @@ public partial class MainWindow
         SyncManifestacaoEpolRequest req, BrowserWindow browser, string numeroEpol, string processo, int prazoDias, OperationHistoryRecord history, CancellationToken token)
     {
         var checkpoint = _cotaCheckpointStore.Find(req.DocumentoPjeId, processo);
-        var cota = new ff
+        var cota = new CotaMinisterialProgresso
         {
-            bme = this, req = req, documentoPjeId = req.DocumentoPjeId, numeroEpol = numeroEpol, prazoDias = prazoDias,
+            window = this, req = req, documentoPjeId = req.DocumentoPjeId, numeroEpol = numeroEpol, prazoDias = prazoDias,
             etapaAtual = checkpoint?.Etapa ?? CotaMinisterialEtapas.Detectada, pdfPath = checkpoint?.PdfPath ?? ""
         };
         AvancarCota(ref cota, cota.etapaAtual);
@@ -370,18 +370,18 @@ public partial class MainWindow
         return resultado;
     }
 
-    private static void AvancarCota(ref ff cota, string etapa)
+    private static void AvancarCota(ref CotaMinisterialProgresso cota, string etapa)
     {
         cota.etapaAtual = etapa;
-        cota.bme._cotaCheckpointStore.Save(cota.documentoPjeId, cota.req.Processo, cota.numeroEpol, cota.prazoDias, etapa, cota.pdfPath);
+        cota.window._cotaCheckpointStore.Save(cota.documentoPjeId, cota.req.Processo, cota.numeroEpol, cota.prazoDias, etapa, cota.pdfPath);
     }
 
-    private static SyncManifestacaoEpolResult ResultadoCota(ref ff cota, string? erro = null)
+    private static SyncManifestacaoEpolResult ResultadoCota(ref CotaMinisterialProgresso cota, string? erro = null)
     {
         if (erro is not null)
         {
-            cota.bme._cotaCheckpointStore.Save(cota.documentoPjeId, cota.req.Processo, cota.numeroEpol, cota.prazoDias, cota.etapaAtual, cota.pdfPath, erro);
-            cota.bme._logger.Warning($"[Cota Ministerial] ePol {cota.numeroEpol}, etapa {cota.etapaAtual}: {erro}");
+            cota.window._cotaCheckpointStore.Save(cota.documentoPjeId, cota.req.Processo, cota.numeroEpol, cota.prazoDias, cota.etapaAtual, cota.pdfPath, erro);
+            cota.window._logger.Warning($"[Cota Ministerial] ePol {cota.numeroEpol}, etapa {cota.etapaAtual}: {erro}");
         }
 
         var movido = cota.etapaAtual == CotaMinisterialEtapas.PjeMovido;
@@ -406,9 +406,9 @@ public partial class MainWindow
         SyncManifestacaoEpolRequest req, BrowserWindow browser, string numeroEpol, string processo, OperationHistoryRecord history, CancellationToken token)
     {
         var checkpoint = _arquivamentoCheckpointStore.Find(req.DocumentoPjeId, processo);
-        var arquivamento = new jb
+        var arquivamento = new ArquivamentoProgresso
         {
-            bua = this, req = req, documentoPjeId = req.DocumentoPjeId, numeroEpol = numeroEpol,
+            window = this, req = req, documentoPjeId = req.DocumentoPjeId, numeroEpol = numeroEpol,
             etapaAtual = checkpoint?.Etapa ?? ArquivamentoEtapas.Detectado, pdfPath = checkpoint?.PdfPath ?? "",
             tipoCasoEpol = string.IsNullOrWhiteSpace(req.TipoCasoEpol) ? checkpoint?.TipoCasoEpol ?? "" : req.TipoCasoEpol,
             dispensaAtualizacaoEpol = checkpoint?.EpolDispensado ?? false
@@ -454,20 +454,20 @@ public partial class MainWindow
         return ResultadoArquivamento(ref arquivamento);
     }
 
-    private static void AvancarArquivamento(ref jb arquivamento, string etapa)
+    private static void AvancarArquivamento(ref ArquivamentoProgresso arquivamento, string etapa)
     {
         arquivamento.etapaAtual = etapa;
-        arquivamento.bua._arquivamentoCheckpointStore.Save(arquivamento.documentoPjeId, arquivamento.req.Processo, arquivamento.numeroEpol,
+        arquivamento.window._arquivamentoCheckpointStore.Save(arquivamento.documentoPjeId, arquivamento.req.Processo, arquivamento.numeroEpol,
             etapa, arquivamento.pdfPath, null, arquivamento.tipoCasoEpol, arquivamento.dispensaAtualizacaoEpol);
     }
 
-    private static SyncManifestacaoEpolResult ResultadoArquivamento(ref jb arquivamento, string? erro = null)
+    private static SyncManifestacaoEpolResult ResultadoArquivamento(ref ArquivamentoProgresso arquivamento, string? erro = null)
     {
         if (erro is not null)
         {
-            arquivamento.bua._arquivamentoCheckpointStore.Save(arquivamento.documentoPjeId, arquivamento.req.Processo, arquivamento.numeroEpol,
+            arquivamento.window._arquivamentoCheckpointStore.Save(arquivamento.documentoPjeId, arquivamento.req.Processo, arquivamento.numeroEpol,
                 arquivamento.etapaAtual, arquivamento.pdfPath, erro, arquivamento.tipoCasoEpol, arquivamento.dispensaAtualizacaoEpol);
-            arquivamento.bua._logger.Warning($"[Arquivamento] ePol {arquivamento.numeroEpol}, etapa {arquivamento.etapaAtual}: {erro}");
+            arquivamento.window._logger.Warning($"[Arquivamento] ePol {arquivamento.numeroEpol}, etapa {arquivamento.etapaAtual}: {erro}");
         }
 
         var remetido = arquivamento.etapaAtual == ArquivamentoEtapas.PjeRemetido;

@@ -29,8 +29,8 @@ public partial class MainWindow : Window
         VencidosDataGrid.ItemsSource = null;
         await ExecuteOperationAsync(RobotState.Moving, VencidosStopButton, history, async token =>
         {
-            var tarefas = await new hh { bqq = this, existingVencidos = _vencidosStore.Load(paraGravar: true).Items.Where(i => !i.IsTarefaPendente).ToList() }.bqr(token);
-            var vencidos = await new hj { bqu = this, existingTasks = _vencidosStore.Load(paraGravar: true).Items.Where(i => i.IsTarefaPendente).ToList() }.bqv(token);
+            var tarefas = await new DetectarTarefasClosure { window = this, existingVencidos = _vencidosStore.Load(paraGravar: true).Items.Where(i => !i.IsTarefaPendente).ToList() }.DetectarTarefasAsync(token);
+            var vencidos = await new DetectarVencidosClosure { window = this, existingTasks = _vencidosStore.Load(paraGravar: true).Items.Where(i => i.IsTarefaPendente).ToList() }.DetectarVencidosAsync(token);
             var sucessos = new[] { tarefas, vencidos }.Count(r => r.Result == "Sucesso");
             return new AutomationPlaceholderResult(sucessos == 2 ? "Sucesso" : sucessos == 1 ? "Sucesso Parcial" : "Falha", tarefas.Observation + " " + vencidos.Observation);
         });

@@ -2,7 +2,7 @@ namespace SolvaLio
 {
     public partial class MainWindow : System.Windows.Window
     {
-        private partial struct jz : System.Runtime.CompilerServices.IAsyncStateMachine
+        private partial struct DetectarTarefasStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
         {
             /// <summary>
             /// Runs the "ePol Tarefas" detection. Stored items that are not pending tasks are kept
@@ -12,27 +12,26 @@ namespace SolvaLio
             {
                 // State 0 means resuming after the operation's await; any other value starts a
                 // fresh run.
-                int currentState = bzy;
-                MainWindow window = caa;
+                int currentState = state;
+                MainWindow window = this.window;
                 try
                 {
                     // The closure carries the window and the preserved items into the delegate
                     // handed to ExecuteOperationAsync.
-                    MainWindow.hh closure;
+                    MainWindow.DetectarTarefasClosure closure;
                     SolvaLio.Models.OperationHistoryRecord record;
                     SolvaLio.Models.EpolVencidosData data;
                     System.Runtime.CompilerServices.TaskAwaiter awaiter;
                     if (currentState != 0)
                     {
-                        closure = new MainWindow.hh();
-                        closure.bqq = caa;
+                        closure = new MainWindow.DetectarTarefasClosure();
+                        closure.window = this.window;
                         record = new SolvaLio.Models.OperationHistoryRecord()
                         {
                             OperationType = "ePol Tarefas",
                             Observation = "Iniciando detecção automática de tarefas pendentes."
                         };
                         data = window._vencidosStore.Load();
-                        MainWindow.hh target = closure;
                         System.Collections.Generic.List<SolvaLio.Models.EpolVencidoItem> existing;
                         // A missing store file and a null Items list both lead to an empty
                         // preserved list, never null.
@@ -62,32 +61,32 @@ namespace SolvaLio
                         {
                             existing = new System.Collections.Generic.List<SolvaLio.Models.EpolVencidoItem>();
                         }
-                        target.existingVencidos = existing;
+                        closure.existingVencidos = existing;
                         // Clears the grid before the run so rows from an earlier scan are not
                         // shown while detection is in progress.
                         window.VencidosDataGrid.ItemsSource = null;
                         // VencidosStopButton is passed so the user can cancel; the delegate
                         // receives the operation's CancellationToken.
-                        awaiter = window.ExecuteOperationAsync(SolvaLio.Models.RobotState.Moving, window.VencidosStopButton, record, new System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<SolvaLio.Models.AutomationPlaceholderResult>>(closure.bqr)).GetAwaiter();
+                        awaiter = window.ExecuteOperationAsync(SolvaLio.Models.RobotState.Moving, window.VencidosStopButton, record, new System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<SolvaLio.Models.AutomationPlaceholderResult>>(closure.DetectarTarefasAsync)).GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             // The state is saved before the awaiter is registered, so a
                             // continuation that runs at once resumes in the right branch.
                             currentState = 0;
-                            bzy = 0;
-                            cab = awaiter;
-                            bzz.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                            state = 0;
+                            this.awaiter = awaiter;
+                            builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                             return;
                         }
                     }
                     else
                     {
-                        awaiter = cab;
+                        awaiter = this.awaiter;
                         // The stored awaiter is reset so the finished task is not kept alive by
                         // the state machine.
-                        cab = default(System.Runtime.CompilerServices.TaskAwaiter);
+                        this.awaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
                         currentState = -1;
-                        bzy = -1;
+                        state = -1;
                     }
                     // Rethrows any failure or cancellation from the operation, which then reaches
                     // SetException below.
@@ -96,52 +95,51 @@ namespace SolvaLio
                 catch (System.Exception ex)
                 {
                     // -2 marks the machine as finished, whether it succeeded or failed.
-                    bzy = -2;
-                    bzz.SetException(ex);
+                    state = -2;
+                    builder.SetException(ex);
                     return;
                 }
-                bzy = -2;
-                bzz.SetResult();
+                state = -2;
+                builder.SetResult();
             }
             [System.Diagnostics.DebuggerHidden]
             void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine stateMachine)
             {
-                bzz.SetStateMachine(stateMachine);
+                builder.SetStateMachine(stateMachine);
             }
         }
 
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private struct kb : System.Runtime.CompilerServices.IAsyncStateMachine
+        private struct DetectarVencidosStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
         {
-            public int cag;
+            public int state;
             /// <summary>
             /// AsyncVoidMethodBuilder means the caller cannot await this run. Exceptions go to
             /// SetException rather than back to the caller.
             /// </summary>
-            public System.Runtime.CompilerServices.AsyncVoidMethodBuilder cah;
-            public MainWindow cai;
-            private System.Runtime.CompilerServices.TaskAwaiter caj;
+            public System.Runtime.CompilerServices.AsyncVoidMethodBuilder builder;
+            public MainWindow window;
+            private System.Runtime.CompilerServices.TaskAwaiter awaiter;
             void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext()
             {
-                int currentState = cag;
-                MainWindow window = cai;
+                int currentState = state;
+                MainWindow window = this.window;
                 try
                 {
-                    MainWindow.hj closure;
+                    MainWindow.DetectarVencidosClosure closure;
                     SolvaLio.Models.OperationHistoryRecord record;
                     SolvaLio.Models.EpolVencidosData data;
                     System.Runtime.CompilerServices.TaskAwaiter awaiter;
                     if (currentState != 0)
                     {
-                        closure = new MainWindow.hj();
-                        closure.bqu = cai;
+                        closure = new MainWindow.DetectarVencidosClosure();
+                        closure.window = this.window;
                         record = new SolvaLio.Models.OperationHistoryRecord()
                         {
                             OperationType = "ePol Vencidos",
                             Observation = "Iniciando detecção automática de vencidos."
                         };
                         data = window._vencidosStore.Load();
-                        MainWindow.hj target = closure;
                         System.Collections.Generic.List<SolvaLio.Models.EpolVencidoItem> existing;
                         if (data == null)
                         {
@@ -170,78 +168,78 @@ namespace SolvaLio
                         {
                             existing = new System.Collections.Generic.List<SolvaLio.Models.EpolVencidoItem>();
                         }
-                        target.existingTasks = existing;
+                        closure.existingTasks = existing;
                         // Both runs share VencidosDataGrid and VencidosStopButton, so their output
                         // goes to one list and either run is stopped from the same control.
                         window.VencidosDataGrid.ItemsSource = null;
-                        awaiter = window.ExecuteOperationAsync(SolvaLio.Models.RobotState.Moving, window.VencidosStopButton, record, new System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<SolvaLio.Models.AutomationPlaceholderResult>>(closure.bqv)).GetAwaiter();
+                        awaiter = window.ExecuteOperationAsync(SolvaLio.Models.RobotState.Moving, window.VencidosStopButton, record, new System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<SolvaLio.Models.AutomationPlaceholderResult>>(closure.DetectarVencidosAsync)).GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             // The state is stored before registration, as in the task run.
                             currentState = 0;
-                            cag = 0;
-                            caj = awaiter;
-                            cah.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                            state = 0;
+                            this.awaiter = awaiter;
+                            builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                             return;
                         }
                     }
                     else
                     {
-                        awaiter = caj;
-                        caj = default(System.Runtime.CompilerServices.TaskAwaiter);
+                        awaiter = this.awaiter;
+                        this.awaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
                         currentState = -1;
-                        cag = -1;
+                        state = -1;
                     }
                     // A failure inside the operation surfaces here and is passed to the builder.
                     awaiter.GetResult();
                 }
                 catch (System.Exception ex)
                 {
-                    cag = -2;
-                    cah.SetException(ex);
+                    state = -2;
+                    builder.SetException(ex);
                     return;
                 }
-                cag = -2;
-                cah.SetResult();
+                state = -2;
+                builder.SetResult();
             }
             [System.Diagnostics.DebuggerHidden]
             void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine stateMachine)
             {
-                cah.SetStateMachine(stateMachine);
+                builder.SetStateMachine(stateMachine);
             }
         }
 
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private partial struct jz
+        private partial struct DetectarTarefasStateMachine
         {
-            public int bzy;
-            public System.Runtime.CompilerServices.AsyncVoidMethodBuilder bzz;
-            public MainWindow caa;
-            private System.Runtime.CompilerServices.TaskAwaiter cab;
+            public int state;
+            public System.Runtime.CompilerServices.AsyncVoidMethodBuilder builder;
+            public MainWindow window;
+            private System.Runtime.CompilerServices.TaskAwaiter awaiter;
         }
 
         /// <summary>
         /// Closure of the task run: detects the ePol2 pending tasks and saves them next to the
-        /// overdue items kept aside by jz.
+        /// overdue items kept aside by DetectarTarefasStateMachine.
         /// </summary>
-        private sealed class hh
+        private sealed class DetectarTarefasClosure
         {
-            public MainWindow bqq = null!;
+            public MainWindow window = null!;
             public System.Collections.Generic.List<SolvaLio.Models.EpolVencidoItem> existingVencidos = null!;
 
-            internal async System.Threading.Tasks.Task<SolvaLio.Models.AutomationPlaceholderResult> bqr(System.Threading.CancellationToken token)
+            internal async System.Threading.Tasks.Task<SolvaLio.Models.AutomationPlaceholderResult> DetectarTarefasAsync(System.Threading.CancellationToken token)
             {
                 try
                 {
-                    SolvaLio.BrowserWindow browser = await bqq.EnsureBrowserWindowAsync();
-                    SolvaLio.Services.IBrowserAutomationService executor = await bqq.EnsureEpolTarefasAutomationAsync(browser, token);
-                    SolvaLio.Models.EpolVencidosResultado resultado = await bqq._vencidosService.ObterTarefasPendentesAsync(executor, bqq._settings.TaskRules, token);
-                    return bqq.AplicarDeteccaoVencidos(resultado, existingVencidos, "tarefa(s) pendente(s)");
+                    SolvaLio.BrowserWindow browser = await window.EnsureBrowserWindowAsync();
+                    SolvaLio.Services.IBrowserAutomationService executor = await window.EnsureEpolTarefasAutomationAsync(browser, token);
+                    SolvaLio.Models.EpolVencidosResultado resultado = await window._vencidosService.ObterTarefasPendentesAsync(executor, window._settings.TaskRules, token);
+                    return window.AplicarDeteccaoVencidos(resultado, existingVencidos, "tarefa(s) pendente(s)");
                 }
                 catch
                 {
                     // The run cleared the grid; a detection that never ran shows the stored items again.
-                    bqq.CarregarVencidosNaTela();
+                    window.CarregarVencidosNaTela();
                     throw;
                 }
             }
@@ -249,60 +247,60 @@ namespace SolvaLio
 
         /// <summary>
         /// Closure of the overdue run: detects the overdue cases of "Meus Casos" and saves them
-        /// next to the pending tasks kept aside by kb.
+        /// next to the pending tasks kept aside by DetectarVencidosStateMachine.
         /// </summary>
-        private sealed class hj
+        private sealed class DetectarVencidosClosure
         {
-            public MainWindow bqu = null!;
+            public MainWindow window = null!;
             public System.Collections.Generic.List<SolvaLio.Models.EpolVencidoItem> existingTasks = null!;
 
-            internal async System.Threading.Tasks.Task<SolvaLio.Models.AutomationPlaceholderResult> bqv(System.Threading.CancellationToken token)
+            internal async System.Threading.Tasks.Task<SolvaLio.Models.AutomationPlaceholderResult> DetectarVencidosAsync(System.Threading.CancellationToken token)
             {
                 try
                 {
                     // The ePol home tab that the task run uses also lists "Meus Casos".
-                    SolvaLio.Services.IBrowserAutomationService executor = await bqu.EnsureEpolTarefasAutomationAsync(await bqu.EnsureBrowserWindowAsync(), token);
-                    SolvaLio.Models.EpolVencidosResultado resultado = await bqu._vencidosService.ObterProcedimentosVencidosAsync(executor, token);
-                    return bqu.AplicarDeteccaoVencidos(resultado, existingTasks, "procedimento(s) vencido(s)");
+                    SolvaLio.Services.IBrowserAutomationService executor = await window.EnsureEpolTarefasAutomationAsync(await window.EnsureBrowserWindowAsync(), token);
+                    SolvaLio.Models.EpolVencidosResultado resultado = await window._vencidosService.ObterProcedimentosVencidosAsync(executor, token);
+                    return window.AplicarDeteccaoVencidos(resultado, existingTasks, "procedimento(s) vencido(s)");
                 }
                 catch
                 {
                     // As in the task run: the stored items come back to the cleared grid.
-                    bqu.CarregarVencidosNaTela();
+                    window.CarregarVencidosNaTela();
                     throw;
                 }
             }
         }
 
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.jz))]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.DetectarTarefasStateMachine))]
         private void DetectarTarefas_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            MainWindow.jz stateMachine = default(MainWindow.jz);
-            stateMachine.bzz = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
-            stateMachine.caa = this;
-            stateMachine.bzy = -1;
-            stateMachine.bzz.Start(ref stateMachine);
+            MainWindow.DetectarTarefasStateMachine stateMachine = default(MainWindow.DetectarTarefasStateMachine);
+            stateMachine.builder = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            stateMachine.window = this;
+            stateMachine.state = -1;
+            stateMachine.builder.Start(ref stateMachine);
         }
 
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.kb))]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.DetectarVencidosStateMachine))]
         private void DetectarVencidos_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            MainWindow.kb stateMachine = default(MainWindow.kb);
-            stateMachine.cah = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
-            stateMachine.cai = this;
-            stateMachine.cag = -1;
-            stateMachine.cah.Start(ref stateMachine);
+            MainWindow.DetectarVencidosStateMachine stateMachine = default(MainWindow.DetectarVencidosStateMachine);
+            stateMachine.builder = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            stateMachine.window = this;
+            stateMachine.state = -1;
+            stateMachine.builder.Start(ref stateMachine);
         }
 
         /// <summary>
-        /// Holds the filing-sync values for one ePol update request: a PJe document id, the ePol
-        /// number, a deadline in days, the current stage and a PDF path.
+        /// Holds the values of one cota ministerial run that its checkpoint records: a PJe document
+        /// id, the ePol number, a deadline in days, the current stage and a PDF path.
         /// </summary>
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private struct ff
+        private struct CotaMinisterialProgresso
         {
             public string documentoPjeId;
-            public MainWindow bme;
+            public MainWindow window;
             public SolvaLio.Models.SyncManifestacaoEpolRequest req;
             public string numeroEpol;
             public int prazoDias;
@@ -311,14 +309,14 @@ namespace SolvaLio
         }
 
         /// <summary>
-        /// Similar to ff, but without prazoDias. It adds the ePol case type and a flag marking that
-        /// the ePol update may be skipped.
+        /// The same for an arquivamento run, but without prazoDias. It adds the ePol case type and a
+        /// flag marking that the ePol update may be skipped.
         /// </summary>
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private struct jb
+        private struct ArquivamentoProgresso
         {
             public string documentoPjeId;
-            public MainWindow bua;
+            public MainWindow window;
             public SolvaLio.Models.SyncManifestacaoEpolRequest req;
             public string numeroEpol;
             public string etapaAtual;
