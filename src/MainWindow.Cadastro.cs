@@ -9,7 +9,8 @@ namespace SolvaLio;
 
 /// <summary>
 /// The Cadastro tab: PJe registration of an ePol case up to Protocolar, its finishing flow and
-/// manual steps (the step methods of MainWindow.2.xaml.cs), flow options and the combo helpers.
+/// manual steps (the step methods of MainWindow.CadastroFinalizacao.cs), flow options and the
+/// combo helpers.
 /// </summary>
 public partial class MainWindow : Window
 {
@@ -171,7 +172,7 @@ public partial class MainWindow : Window
         });
     }
 
-    // Manual steps: each runs one step method of the finishing flow (MainWindow.2.xaml.cs).
+    // Manual steps: each runs one step method of the finishing flow (MainWindow.CadastroFinalizacao.cs).
 
     private async void RunCadastroManualPrepararPje_Click(object sender, RoutedEventArgs e) =>
         await ExecutarEtapaManualCadastroAsync("Preparar PJe", async (_, _) =>

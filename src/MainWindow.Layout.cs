@@ -8,7 +8,7 @@ using SolvaLio.Behaviors;
 namespace SolvaLio;
 
 /// <summary>
-/// The window's layout, built in code from the control instances of MainWindow.5.xaml.cs
+/// The window's layout, built in code from the control instances of MainWindow.Controls.cs
 /// (InitializeComponent has already wired their handlers).
 /// </summary>
 public partial class MainWindow
