@@ -61,8 +61,7 @@ public partial class MainWindow : Window
                 winBrowserPosProtocolo?.CancelarEsperaPosProtocolo();
             }
 
-            var protocolo = await ExtrairDadosProtocoloAsync(Log, token);
-            dadosPJe = protocolo;
+            dadosPJe = await ExtrairDadosProtocoloAsync(Log, token);
             if (!dadosPJe.Ok) return Fail("EXTRAIR_DADOS_PJE", dadosPJe.Erro, false, false, false, false, null);
 
             // There are two mutually exclusive paths. In the first, the receipt is not attached
@@ -484,10 +483,9 @@ public partial class MainWindow : Window
             // example, a setting of 0 waits 5 s and 900 waits 300 s. A timeout, a
             // cancellation or a download failure all end in the catch below as a
             // SALVAR_COMPROVANTE failure.
-            var caminhoSalvo = await automaticDownloadTask.WaitAsync(
+            caminhoComprovante = await automaticDownloadTask.WaitAsync(
                 TimeSpan.FromSeconds(Math.Clamp(_settings.PjeProtocolDownloadTimeoutSeconds, 5, 300)),
                 token);
-            caminhoComprovante = caminhoSalvo;
         }
         catch (Exception ex)
         {
@@ -527,14 +525,14 @@ public partial class MainWindow : Window
         if (!ConsultaPjeOk(consulta))
             return ("CONSULTAR_PROCESSO_PJE_TERMO", consulta.Observation, null);
 
-        Log(termoConfig.Item4
+        Log(termoConfig.Apreciacao
             ? "Gerando termo de remessa PJe para apreciacao."
             : "Gerando termo de remessa PJe.");
         var termoRemessaFinal = await _automation.GerarTermoRemessaEscritoPjeAsync(
             numeroProcesso,
-            termoConfig.Item1,
-            termoConfig.Item2,
-            termoConfig.Item3,
+            termoConfig.TipoDocumento,
+            termoConfig.Descricao,
+            termoConfig.Texto,
             token);
         Log(termoRemessaFinal.Mensagem);
         foreach (var item in termoRemessaFinal.Log ?? Array.Empty<string>())

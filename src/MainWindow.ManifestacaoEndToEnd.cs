@@ -437,7 +437,7 @@ public partial class MainWindow
             return;
         }
 
-        var history2 = new OperationHistoryRecord
+        var historyEndToEnd = new OperationHistoryRecord
         {
             OperationType = EpolPrazoManager.TipoResolucaoEndToEnd,
             EpolNumber = numeroEpol,
@@ -448,7 +448,7 @@ public partial class MainWindow
         await ExecuteOperationAsync(
             RobotState.Moving,
             ManifestacaoPrazoStopButton,
-            history2,
+            historyEndToEnd,
             async token =>
             {
                 var browser = await EnsureBrowserWindowAsync();
@@ -456,11 +456,11 @@ public partial class MainWindow
                     numeroEpol,
                     item.ProcessoNumero,
                     browser,
-                    history2,
+                    historyEndToEnd,
                     token);
                 if (!string.IsNullOrWhiteSpace(resultado.ProcessNumber))
                 {
-                    history2.ProcessNumber = resultado.ProcessNumber;
+                    historyEndToEnd.ProcessNumber = resultado.ProcessNumber;
                 }
 
                 if (resultado.Sucesso)
