@@ -210,7 +210,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Runs one automation: a second one is refused while another runs, the stop button is enabled
     /// for its length, and its result lands in the history. Never rethrows, because the
-    /// compiler-shaped async void handlers await it.
+    /// async void handlers await it.
     /// </summary>
     private async Task ExecuteOperationAsync(RobotState state, Button stopButton, OperationHistoryRecord history, Func<CancellationToken, Task<AutomationPlaceholderResult>> operation)
     {
