@@ -771,7 +771,6 @@ _logger.Warning("[Arquivamento] Falha no clique CDP do multiselect: " + error);
     {
         StatusTextBlock.Text = "Navegador PJe aberto. Aguardando inicializacao...";
         await InitializeAsync();
-        await Task.CompletedTask;
     }
 
     private void BrowserWindow_PlacementChanged(object? sender, EventArgs e)

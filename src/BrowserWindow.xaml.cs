@@ -68,8 +68,8 @@ namespace SolvaLio
                     suggestedFilename = "download.pdf";
                 }
 
-                string ext2 = System.IO.Path.GetExtension(suggestedFilename);
-                string cleanFilename = Regex.Replace(System.IO.Path.GetFileNameWithoutExtension(suggestedFilename), @"-\d{4}\.\d{2}\.\d{2}$", "") + ext2;
+                string extension = System.IO.Path.GetExtension(suggestedFilename);
+                string cleanFilename = Regex.Replace(System.IO.Path.GetFileNameWithoutExtension(suggestedFilename), @"-\d{4}\.\d{2}\.\d{2}$", "") + extension;
 
                 string targetDir = string.IsNullOrWhiteSpace(CaptureTargetDirectory) ? AppPaths.DownloadsDirectory : AppPaths.Ensure(CaptureTargetDirectory);
                 string resultPath = System.IO.Path.Combine(targetDir, cleanFilename);
@@ -100,8 +100,8 @@ namespace SolvaLio
             {
                 string suggestedFilename = string.IsNullOrWhiteSpace(e.DownloadOperation?.ResultFilePath) ? "download.pdf" : System.IO.Path.GetFileName(e.DownloadOperation.ResultFilePath);
                 if (string.IsNullOrWhiteSpace(suggestedFilename)) suggestedFilename = "download.pdf";
-                string ext2 = System.IO.Path.GetExtension(suggestedFilename);
-                string cleanFilename = Regex.Replace(System.IO.Path.GetFileNameWithoutExtension(suggestedFilename), @"-\d{4}\.\d{2}\.\d{2}$", "") + ext2;
+                string extension = System.IO.Path.GetExtension(suggestedFilename);
+                string cleanFilename = Regex.Replace(System.IO.Path.GetFileNameWithoutExtension(suggestedFilename), @"-\d{4}\.\d{2}\.\d{2}$", "") + extension;
 
                 string targetDir = string.IsNullOrWhiteSpace(_nextAutomaticDownloadTargetDirectory) ? AppPaths.DownloadsDirectory : AppPaths.Ensure(_nextAutomaticDownloadTargetDirectory);
                 var path = System.IO.Path.Combine(targetDir, cleanFilename);
@@ -420,15 +420,13 @@ namespace SolvaLio
                 {
                     string requestId = root.TryGetProperty("requestId", out var rp) ? rp.GetString() ?? "" : "";
                     string fileName = root.TryGetProperty("fileName", out var fn) ? fn.GetString() ?? "" : "";
-                    var coreWebView2 = sender as CoreWebView2;
-                    _ = HandleArquivamentoUploadCdpAsync(coreWebView2, sourceTab, requestId, fileName);
+                    _ = HandleArquivamentoUploadCdpAsync(sender as CoreWebView2, sourceTab, requestId, fileName);
                 }
                 else if (string.Equals(msgType, "solvalio-arquivamento-click-multiselect-cdp", StringComparison.OrdinalIgnoreCase))
                 {
                     string requestId = root.TryGetProperty("requestId", out var rp) ? rp.GetString() ?? "" : "";
                     string optionText = root.TryGetProperty("optionText", out var ot) ? ot.GetString() ?? "" : "";
-                    var coreWebView2 = sender as CoreWebView2;
-                    _ = HandleArquivamentoMultiselectClickCdpAsync(coreWebView2, sourceTab, requestId, optionText);
+                    _ = HandleArquivamentoMultiselectClickCdpAsync(sender as CoreWebView2, sourceTab, requestId, optionText);
                 }
                 else if (string.Equals(msgType, "epol-open-case-by-url", StringComparison.OrdinalIgnoreCase))
                 {
