@@ -175,7 +175,7 @@ public partial class BrowserWindow
         StatusTextBlock.Text = "Aguardando login no ePol (Microsoft)...";
         if (IsMicrosoftLoginUrl(url))
         {
-            await PreencherEmailMicrosoftComRetryAsync(tab);
+            await PreencherLoginMicrosoftComRetryAsync(tab);
         }
 
         await completion.Task.WaitAsync(token);
@@ -186,7 +186,7 @@ public partial class BrowserWindow
     /// returns the JSON-quoted step: email_submitted, password_page, mfa_page, no_credential or not_ready.
     /// The password is only typed into Microsoft's own login page.
     /// </summary>
-    private async Task<string?> PreencherEmailMicrosoftComRetryAsync(BrowserTabKind tab)
+    private async Task<string?> PreencherLoginMicrosoftComRetryAsync(BrowserTabKind tab)
     {
         var webView = GetWebView(tab);
         if (webView.CoreWebView2 == null) return "\"not_ready\"";

@@ -95,7 +95,7 @@ public partial class BrowserWindow : Window
 
                 if (microsoftLoginPage)
                 {
-                    var resultadoMicrosoft = await PreencherEmailMicrosoftComRetryAsync(tab);
+                    var resultadoMicrosoft = await PreencherLoginMicrosoftComRetryAsync(tab);
                     if (string.Equals(resultadoMicrosoft, "\"email_submitted\"", StringComparison.Ordinal))
                     {
                         StatusTextBlock.Text = "E-mail do ePol preenchido. Enviando senha automaticamente...";

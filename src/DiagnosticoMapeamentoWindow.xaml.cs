@@ -203,7 +203,7 @@ namespace SolvaLio
             var docTipo = (item.DocumentoAncoraTipo ?? "").ToUpperInvariant();
             var ultimo = item.UltimoMovimento ?? "";
             var titulo = (item.TituloPeca ?? "").ToUpperInvariant();
-            var tempDilacao = (item.TemPecaDilatacaoPrazo ?? "").ToUpperInvariant();
+            var temPecaDilatacao = (item.TemPecaDilatacaoPrazo ?? "").ToUpperInvariant();
             var justificativa = item.JustificativaContextual ?? "";
             // The last movement counts as an error only when it starts with "ERRO:"; null ErroCota
             // or ErroArquivamento add nothing to the string.
@@ -213,7 +213,7 @@ namespace SolvaLio
             var docTitulo = string.IsNullOrWhiteSpace(item.DocumentoAncoraTitulo) ? (item.TituloPeca ?? "") : item.DocumentoAncoraTitulo;
 
             // 0. Checagem de Segurança: Acesso Negado / Segredo de Justiça
-            if (tempDilacao.Contains("ACESSO NEGADO") || titulo.Contains("ACESSO NEGADO") || 
+            if (temPecaDilatacao.Contains("ACESSO NEGADO") || titulo.Contains("ACESSO NEGADO") || 
                 justificativa.Contains("Acesso negado", StringComparison.OrdinalIgnoreCase) || 
                 erro.Contains("403") || erro.Contains("acesso negado", StringComparison.OrdinalIgnoreCase))
             {
@@ -237,7 +237,7 @@ namespace SolvaLio
 
             // 2. Dilação de Prazo Dinâmica
             if (decisao == "PRAZO_DEFERIDO" || decisao == "RETORNO_PF_COM_PRAZO" || 
-                (tempDilacao == "SIM" && item.RemessaExecutada) ||
+                (temPecaDilatacao == "SIM" && item.RemessaExecutada) ||
                 (item.PrazoManifestacaoDias is not null && item.PrazoManifestacaoDias > 0 && item.RemessaExecutada))
             {
                 ehDilacao = true;
@@ -373,13 +373,12 @@ namespace SolvaLio
                 
                 foreach (var item in _itensDiagnostico)
                 {
-                    var col1 = "`" + item.Processo + "`";
-                    var col2 = item.CasoIpl;
-                    var col3 = "**" + item.AcaoExecutada + "**";
+                    var processo = "`" + item.Processo + "`";
+                    var acao = "**" + item.AcaoExecutada + "**";
                     // A pipe or a line break inside a cell would break the table row, so pipes are
                     // escaped and newlines become spaces. The other columns are not escaped.
-                    var col4 = item.DiagnosticoTecnico.Replace("|", "\\|").Replace("\r\n", " ").Replace("\n", " ");
-                    sb.AppendLine($"| {item.Indice} | {col1} | {col2} | {col3} | {col4} |");
+                    var diagnostico = item.DiagnosticoTecnico.Replace("|", "\\|").Replace("\r\n", " ").Replace("\n", " ");
+                    sb.AppendLine($"| {item.Indice} | {processo} | {item.CasoIpl} | {acao} | {diagnostico} |");
                 }
                 
                 // Clipboard access can throw when another process holds the clipboard; the catch

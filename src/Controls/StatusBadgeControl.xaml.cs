@@ -18,7 +18,7 @@ namespace SolvaLio.Controls
         {
             // Unknown values and Ready share the default branch, so a new enum member shows as
             // ready until added here.
-            var (text, hexBrushKey) = state switch
+            var (text, brushKey) = state switch
             {
                 RobotState.Validating => ("VALIDANDO DADOS", "InfoBlueBrush"),
                 RobotState.Consulting => ("CONSULTANDO PROCESSO", "PjeOrangeBrush"),
@@ -33,7 +33,7 @@ namespace SolvaLio.Controls
 
             StatusTextBlock.Text = customText ?? text;
             // Throws if the brush key is missing from the resources in scope.
-            StatusDot.Fill = (System.Windows.Media.Brush)FindResource(hexBrushKey);
+            StatusDot.Fill = (System.Windows.Media.Brush)FindResource(brushKey);
         }
     }
 }
