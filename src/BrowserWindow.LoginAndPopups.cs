@@ -553,7 +553,7 @@ public partial class BrowserWindow : Window
                     if (!string.Equals(ProcessoPjeWebView.CoreWebView2.Source, "about:blank", StringComparison.OrdinalIgnoreCase))
                         ProcessoPjeWebView.CoreWebView2.Navigate(e.Uri);
                     else
-                    e.NewWindow = ProcessoPjeWebView.CoreWebView2;
+                        e.NewWindow = ProcessoPjeWebView.CoreWebView2;
                     AddressTextBox.Text = e.Uri;
                     // Activation is deferred at Background priority so it runs after the
                     // new-window request has been handed over.

@@ -165,7 +165,7 @@ public partial class BrowserWindow : Window
         catch (Exception ex)
         {
             error = ex.Message;
-_logger.Warning("[Arquivamento] Falha no upload CDP solicitado pelo modal: " + error);
+            _logger.Warning("[Arquivamento] Falha no upload CDP solicitado pelo modal: " + error);
         }
 
         // With no WebView there is nowhere to send the result event, so the page script gets no
@@ -337,8 +337,8 @@ _logger.Warning("[Arquivamento] Falha no upload CDP solicitado pelo modal: " + e
         }
         catch (Exception ex)
         {
-error = ex.Message;
-_logger.Warning("[Arquivamento] Falha no clique CDP do multiselect: " + error);
+            error = ex.Message;
+            _logger.Warning("[Arquivamento] Falha no clique CDP do multiselect: " + error);
         }
 
         if (coreWebView is null)

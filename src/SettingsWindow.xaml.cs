@@ -281,7 +281,7 @@ public partial class SettingsWindow : Window
             TipoAcao = "NOVA_ACAO",
             TextoBotao = "Nova Ação",
             PalavrasChaveCsv = "palavra1, palavra2",
-            TipoMovimentacao = "PB - Remessa - Pedido de Novo Prazo"
+            TipoMovimentacao = EpolMovimentacaoRulesService.TipoPedidoNovoPrazo
         };
         _taskRulesCollection.Add(newRule);
         // Selecting and scrolling brings the new last row into view, ready for editing or removal.

@@ -75,10 +75,9 @@ namespace SolvaLio.Controls
         private void MainTextBox_Pasting(object sender, DataObjectPastingEventArgs e)
         {
             if (!e.DataObject.GetDataPresent(DataFormats.Text)) return;
-            var pasted = (e.DataObject.GetData(DataFormats.Text) as string ?? "")
+            var digits = new string((e.DataObject.GetData(DataFormats.Text) as string ?? "")
                 .Where(char.IsDigit)
-                .ToArray();
-            var digits = new string(pasted);
+                .ToArray());
             // Only a paste of exactly 20 digits is taken over; shorter or longer pastes fall
             // through to default handling and are then trimmed by TextChanged.
             if (digits.Length != 20) return;
