@@ -326,10 +326,10 @@ public sealed partial class PJeAutomationService
         if (request.UsarEditorTextoDocumentoPrincipal)
             return await PrepararPeticaoInicialEscritaAsync(request.TextoDocumentoPrincipal!.Trim(), cancellationToken);
 
-        // 47185920 bytes is 45 × 1024 × 1024, the 45 MB limit the log messages quote. Part 0
-        // always goes to the main document slot; any further parts are queued as attachments ahead
-        // of the caller's apensos.
-        var mainPdfParts = PdfSplitterService.SplitPdfIfNecessary(request.PdfPath!, 47185920L);
+        // DefaultMaxFileSizeBytes is 45 × 1024 × 1024, the 45 MB limit the log messages quote. The
+        // first part (index 0) always goes to the main document slot; any further parts are queued
+        // as attachments ahead of the caller's apensos.
+        var mainPdfParts = PdfSplitterService.SplitPdfIfNecessary(request.PdfPath!, PdfSplitterService.DefaultMaxFileSizeBytes);
         bool isMainSplit = mainPdfParts.Count > 1;
         string mainPdfPath = mainPdfParts[0];
 
@@ -398,7 +398,7 @@ public sealed partial class PJeAutomationService
         {
             foreach (var file in request.ApensosPaths)
             {
-                var splitApenso = PdfSplitterService.SplitPdfIfNecessary(file, 47185920L);
+                var splitApenso = PdfSplitterService.SplitPdfIfNecessary(file, PdfSplitterService.DefaultMaxFileSizeBytes);
                 if (splitApenso.Count > 1)
                 {
                     _logger.Info($"[PDF Split] O apenso {Path.GetFileName(file)} foi dividido em {splitApenso.Count} partes de até 45 MB.");
