@@ -93,7 +93,7 @@ namespace SolvaLio.Services
             string configJson = JsonSerializer.Serialize(config, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase });
             // The JSON is pasted in as a JavaScript object literal, which works because JSON is
             // valid JavaScript.
-            string script = BuildScript().Replace("__CONFIG__", configJson);
+            string script = BuildMoverExpedienteScript().Replace("__CONFIG__", configJson);
 
             // Cancellation here ends the wait with OperationCanceledException, which escapes this
             // method because it is outside the try.
@@ -381,7 +381,7 @@ namespace SolvaLio.Services
 })();";
         }
 
-        private string BuildScript()
+        private string BuildMoverExpedienteScript()
         {
             // The script keeps every wait in steps of at most 100 ms and checks
             // window.__solvalioAbortAutomation and window.__solvalioAbortAndamento after each step.
