@@ -194,12 +194,12 @@ public sealed class ChromeCdpAutomationService : IBrowserAutomationService, IAsy
             return value.GetRawText();
         }
 
-        if (result.TryGetProperty("description", out var description2))
+        if (result.TryGetProperty("description", out var resultDescription))
         {
             return JsonSerializer.Serialize(new
             {
                 type = "runtime_result",
-                description = description2.GetString(),
+                description = resultDescription.GetString(),
                 urls = Array.Empty<string>()
             });
         }

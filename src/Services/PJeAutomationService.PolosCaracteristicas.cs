@@ -290,7 +290,7 @@ public sealed partial class PJeAutomationService
         var escapedPriorityText = JsString(priorityText.Trim());
         // Written as lowercase literals because bool.ToString() yields "True"/"False", which
         // JavaScript would read as undefined identifiers.
-        var js = activateSecret ? "true" : "false";
+        var activateSecretLiteral = activateSecret ? "true" : "false";
         // Decided here in C# so the script only branches on a literal and never reparses the
         // priority rule.
         var fillPriority = shouldFillPriority ? "true" : "false";
@@ -302,7 +302,7 @@ public sealed partial class PJeAutomationService
             const logs = [];
             const sleep = (ms) => new Promise(resolve => setTimeout(resolve, ms));
             const done = (status, message) => ({ status, message, logs });
-            const activateSecret = {{js}};
+            const activateSecret = {{activateSecretLiteral}};
             const fillPriority = {{fillPriority}};
             const priorityText = '{{escapedPriorityText}}';
 

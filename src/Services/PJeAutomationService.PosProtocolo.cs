@@ -261,7 +261,7 @@ public sealed partial class PJeAutomationService
     {
         var script = await ExecutarPassoAsync(BuildAcionarDownloadPrazoDeferidoScript(), cancellationToken);
         var ok = script.Status == "success";
-        var prazo = script.Data.ValueKind == JsonValueKind.Object && script.Data.TryGetProperty("prazoDias", out var p) && p.TryGetInt32(out var dias) && dias > 0
+        var prazo = script.Data.ValueKind == JsonValueKind.Object && script.Data.TryGetProperty("prazoDias", out var prazoDias) && prazoDias.TryGetInt32(out var dias) && dias > 0
             ? dias
             : prazoSugerido;
         return new PjeManifestacaoPrazoDownloadResult(

@@ -139,16 +139,16 @@ public sealed class PjeMapeamentoService
             return (false, resposta?.Erro ?? "O script de sincronização com o ePol não retornou um resultado legível.", 0);
 
         var falhas = 0;
-        foreach (var (item, r) in itens.Zip(resposta.Resultados ?? []))
+        foreach (var (item, retorno) in itens.Zip(resposta.Resultados ?? []))
         {
-            if (r.Status is { Ok: true } status)
+            if (retorno.Status is { Ok: true } status)
             {
                 item.StatusEpol = status.StatusEpol;
                 item.EmAndamentoEpol = status.EmAndamentoEpol;
                 if (!string.IsNullOrWhiteSpace(status.EpolUrl)) item.EpolUrl = status.EpolUrl;
             }
 
-            if (r.Sync is not { } sync)
+            if (retorno.Sync is not { } sync)
                 continue;
             if (item.EhArquivamento) (item.EtapaArquivamento, item.ErroArquivamento) = (NuloSeVazio(sync.Etapa) ?? item.EtapaArquivamento, NuloSeVazio(sync.Erro));
             else if (item.EhCotaMinisterial) (item.EtapaCota, item.ErroCota) = (NuloSeVazio(sync.Etapa) ?? item.EtapaCota, NuloSeVazio(sync.Erro));

@@ -274,9 +274,9 @@ namespace SolvaLio.Services
                     // forwarded.
                     if (indice.TryGetValue(key, out var existing))
                     {
-                        var m = MergeItem(existing, remote);
-                        indice[key] = m;
-                        merged.Add(m);
+                        var mesclado = MergeItem(existing, remote);
+                        indice[key] = mesclado;
+                        merged.Add(mesclado);
                     }
                     else
                     {
@@ -395,24 +395,24 @@ namespace SolvaLio.Services
         private static string BuildFolderKey(string? jurisdicao, string? pasta)
         {
             var jur = jurisdicao?.Trim() ?? "";
-            var fnd = pasta?.Trim() ?? "";
-            if (string.IsNullOrWhiteSpace(jur) || string.IsNullOrWhiteSpace(fnd))
+            var pastaLimpa = pasta?.Trim() ?? "";
+            if (string.IsNullOrWhiteSpace(jur) || string.IsNullOrWhiteSpace(pastaLimpa))
                 return "";
 
-            return jur + "|" + fnd;
+            return jur + "|" + pastaLimpa;
         }
 
         private static bool PastaNoEscopoPca(string? jurisdicao, string? pasta)
         {
             var jur = NormalizeScope(jurisdicao);
             // Spaces around slashes are collapsed, so "PCA / X" and "PCA/X" compare as equal.
-            var fnd = System.Text.RegularExpressions.Regex.Replace(NormalizeScope(pasta), @"\s*/\s*", "/");
+            var pastaNormalizada = System.Text.RegularExpressions.Regex.Replace(NormalizeScope(pasta), @"\s*/\s*", "/");
             // For São Paulo only the exact folder DPF/PCA/SP counts. Any other jurisdiction counts
             // when its folder starts with PCA/.
             if (!jur.Contains("SAO PAULO", StringComparison.Ordinal))
-                return fnd.StartsWith("PCA/", StringComparison.Ordinal);
+                return pastaNormalizada.StartsWith("PCA/", StringComparison.Ordinal);
 
-            return fnd.Equals("DPF/PCA/SP", StringComparison.Ordinal);
+            return pastaNormalizada.Equals("DPF/PCA/SP", StringComparison.Ordinal);
         }
 
         private static bool EhRegistroIndexacaoLeve(PjeMapeamentoItem item)
