@@ -51,7 +51,7 @@ public sealed class Logger
 public static class PdfSplitterService
 {
     // Limite de tamanho por arquivo aceito pelo PJe.
-    public const long DefaultMaxFileSizeBytes = (long)(45 * 1024 * 1024);
+    public const long DefaultMaxFileSizeBytes = 45 * 1024 * 1024;
 
     public static List<string> SplitPdfIfNecessary(string inputPath, long maxFileSizeBytes = DefaultMaxFileSizeBytes)
     {
