@@ -47,7 +47,7 @@ public sealed class ArquivamentoCheckpointStore
         lock (_gate)
         {
             return LoadCore().Items
-                .Where(item => !item.EpolDispensado && ArquivamentoEtapas.Ordem(item.Etapa) < ArquivamentoEtapas.Ordem("epol_atualizado"))
+                .Where(item => !item.EpolDispensado && ArquivamentoEtapas.Ordem(item.Etapa) < ArquivamentoEtapas.Ordem(ArquivamentoEtapas.EpolAtualizado))
                 .OrderBy(item => item.AtualizadoEm)
                 .ToList();
         }

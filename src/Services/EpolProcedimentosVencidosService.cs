@@ -73,7 +73,7 @@ namespace SolvaLio.Services
                 {
                     // Erro is whatever the deserialized payload carried. It may be empty if the
                     // payload set ok to false without a message.
-                    _logger.Warning($"Falha na extração de vencidos: " + resultado.Erro);
+                    _logger.Warning("Falha na extração de vencidos: " + resultado.Erro);
                 }
 
                 return resultado;
@@ -667,9 +667,9 @@ namespace SolvaLio.Services
             {
                 rules = new List<EpolTaskRule>
                 {
-                    new EpolTaskRule { TipoAcao = "RELATORIO", TextoBotao = "Relatório", PalavrasChave = new List<string> { "RELATORIO FINAL", "RELATADO" }, TipoMovimentacao = "R - Remessa - Relatado" },
-                    new EpolTaskRule { TipoAcao = "PRAZO", TextoBotao = "Prazo", PalavrasChave = new List<string> { "VENCIMENTO", "RENOVACAO", "PRAZO", "CADASTRO" }, TipoMovimentacao = "PB - Remessa - Pedido de Novo Prazo" },
-                    new EpolTaskRule { TipoAcao = "APRECIACAO", TextoBotao = "Apreciação", PalavrasChave = new List<string> { "REPRESENTACAO", "APRECIACAO" }, TipoMovimentacao = "A - Remessa - Apreciação" }
+                    new EpolTaskRule { TipoAcao = "RELATORIO", TextoBotao = "Relatório", PalavrasChave = new List<string> { "RELATORIO FINAL", "RELATADO" }, TipoMovimentacao = EpolMovimentacaoRulesService.TipoRelatado },
+                    new EpolTaskRule { TipoAcao = "PRAZO", TextoBotao = "Prazo", PalavrasChave = new List<string> { "VENCIMENTO", "RENOVACAO", "PRAZO", "CADASTRO" }, TipoMovimentacao = EpolMovimentacaoRulesService.TipoPedidoNovoPrazo },
+                    new EpolTaskRule { TipoAcao = "APRECIACAO", TextoBotao = "Apreciação", PalavrasChave = new List<string> { "REPRESENTACAO", "APRECIACAO" }, TipoMovimentacao = EpolMovimentacaoRulesService.TipoApreciacao }
                 };
             }
             _logger.Info("Iniciando detecção de tarefas pendentes no ePol 2.");
@@ -725,7 +725,7 @@ namespace SolvaLio.Services
                 }
                 else
                 {
-                    _logger.Warning($"Falha na extração de tarefas pendentes: " + resultado.Erro);
+                    _logger.Warning("Falha na extração de tarefas pendentes: " + resultado.Erro);
                 }
 
                 return resultado;
