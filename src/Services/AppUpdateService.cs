@@ -17,7 +17,7 @@ public sealed class AppUpdateService : IAppUpdateService, IDisposable
     private readonly Func<bool> _isApplicationIdle;
     private readonly UpdateManager _manager;
     private readonly CancellationTokenSource _lifetime = new();
-    private readonly SemaphoreSlim _checkLock = new(1,1);
+    private readonly SemaphoreSlim _checkLock = new(1, 1);
     private VelopackAsset? _pendingAsset;
     private Task? _periodicTask;
 
@@ -29,9 +29,9 @@ public sealed class AppUpdateService : IAppUpdateService, IDisposable
     {
         _logger = logger;
         _isApplicationIdle = isApplicationIdle;
-    // The custom downloader takes the settings provider so proxy settings are read at download
-    // time rather than fixed at construction.
-    _manager = new UpdateManager(new SimpleWebSource(FeedUrl, new ProxyAwareFileDownloader(settingsProvider)), new UpdateOptions { ExplicitChannel = Channel, MaximumDeltasBeforeFallback = 10 });
+        // The custom downloader takes the settings provider so proxy settings are read at download
+        // time rather than fixed at construction.
+        _manager = new UpdateManager(new SimpleWebSource(FeedUrl, new ProxyAwareFileDownloader(settingsProvider)), new UpdateOptions { ExplicitChannel = Channel, MaximumDeltasBeforeFallback = 10 });
         IsInstalled = _manager.IsInstalled;
         // An update downloaded in an earlier session but never applied shows up here and is
         // reported as ready at 100%.

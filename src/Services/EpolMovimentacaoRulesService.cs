@@ -123,9 +123,9 @@ public sealed class EpolMovimentacaoRulesService
 
     public bool EstadoExigeCotaCumpridaParaRelatado(string estadoCaso)
     {
-        var kind = NormalizeSearch(estadoCaso);
+        var normalized = NormalizeSearch(estadoCaso);
         // A substring check, so surrounding text in the status still counts.
-        return kind.Contains("EM CARTORIO COTA A CUMPRIR", StringComparison.Ordinal);
+        return normalized.Contains("EM CARTORIO COTA A CUMPRIR", StringComparison.Ordinal);
     }
 
     public bool TipoExigeValidacaoAposEntrada(string tipoMovimentacao)
@@ -258,13 +258,13 @@ public sealed class EpolMovimentacaoRulesService
     public static string ObterTipoEntradaPorEstado(string? estadoCaso)
     {
         var normalized = NormalizeEstado(estadoCaso);
-        var kind = NormalizeSearch(estadoCaso);
+        var normalizedSearch = NormalizeSearch(estadoCaso);
 
         // A case that was relatado or had its cota cumprida re-enters as Cota a Cumprir.
         // Everything else, including empty input, re-enters as Novo Prazo.
         return string.Equals(normalized, EstadoCotaCumprir, StringComparison.OrdinalIgnoreCase) ||
-               kind.Contains("REMESSA RELATADO", StringComparison.Ordinal) ||
-               kind.Contains("REMESSA COTA CUMPRIDA", StringComparison.Ordinal)
+               normalizedSearch.Contains("REMESSA RELATADO", StringComparison.Ordinal) ||
+               normalizedSearch.Contains("REMESSA COTA CUMPRIDA", StringComparison.Ordinal)
             ? TipoEntradaCotaCumprir
             : TipoEntradaNovoPrazo;
     }

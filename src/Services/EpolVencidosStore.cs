@@ -77,13 +77,13 @@ public sealed class EpolVencidosStore
             return data;
         }
 
-        var removed = data.Items.FindIndex(existing => MatchesKey(existing, targetKey));
-        if (removed < 0)
+        var removedIndex = data.Items.FindIndex(existing => MatchesKey(existing, targetKey));
+        if (removedIndex < 0)
         {
             return data;
         }
 
-        data.Items.RemoveAt(removed);
+        data.Items.RemoveAt(removedIndex);
         removedCount = 1;
         data.LastUpdated = DateTime.Now;
         Save(data);
@@ -102,10 +102,10 @@ public sealed class EpolVencidosStore
             return data;
         }
 
-        var removed = data.Items.FindIndex(existing => MatchesKey(existing, key));
-        if (removed >= 0)
+        var removedIndex = data.Items.FindIndex(existing => MatchesKey(existing, key));
+        if (removedIndex >= 0)
         {
-            data.Items.RemoveAt(removed);
+            data.Items.RemoveAt(removedIndex);
             removedCount = 1;
             data.LastUpdated = DateTime.Now;
             Save(data);

@@ -512,10 +512,10 @@ public sealed class IndiceProcessualStore
             return true;
         }
 
-        var subsecaoEsperada = NormalizeSearch(item.Subsecao);
+        var subsecaoItem = NormalizeSearch(item.Subsecao);
         // Correspondência exata de Subseção (após normalização): remover apenas
         // itens da Subseção alvo sem tocar em outra seção com nome parecido.
-        return subsecaoEsperada.Equals(escopo, StringComparison.Ordinal);
+        return subsecaoItem.Equals(escopo, StringComparison.Ordinal);
     }
 
     private static string? Limpar(string? valor) {
