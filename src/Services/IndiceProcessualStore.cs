@@ -30,11 +30,11 @@ public sealed class IndiceProcessualStore
     public IndiceProcessualData Load(bool paraGravar = false) {
         try {
             if (!File.Exists(AppPaths.IndiceProcessualPath)) {
-            return new IndiceProcessualData();
-        }
+                return new IndiceProcessualData();
+            }
 
-        return JsonSerializer.Deserialize<IndiceProcessualData>(File.ReadAllText(AppPaths.IndiceProcessualPath), _jsonOptions)
-            ?? new IndiceProcessualData();
+            return JsonSerializer.Deserialize<IndiceProcessualData>(File.ReadAllText(AppPaths.IndiceProcessualPath), _jsonOptions)
+                ?? new IndiceProcessualData();
         } catch when (!paraGravar || new FileInfo(AppPaths.IndiceProcessualPath).Length == 0) {
             return new IndiceProcessualData();
         }
