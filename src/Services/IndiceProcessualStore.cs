@@ -30,11 +30,11 @@ public sealed class IndiceProcessualStore
     public IndiceProcessualData Load(bool paraGravar = false) {
         try {
             if (!File.Exists(AppPaths.IndiceProcessualPath)) {
-            return new IndiceProcessualData();
-        }
+                return new IndiceProcessualData();
+            }
 
-        return JsonSerializer.Deserialize<IndiceProcessualData>(File.ReadAllText(AppPaths.IndiceProcessualPath), _jsonOptions)
-            ?? new IndiceProcessualData();
+            return JsonSerializer.Deserialize<IndiceProcessualData>(File.ReadAllText(AppPaths.IndiceProcessualPath), _jsonOptions)
+                ?? new IndiceProcessualData();
         } catch when (!paraGravar || new FileInfo(AppPaths.IndiceProcessualPath).Length == 0) {
             return new IndiceProcessualData();
         }
@@ -512,10 +512,10 @@ public sealed class IndiceProcessualStore
             return true;
         }
 
-        var subsecaoEsperada = NormalizeSearch(item.Subsecao);
+        var subsecaoItem = NormalizeSearch(item.Subsecao);
         // Correspondência exata de Subseção (após normalização): remover apenas
         // itens da Subseção alvo sem tocar em outra seção com nome parecido.
-        return subsecaoEsperada.Equals(escopo, StringComparison.Ordinal);
+        return subsecaoItem.Equals(escopo, StringComparison.Ordinal);
     }
 
     private static string? Limpar(string? valor) {
